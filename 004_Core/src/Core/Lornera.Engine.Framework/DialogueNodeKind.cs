@@ -1,0 +1,9 @@
+namespace Lornera.Engine.Framework;
+
+public enum DialogueNodeKind : byte
+{
+    Start,
+    Line,
+    Choice,
+    End,
+}

@@ -1,0 +1,12 @@
+namespace Lornera.Engine.Framework;
+
+internal enum EntityPoolState : byte
+{
+    Unowned,
+    Parked,
+    Spawning,
+    Active,
+    Despawning,
+    Retired,
+    Faulted,
+}

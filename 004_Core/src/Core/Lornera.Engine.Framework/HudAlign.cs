@@ -1,0 +1,8 @@
+namespace Lornera.Engine.Framework;
+
+public enum HudAlign : byte
+{
+    Left,
+    Center,
+    Right,
+}

@@ -1,0 +1,8 @@
+namespace Lornera.Engine.Framework;
+
+public interface IPoolable
+{
+    void OnSpawn();
+
+    void OnDespawn();
+}

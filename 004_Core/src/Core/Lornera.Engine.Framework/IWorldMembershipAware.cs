@@ -1,0 +1,8 @@
+namespace Lornera.Engine.Framework;
+
+internal interface IWorldMembershipAware
+{
+    void OnEnteredWorld(World world);
+
+    void OnLeavingWorld(World world);
+}

@@ -1,0 +1,11 @@
+namespace Lornera.Engine.Framework;
+
+public enum PrimitiveShape : byte
+{
+    Cube,
+    Sphere,
+    Plane,
+    Cylinder,
+    Cone,
+    Capsule,
+}

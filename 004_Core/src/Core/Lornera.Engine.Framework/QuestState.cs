@@ -1,0 +1,9 @@
+namespace Lornera.Engine.Framework;
+
+public enum QuestState : byte
+{
+    Inactive,
+    Active,
+    Complete,
+    Failed,
+}

@@ -1,0 +1,8 @@
+namespace Lornera.Engine.Framework;
+
+public enum SaveScope : byte
+{
+    Player,
+    World,
+    Global,
+}

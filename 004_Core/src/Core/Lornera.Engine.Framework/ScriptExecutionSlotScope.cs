@@ -1,0 +1,8 @@
+namespace Lornera.Engine.Framework;
+
+internal enum ScriptExecutionSlotScope : byte
+{
+    None,
+    Scheduler,
+    Event,
+}

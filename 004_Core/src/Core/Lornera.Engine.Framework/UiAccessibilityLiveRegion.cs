@@ -1,0 +1,8 @@
+namespace Lornera.Engine.Framework;
+
+public enum UiAccessibilityLiveRegion : byte
+{
+    Off,
+    Polite,
+    Assertive,
+}

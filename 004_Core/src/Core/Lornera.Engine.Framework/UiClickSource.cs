@@ -1,0 +1,10 @@
+namespace Lornera.Engine.Framework;
+
+public enum UiClickSource : byte
+{
+    Mouse,
+    Touch,
+    Keyboard,
+    Gamepad,
+    Accessibility,
+}

@@ -1,0 +1,10 @@
+namespace Lornera.Engine.Framework;
+
+public enum UiLayoutCrossAlignment : byte
+{
+    Auto,
+    Start,
+    Center,
+    End,
+    Stretch,
+}

@@ -1,0 +1,8 @@
+namespace Lornera.Engine.Framework;
+
+public enum UiLayoutMode : byte
+{
+    Horizontal,
+    Vertical,
+    Grid,
+}

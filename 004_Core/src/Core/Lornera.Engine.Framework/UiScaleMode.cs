@@ -1,0 +1,9 @@
+namespace Lornera.Engine.Framework;
+
+public enum UiScaleMode : byte
+{
+    ConstantPixel,
+    ScaleWithScreen,
+    MatchWidth,
+    MatchHeight,
+}

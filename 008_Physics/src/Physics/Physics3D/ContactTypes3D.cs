@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+using Lornera.Engine.Core;
+
+namespace Lornera.Engine.Physics.Physics3D;

@@ -1,0 +1,3 @@
+using Lornera.Engine.Core;
+
+namespace Lornera.Engine.Physics.Physics3D;
