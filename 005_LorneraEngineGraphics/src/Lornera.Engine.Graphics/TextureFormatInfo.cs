@@ -1,7 +1,7 @@
 namespace Lornera.Engine.Graphics;
 
 /// <summary>
-/// Pure format metadata for texture upload validation. The singular <see cref="TextureFormat.None"/>
+/// Pure format metadata for texture upload validation. The singular <see cref="TextureFormat.Undefined"/>
 /// value is intentionally supported by none of these helpers.
 /// </summary>
 public static class TextureFormatInfo
@@ -14,7 +14,7 @@ public static class TextureFormatInfo
         TextureFormat.Astc4x4Unorm or TextureFormat.Astc4x4UnormSrgb => capabilities.SupportsAstcTextureCompression,
         _ => IsKnown(format),
     };
-    public static bool IsKnown(TextureFormat format) => format is >= TextureFormat.R8Unorm and <= TextureFormat.Astc4x4UnormSrgb or TextureFormat.Depth24PlusStencil8 or TextureFormat.Depth32Float;
+    public static bool IsKnown(TextureFormat format) => format is >= TextureFormat.Rgba8Unorm and <= TextureFormat.R16Uint or TextureFormat.Depth24PlusStencil8 or TextureFormat.Depth32Float;
     public static int MipBytesPerRow(TextureFormat format, int width) { if (width <= 0) throw new ArgumentOutOfRangeException(nameof(width)); return checked(BlockCount(width, BlockWidth(format)) * BytesPerBlock(format)); }
     public static int MipRowsPerImage(TextureFormat format, int height) { if (height <= 0) throw new ArgumentOutOfRangeException(nameof(height)); return BlockCount(height, BlockHeight(format)); }
     public static int MipByteLength(TextureFormat format, int width, int height) => checked(MipBytesPerRow(format, width) * MipRowsPerImage(format, height));
@@ -24,7 +24,7 @@ public static class TextureFormatInfo
     private static int BytesPerBlock(TextureFormat format) => format switch
     {
         TextureFormat.R8Unorm => 1,
-        TextureFormat.Rg8Unorm => 2,
+        TextureFormat.Rg8Unorm or TextureFormat.R16Uint => 2,
         TextureFormat.Rgba8Unorm or TextureFormat.Rgba8UnormSrgb or TextureFormat.Bgra8Unorm or TextureFormat.Bgra8UnormSrgb => 4,
         TextureFormat.Rgba16Float => 8,
         TextureFormat.Rgba32Float => 16,

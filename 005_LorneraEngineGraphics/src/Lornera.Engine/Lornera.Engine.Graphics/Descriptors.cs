@@ -49,9 +49,9 @@ public readonly struct VertexBufferLayout
     public readonly VertexAttribute[] Attributes;
     public readonly bool PerInstance;
 
-    public VertexBufferLayout(int strideBytes, VertexAttribute[] attributes, bool perInstance = false)
+    public VertexBufferLayout(int stride, VertexAttribute[] attributes, bool perInstance = false)
     {
-        StrideBytes = strideBytes;
+        StrideBytes = stride;
         Attributes = attributes;
         PerInstance = perInstance;
     }

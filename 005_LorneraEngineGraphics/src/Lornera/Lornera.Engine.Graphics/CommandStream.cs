@@ -34,4 +34,9 @@ public enum CommandOpcode : byte
     DrawIndexedIndirect = 18,
     /// <summary>End-of-frame marker.</summary>
     EndFrame = 255,
+
+    /// <summary>Alias of <see cref="BeginRenderPassMrt"/>.</summary>
+    BeginRenderPassMrT = BeginRenderPassMrt,
+    /// <summary>Alias of <see cref="DispatchWorkgroups"/>.</summary>
+    DispatchCompute = DispatchWorkgroups,
 }

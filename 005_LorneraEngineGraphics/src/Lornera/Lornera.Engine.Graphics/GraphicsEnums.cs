@@ -2,7 +2,14 @@ using System;
 
 namespace Lornera.Engine.Graphics;
 
-public enum BackendKind : byte { Null, WebGpu, WebGl2, WgpuNative }
+public enum BackendKind : byte
+{
+    Null, WebGpu, WebGl2, WgpuNative, PortableSoftware,
+    /// <summary>Alias of <see cref="Null"/>: no GPU, frames are only decoded.</summary>
+    Headless = Null,
+    /// <summary>Alias of <see cref="WgpuNative"/>.</summary>
+    Wgpu = WgpuNative,
+}
 
 public enum BindingType : byte
 {
@@ -15,6 +22,13 @@ public enum BindingType : byte
     DepthTextureMultisampled,
     CubeTexture,
     ReadOnlyStorageBuffer,
+    /// <summary>A float texture read without filtering (unfilterable sample type).</summary>
+    SampledTextureNonFiltering,
+    /// <summary>A multisampled colour texture, read with textureLoad.</summary>
+    SampledTextureMultisampled,
+    NonFilteringSampler,
+    /// <summary>Alias of <see cref="CubeTexture"/>.</summary>
+    SampledCubeTexture = CubeTexture,
 }
 
 public enum BlendFactor : byte
@@ -46,7 +60,7 @@ public enum BufferUsage : uint
 
 public enum CullMode : byte { None, Front, Back }
 public enum FrontFace : byte { Ccw, Cw }
-public enum IndexFormat : byte { Uint16, Uint32 }
+public enum IndexFormat : byte { Uint16, Uint32, UInt16 = Uint16, UInt32 = Uint32 }
 public enum LoadOp : byte { Clear, Load }
 public enum PrimitiveTopology : byte { TriangleList, TriangleStrip, LineList, LineStrip, PointList }
 public enum ResourceAccess : byte { None, Read, Write }
@@ -79,6 +93,21 @@ public enum TextureFormat : byte
     Astc4x4UnormSrgb = 12,
     Depth24PlusStencil8 = 20,
     Depth32Float = 21,
+    R16Uint = 13,
+
+    // Short spellings used by the backends and asset handlers.
+    Rgba8 = Rgba8Unorm,
+    Rgba8Srgb = Rgba8UnormSrgb,
+    Bgra8 = Bgra8Unorm,
+    Bgra8Srgb = Bgra8UnormSrgb,
+    R8 = R8Unorm,
+    Bc7 = Bc7RgbaUnorm,
+    Bc7Unorm = Bc7RgbaUnorm,
+    Bc7Srgb = Bc7RgbaUnormSrgb,
+    Astc4x4 = Astc4x4Unorm,
+    Astc4x4Srgb = Astc4x4UnormSrgb,
+    Depth32 = Depth32Float,
+    Depth24Stencil8 = Depth24PlusStencil8,
 }
 
 public enum VertexFormat : byte
@@ -91,4 +120,8 @@ public enum VertexFormat : byte
     Unorm8x4,
     Uint16x2,
     Uint32,
+    Float2 = Float32x2,
+    Float3 = Float32x3,
+    Float4 = Float32x4,
+    Uint8x4Norm = Unorm8x4,
 }

@@ -41,10 +41,10 @@ namespace Lornera.Engine.Graphics
 
         public static GpuCapabilities FullWebGpu(
             TextureFormat surface = TextureFormat.Bgra8Unorm,
-            bool supportsBcTextureCompression = false,
-            bool supportsAstcTextureCompression = false) =>
+            bool bcTextureCompression = false,
+            bool astcTextureCompression = false) =>
             new GpuCapabilities(true, true, true, true, 8192, 4, 8, surface,
-                                supportsBcTextureCompression, supportsAstcTextureCompression);
+                                bcTextureCompression, astcTextureCompression);
 
         public static GpuCapabilities WebGl2() =>
             new GpuCapabilities(false, false, true, true, 4096, 4, 8, TextureFormat.Rgba8Unorm,
