@@ -107,6 +107,7 @@ public static class SpatialMixer
         return model switch
         {
             AttenuationModel.Linear => 1f - (distance - minDistance) / (maxDistance - minDistance),
+            AttenuationModel.Inverse => PowerLaw(distance, minDistance, maxDistance, 1f),
             AttenuationModel.InverseSquare => PowerLaw(distance, minDistance, maxDistance, 2f),
             AttenuationModel.Logarithmic => PowerLaw(distance, minDistance, maxDistance, 1f),
             _ => 1f,
