@@ -198,7 +198,7 @@ public sealed class WebSocketClientTransport : ITransport, IAsyncDisposable
             else
                 _inbound.Enqueue(InboundEnvelope.LocalState(new LocalConnectionStateArgs(
                     LocalConnectionState.Stopped,
-                    server: false)));
+                    asServer: false)));
         }
 
         session?.Dispose();
@@ -471,7 +471,7 @@ public sealed class WebSocketClientTransport : ITransport, IAsyncDisposable
             lock (_inboundLock)
                 inbound.Enqueue(InboundEnvelope.LocalState(new LocalConnectionStateArgs(
                     LocalConnectionState.Started,
-                    server: false)));
+                    asServer: false)));
         }
 
         public void EnqueueData(ConcurrentQueue<InboundEnvelope> inbound, ClientReceivedData data)
@@ -492,7 +492,7 @@ public sealed class WebSocketClientTransport : ITransport, IAsyncDisposable
                 _stoppedEnqueued = true;
                 inbound.Enqueue(InboundEnvelope.LocalState(new LocalConnectionStateArgs(
                     LocalConnectionState.Stopped,
-                    server: false)));
+                    asServer: false)));
             }
         }
 
