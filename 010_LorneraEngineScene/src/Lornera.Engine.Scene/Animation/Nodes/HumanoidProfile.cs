@@ -96,7 +96,7 @@ public static class ClipRetargeter
                 // proportions" knob — useful when the target's stride length differs from the source's).
                 // LIMITATION: the scale is uniform, so lateral and vertical motion are scaled too.
                 var outVec = ch.Vec;
-                if (ch.Path == TrackPath.Translation && translationScale != 1f)
+                if (ch.Path == AnimationPath.Translation && translationScale != 1f)
                 {
                     var scaled = new Vector3[outVec.Values.Length];
                     for (int i = 0; i < scaled.Length; i++) scaled[i] = outVec.Values[i] * translationScale;
