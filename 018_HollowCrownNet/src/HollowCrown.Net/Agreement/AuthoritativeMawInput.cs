@@ -1,7 +1,6 @@
 #nullable enable
 using Lornera.Engine.Net.Abstractions;
 using Lornera.Engine.Net.Serialization;
-using HollowCrown.Match;
 
 namespace HollowCrown.Net;
 

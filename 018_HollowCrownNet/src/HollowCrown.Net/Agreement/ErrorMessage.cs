@@ -8,6 +8,8 @@ namespace HollowCrown.Net;
 public enum HollowCrownErrorCode : byte
 {
     Unknown = 0,
+    /// <summary>The name the game client reports its own local failures under.</summary>
+    None = Unknown,
     ProtocolMismatch = 1,
     InvalidHello = 2,
     InvalidLobbyCode = 3,
@@ -25,6 +27,8 @@ public enum HollowCrownErrorCode : byte
 public enum LobbyPhase : byte
 {
     Waiting = 0,
+    /// <summary>The name the game client reads for <see cref="Waiting"/>.</summary>
+    Lobby = Waiting,
     Countdown = 1,
     InMatch = 2,
     Results = 3,
