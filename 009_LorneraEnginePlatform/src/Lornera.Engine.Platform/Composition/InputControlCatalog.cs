@@ -40,7 +40,7 @@ public sealed class InputControlCatalog
     {
         Array all = Enum.GetValues(typeof(T));
         List<T> values = new(all.Length); int? start = startExclusive == null ? null : Convert.ToInt32(startExclusive.Value), end = endExclusive == null ? null : Convert.ToInt32(endExclusive.Value);
-        foreach (object raw in all) { int value=Convert.ToInt32(raw); if ((start is null || value>start.Value) && (end is null || value<end.Value)) values.Add((T)raw); }
+        foreach (object raw in all) { int value=Convert.ToInt32(raw); if ((start is null || value>start.Value) && (end is null || value<end.Value) && !values.Contains((T)raw)) values.Add((T)raw); } // aliases repeat a value
         return values.ToArray();
     }
 }
