@@ -319,7 +319,7 @@ namespace HollowCrown.Core
         public static Fixed32 GetMoveSpeed(int level, bool blessed, bool outsideSafeZone = false)
         {
             var speed = GetLevel(level).Speed;
-            var raw = speed.Raw;
+            long raw = speed.Raw;
 
             if (blessed)
             {
