@@ -14,7 +14,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
     private readonly Dictionary<int, SpatialVoiceState> _spatial = new();
     private readonly Dictionary<int, CancellationTokenSource> _streamProducers = new();
     private readonly List<AudioVoiceState> _renderList = [];
-    private readonly ObjectPool<AudioVoiceState> _voicePool = new(() => new AudioVoiceState(), v => v.Reset(), capacity: 1024);
+    private readonly ObjectPool<AudioVoiceState> _voicePool = new(() => new AudioVoiceState(), v => v.Reset(), maxRetained: 1024);
     private readonly object _sync = new();
     private int _nextClip = 1;
     private int _nextVoice = 1;
@@ -26,6 +26,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
     private long _listenerVoicesRefreshed;
     private long _streamDecodeFailures;
     private float _master = 1f;
+    private float[] _musicScratch = Array.Empty<float>();
 
     /// <summary>
     /// Decoded PCM voices keep the fully deterministic higher-quality resampler. Runtime-loaded Ogg voices
@@ -204,7 +205,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
             if (!_clips.TryGetValue(clip.Id, out var data)) return AudioVoice.None;
             var v = _voicePool.Rent();
             v.Id = _nextVoice++; v.Clip = data; v.Cursor = 0; v.Pitch = 1f; v.Loop = loop; v.BusIndex = 0; v.Active = true;
-            ApplyGains(v, spatial, position, volume, in _listener.Listener, Model, MinDistance, MaxDistance);
+            ApplyGains(v, spatial, position, volume, _listener.Listener, Model, MinDistance, MaxDistance);
             _voices[v.Id] = v;
             _spatial[v.Id] = new SpatialVoiceState(spatial, position, volume, _listener.Version);
             _renderListDirty = true;
@@ -227,7 +228,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
         voice.Loop = false; // looping is performed by the producer so only the final pass closes the stream.
         voice.BusIndex = 0;
         voice.Active = true;
-        ApplyGains(voice, spatial, position, volume, in _listener.Listener, Model, MinDistance, MaxDistance);
+        ApplyGains(voice, spatial, position, volume, _listener.Listener, Model, MinDistance, MaxDistance);
         _voices[voice.Id] = voice;
         _spatial[voice.Id] = new SpatialVoiceState(spatial, position, volume, _listener.Version);
         _renderListDirty = true;
@@ -269,7 +270,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
             if (!stream.IsOwnedBy(this) || !stream.TryClaimConsumer()) return AudioVoice.None;
             var v = _voicePool.Rent();
             v.Id = _nextVoice++; v.Stream = stream; v.Cursor = 0; v.Pitch = 1f; v.Loop = false; v.BusIndex = 0; v.Active = true;
-            ApplyGains(v, spatial, position, volume, in _listener.Listener, Model, MinDistance, MaxDistance);
+            ApplyGains(v, spatial, position, volume, _listener.Listener, Model, MinDistance, MaxDistance);
             _voices[v.Id] = v;
             _spatial[v.Id] = new SpatialVoiceState(spatial, position, volume, _listener.Version);
             _renderListDirty = true;
@@ -299,7 +300,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
             if (!_voices.TryGetValue(voice.Id, out var v)) return;
             if (!_spatial.TryGetValue(voice.Id, out var s)) return;
             s.Volume = volume; s.ListenerVersion = _listener.Version; _spatial[voice.Id] = s;
-            ApplyGains(v, s.Spatial, s.Position, volume, in _listener.Listener, Model, MinDistance, MaxDistance);
+            ApplyGains(v, s.Spatial, s.Position, volume, _listener.Listener, Model, MinDistance, MaxDistance);
         }
     }
 
@@ -318,7 +319,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
             if (!_voices.TryGetValue(voice.Id, out var v)) return;
             if (!_spatial.TryGetValue(voice.Id, out var s) || !s.Spatial) return;
             s.Position = position; s.ListenerVersion = _listener.Version; _spatial[voice.Id] = s;
-            ApplyGains(v, true, position, s.Volume, in _listener.Listener, Model, MinDistance, MaxDistance);
+            ApplyGains(v, true, position, s.Volume, _listener.Listener, Model, MinDistance, MaxDistance);
         }
     }
 
@@ -399,7 +400,7 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
         foreach (var (id, v) in _voices)
         {
             if (!_spatial.TryGetValue(id, out var state) || !state.Spatial || state.ListenerVersion == listener.Version) continue;
-            ApplyGains(v, true, state.Position, state.Volume, in listener.Listener, listener.Model, listener.MinDistance, listener.MaxDistance);
+            ApplyGains(v, true, state.Position, state.Volume, listener.Listener, listener.Model, listener.MinDistance, listener.MaxDistance);
             state.ListenerVersion = listener.Version;
             _spatial[id] = state;
             _listenerVoicesRefreshed++;
@@ -425,7 +426,15 @@ public sealed class MixerAudioDevice : IAudioDevice, IAudioRenderSource, IMusicD
                 _renderListDirty = false;
             }
             _mixer.Render(_renderList, stereoInterleaved, frames);
-            _music?.MixInto(stereoInterleaved, frames);
+            if (_music is not null)
+            {
+                // Music is mixed after the mixer's master gain, so it takes the device master here.
+                if (_musicScratch.Length < frames * 2) _musicScratch = new float[frames * 2];
+                var music = _musicScratch.AsSpan(0, frames * 2);
+                music.Clear();
+                _music.MixInto(music, frames);
+                for (int i = 0; i < music.Length; i++) stereoInterleaved[i] += music[i] * _master;
+            }
             for (int i = _renderList.Count - 1; i >= 0; i--)
             {
                 var v = _renderList[i];

@@ -21,6 +21,7 @@ public sealed class PulseSimpleAudioOutput : IAudioOutput
     private nint _err;
     private float[] _buf = Array.Empty<float>();
     private GCHandle _bufPin;
+    private ThreadedAudioPump? _fallback;
 
     public PulseSimpleAudioOutput(int blockFrames = 1024)
     {
@@ -57,7 +58,10 @@ public sealed class PulseSimpleAudioOutput : IAudioOutput
         }
         if (_pa == 0)
         {
+            // No server answered: keep the mix running (voices finish, music advances) on the plain pump.
             Cleanup();
+            _fallback = new ThreadedAudioPump(_blockFrames);
+            _fallback.Start(source);
             return;
         }
 
@@ -93,6 +97,8 @@ public sealed class PulseSimpleAudioOutput : IAudioOutput
 
     public void Stop()
     {
+        _fallback?.Stop();
+        _fallback = null;
         _run = false;
         var t = _thread;
         _thread = null;

@@ -174,6 +174,7 @@ public static class SfxSynth
                     SfxWave.Square => position < _squareDuty ? .5f : -.5f,
                     SfxWave.Saw => 1 - position * 2,
                     SfxWave.Sine => MathF.Sin(position * 2 * MathF.PI),
+                    SfxWave.Triangle => 1 - Math.Abs(position * 4 - 2),
                     _ => _noise[Math.Min(31, _phase * 32 / period)]
                 };
                 var previous = _low;
