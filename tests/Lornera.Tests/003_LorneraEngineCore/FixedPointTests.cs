@@ -29,6 +29,26 @@ public class FixedPointTests
     }
 
     [Fact]
+    public void VectorHelpersMoveClampAndWidenDeterministically()
+    {
+        var from = FixVec2.Zero;
+        var to = FixVec2.FromInt(6, 8);
+        Assert.Equal(FixMath.MoveTowards(from, to, Fixed32.FromInt(5)), FixVec2.MoveTowards(from, to, Fixed32.FromInt(5)));
+        Assert.Equal(to, FixVec2.MoveTowards(from, to, Fixed32.FromInt(50)));          // never overshoots
+        Assert.Equal(Fixed32.FromInt(5).Raw, FixVec2.ClampMagnitude(to, Fixed32.FromInt(5)).Length.Raw, 4.0);
+        Assert.Equal(FixVec2.FromInt(3, 4), FixVec2.Lerp(from, to, Fixed32.Half));
+        Assert.Equal(new FixVec2(Fixed32.FromRaw(39321), Fixed32.FromRaw(52428)), FixMath.Direction(from, to));   // truncated unit
+        var x = new FixVec3(Fixed32.One, Fixed32.Zero, Fixed32.Zero);
+        var y = new FixVec3(Fixed32.Zero, Fixed32.One, Fixed32.Zero);
+        Assert.Equal(new FixVec3(Fixed32.Zero, Fixed32.Zero, Fixed32.One), x.Cross(y));
+
+        var big = Fixed64.FromInt(40_000);                           // beyond Fixed32's ±32768
+        Assert.Equal(Fixed64.FromLong(1_600_000_000), big * big);
+        Assert.Equal(big, Fixed64.Sqrt(big * big));
+        Assert.Equal(F(1.5), Fixed64.FromFixed32(F(1.5)).ToFixed32());
+    }
+
+    [Fact]
     public void TrigIsExactAtQuadrantEdgesAndCloseInBetween()
     {
         var halfPi = F(System.Math.PI / 2);
