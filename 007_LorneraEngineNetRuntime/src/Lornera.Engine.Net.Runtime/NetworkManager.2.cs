@@ -18,12 +18,27 @@ internal enum PacketId : byte
     Replicate = 14,
     Reconcile = 15,
     SyncAck = 16,
+
+    // The names the server and client write.
+    Auth = Handshake,
+    HandshakeAccept = Welcome,
+    State = SyncUpdate,
+    Ownership = OwnershipChange,
+    Kick = Disconnect,
 }
 
 internal enum SyncUpdateMode : byte
 {
     ReliableDelta,
     UnreliableFull,
+    Reliable = ReliableDelta,
+}
+
+/// <summary>The mode byte of a state packet as the server writes it; read back as <see cref="SyncUpdateMode"/>.</summary>
+internal enum WireFlags : byte
+{
+    ReliableDelta = SyncUpdateMode.ReliableDelta,
+    UnreliableKeyframe = SyncUpdateMode.UnreliableFull,
 }
 
 /// <summary>How a SyncVar may be written and by whom.</summary>

@@ -21,5 +21,5 @@ public sealed class TransportManager
         => Transport.SendToClient(channel, new ArraySegment<byte>(data), connectionId);
 
     public void IterateIncoming(bool server) => Transport.IterateIncoming(server);
-    public void IterateOutgoing(bool server) => Transport.IterateOutgoing(server);
+    public void IterateOutgoing(bool asServer) => Transport.IterateOutgoing(asServer);
 }
