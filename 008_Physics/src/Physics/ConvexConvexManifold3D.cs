@@ -154,6 +154,207 @@ internal static partial class ConvexConvexManifold3D
         }
     }
 
+    /// <summary>
+    /// Face-to-face manifold between two hulls: the reference face is the hull face axis
+    /// with the least overlap, the incident face the other hull's face most opposed to it.
+    /// The incident face is clipped against the reference face's side planes; points at or
+    /// below the reference face are paired with their projections onto it. Fails when the
+    /// two faces are not nearly parallel, so edge and vertex contacts use their own builders.
+    /// </summary>
+    public static bool TryBuild(
+        HullTopology3D topologyA,
+        FixVec3 centerA,
+        FixQuat orientationA,
+        int identityA,
+        HullTopology3D topologyB,
+        FixVec3 centerB,
+        FixQuat orientationB,
+        int identityB,
+        out ContactManifold3D manifold)
+    {
+        manifold = default;
+        if (topologyA.Vertices is null || topologyB.Vertices is null ||
+            topologyA.Vertices.Length > 64 || topologyB.Vertices.Length > 64)
+        {
+            return false;
+        }
+
+        Span<FixVec3> offsetsA = stackalloc FixVec3[topologyA.Vertices.Length];
+        Span<FixVec3> offsetsB = stackalloc FixVec3[topologyB.Vertices.Length];
+        for (int i = 0; i < offsetsA.Length; i++)
+        {
+            if (!LocalHullSupport3D.TryRotate(orientationA, topologyA.Vertices[i], out offsetsA[i]))
+            {
+                return false;
+            }
+        }
+
+        for (int i = 0; i < offsetsB.Length; i++)
+        {
+            if (!LocalHullSupport3D.TryRotate(orientationB, topologyB.Vertices[i], out offsetsB[i]))
+            {
+                return false;
+            }
+        }
+
+        if (!TrySelectReference(
+                topologyA, orientationA, identityA, offsetsA,
+                topologyB, orientationB, identityB, offsetsB,
+                new CenterDelta(centerA, centerB), out FaceCandidate reference))
+        {
+            return false;
+        }
+
+        int depthRaw = DepthRaw(reference.Overlap, reference.AxisLength);
+        if (depthRaw > MaximumPromotedDepth.Raw)
+        {
+            return false;
+        }
+
+        bool referenceIsA = reference.ReferenceIsA;
+        HullTopology3D referenceTopology = referenceIsA ? topologyA : topologyB;
+        HullTopology3D incidentTopology = referenceIsA ? topologyB : topologyA;
+        FixVec3 referenceCenter = referenceIsA ? centerA : centerB;
+        FixVec3 incidentCenter = referenceIsA ? centerB : centerA;
+        FixQuat incidentOrientation = referenceIsA ? orientationB : orientationA;
+        Span<FixVec3> referenceOffsets = referenceIsA ? offsetsA : offsetsB;
+        Span<FixVec3> incidentOffsets = referenceIsA ? offsetsB : offsetsA;
+        FixVec3 referenceNormal = FixMath.Normalize(reference.ReferenceNormal);
+
+        int incidentFace = SelectIncidentFace(incidentTopology, incidentOrientation, -referenceNormal, out long alignment);
+        if (incidentFace < 0 || alignment < FaceAlignment.Raw)
+        {
+            return false;
+        }
+
+        int[] incidentLoop = incidentTopology.Faces[incidentFace].VertexIndices;
+        if (incidentLoop.Length > PolygonCapacity)
+        {
+            return false;
+        }
+
+        Span<ClipVertex> input = stackalloc ClipVertex[PolygonCapacity];
+        Span<ClipVertex> output = stackalloc ClipVertex[PolygonCapacity];
+        for (int i = 0; i < incidentLoop.Length; i++)
+        {
+            if (!TryWorldPoint(incidentCenter, incidentOffsets[incidentLoop[i]], out FixVec3 position))
+            {
+                return false;
+            }
+
+            input[i] = new ClipVertex(position, incidentLoop[i], -1, -1, -1);
+        }
+
+        ConvexFace3D face = referenceTopology.Faces[reference.FaceIndex];
+        int[] referenceLoop = face.VertexIndices;
+        Span<FixVec3> referencePoints = stackalloc FixVec3[referenceLoop.Length];
+        for (int i = 0; i < referenceLoop.Length; i++)
+        {
+            if (!TryWorldPoint(referenceCenter, referenceOffsets[referenceLoop[i]], out referencePoints[i]))
+            {
+                return false;
+            }
+        }
+
+        int count = incidentLoop.Length;
+        for (int side = 0; side < referenceLoop.Length && count > 0; side++)
+        {
+            FixVec3 start = referencePoints[side];
+            FixVec3 end = referencePoints[(side + 1) % referenceLoop.Length];
+            FixVec3 sideNormal = Direction(start, end).Cross(referenceNormal);
+            // Side planes face away from the face interior whatever the loop's winding.
+            if (DirectionValue(referencePoints[(side + 2) % referenceLoop.Length], start, sideNormal) > 0)
+            {
+                sideNormal = -sideNormal;
+            }
+
+            count = ClipAgainstPlane(incidentTopology, input, count, output, start, sideNormal, face.EdgeIndices[side]);
+            if (count < 0)
+            {
+                return false;
+            }
+
+            Swap(ref input, ref output);
+        }
+
+        Int128 slop = (Int128)ContactSlop.Raw * Fixed32.One.Raw;
+        Span<ContactCandidate> candidates = stackalloc ContactCandidate[PolygonCapacity];
+        Span<FixVec3> positions = stackalloc FixVec3[PolygonCapacity];
+        Span<Int128> separations = stackalloc Int128[PolygonCapacity];
+        int kept = 0;
+        for (int i = 0; i < count; i++)
+        {
+            ClipVertex vertex = input[i];
+            Int128 separation = DirectionValue(vertex.Position, referencePoints[0], referenceNormal);
+            if (separation > slop)
+            {
+                continue;
+            }
+
+            FixVec3 onReference = ProjectToPlane(vertex.Position, referenceNormal, separation);
+            uint incidentToken = IncidentFeatureToken(incidentTopology, vertex, incidentFace);
+            uint referenceToken = ReferenceFeatureToken(referenceTopology, vertex.ReferenceEdgeA, vertex.ReferenceEdgeB, reference.FaceIndex);
+            uint feature = incidentToken == 0 || referenceToken == 0
+                ? 0U
+                : referenceIsA ? referenceToken | (incidentToken << 12) : incidentToken | (referenceToken << 12);
+            candidates[kept] = new ContactCandidate(
+                referenceIsA ? onReference : vertex.Position,
+                referenceIsA ? vertex.Position : onReference,
+                vertex.Position,
+                feature);
+            positions[kept] = candidates[kept].SortPoint;
+            separations[kept++] = separation;
+        }
+
+        if (kept == 0)
+        {
+            return false;
+        }
+
+        Span<int> chosen = stackalloc int[ContactPointSelection3D.MaxPoints];
+        int selected = ContactPointSelection3D.Select(positions, separations, kept, chosen);
+        Span<ManifoldPoint3D> points = stackalloc ManifoldPoint3D[ContactPointSelection3D.MaxPoints];
+        for (int i = 0; i < selected; i++)
+        {
+            points[i] = candidates[chosen[i]].ToPoint();
+        }
+
+        DisableFeatureCollisions(points, selected);
+        Sort(points, selected);
+        manifold = new ContactManifold3D(
+            referenceIsA ? referenceNormal : -referenceNormal,
+            Fixed32.FromRaw(depthRaw),
+            selected,
+            points[0],
+            selected > 1 ? points[1] : default,
+            selected > 2 ? points[2] : default,
+            selected > 3 ? points[3] : default);
+        return true;
+    }
+
+    // The point where the incident polygon side from one vertex to the next crosses a
+    // reference side plane: it lies on the incident edge the two share and on that plane's
+    // reference edge (plus any reference edge both ends already lay on).
+    private static ClipVertex Intersect(
+        HullTopology3D incidentTopology,
+        ClipVertex from,
+        ClipVertex to,
+        Int128 fromValue,
+        Int128 toValue,
+        int referenceEdge)
+    {
+        Int128 denominator = fromValue - toValue;
+        FixVec3 position = new FixVec3(
+            Fixed32.FromRaw(InterpolateRaw(from.Position.X.Raw, to.Position.X.Raw, fromValue, denominator)),
+            Fixed32.FromRaw(InterpolateRaw(from.Position.Y.Raw, to.Position.Y.Raw, fromValue, denominator)),
+            Fixed32.FromRaw(InterpolateRaw(from.Position.Z.Raw, to.Position.Z.Raw, fromValue, denominator)));
+        int edgeA = -1;
+        int edgeB = -1;
+        AddCommonReferenceEdges(from, to, ref edgeA, ref edgeB);
+        AddReferenceEdge(referenceEdge, ref edgeA, ref edgeB);
+        return new ClipVertex(position, -1, CommonIncidentEdge(incidentTopology, from, to), edgeA, edgeB);
+    }
+
     private static bool TrySelectReference(
         HullTopology3D topologyA,
         FixQuat orientationA,

@@ -28,6 +28,20 @@ namespace Lornera.Engine.Physics.Physics3D
             }
         }
 
+        /// <summary>Surface area in raw Q16.16 units, computed wide and clamped to <see cref="long.MaxValue"/>;
+        /// the broadphase tree's insertion cost.</summary>
+        public long SurfaceAreaRaw
+        {
+            get
+            {
+                Int128 dx = (long)Max.X.Raw - Min.X.Raw;
+                Int128 dy = (long)Max.Y.Raw - Min.Y.Raw;
+                Int128 dz = (long)Max.Z.Raw - Min.Z.Raw;
+                Int128 area = ((dx * dy + dy * dz + dz * dx) * 2) >> 16;
+                return area > long.MaxValue ? long.MaxValue : (long)area;
+            }
+        }
+
         public static Aabb3D Union(in Aabb3D a, in Aabb3D b)
             => new(new FixVec3(Fixed32.Min(a.Min.X, b.Min.X), Fixed32.Min(a.Min.Y, b.Min.Y), Fixed32.Min(a.Min.Z, b.Min.Z)),
                    new FixVec3(Fixed32.Max(a.Max.X, b.Max.X), Fixed32.Max(a.Max.Y, b.Max.Y), Fixed32.Max(a.Max.Z, b.Max.Z)));

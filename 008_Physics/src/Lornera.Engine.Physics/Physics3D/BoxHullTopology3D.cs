@@ -38,6 +38,144 @@ internal readonly struct BoxHullTopology3D
         }
     }
 
+    /// <summary>
+    /// Cooks a box of the given half extents as a convex hull and records, for every hull
+    /// vertex, edge and face, the box feature index it stands for (vertex = sign bits,
+    /// edge = axis * 4 + sign bits, face = axis * 2 + sign), so hull manifolds can carry
+    /// the same feature ids as the box manifold.
+    /// </summary>
+    public static bool TryCreate(FixVec3 halfExtents, out BoxHullTopology3D topology)
+    {
+        topology = default;
+        if (halfExtents.X.Raw <= 0 || halfExtents.Y.Raw <= 0 || halfExtents.Z.Raw <= 0)
+        {
+            return false;
+        }
+
+        var corners = new FixVec3[8];
+        for (int i = 0; i < 8; i++)
+        {
+            if (!TrySigned(halfExtents.X.Raw, (i & 1) != 0 ? 1 : -1, out int x)
+                || !TrySigned(halfExtents.Y.Raw, (i & 2) != 0 ? 1 : -1, out int y)
+                || !TrySigned(halfExtents.Z.Raw, (i & 4) != 0 ? 1 : -1, out int z))
+            {
+                return false;
+            }
+
+            corners[i] = RawVector(x, y, z);
+        }
+
+        HullTopology3D hull = ConvexRayPlaneBuilder3D.Prepare(corners);
+        if (hull.BoundaryVertexCount != 8 || hull.Edges.Length != 12 || hull.Faces.Length != 6)
+        {
+            return false;
+        }
+
+        var vertexFeatures = new byte[8];
+        for (int i = 0; i < hull.Vertices.Length; i++)
+        {
+            int feature = hull.VertexFeatureIndices[i];
+            if (feature < 0 || !TryBoxVertexIndex(hull.Vertices[i], halfExtents, out int index))
+            {
+                return false;
+            }
+
+            vertexFeatures[feature] = (byte)index;
+        }
+
+        var edgeFeatures = new byte[hull.Edges.Length];
+        for (int i = 0; i < hull.Edges.Length; i++)
+        {
+            ConvexEdge3D edge = hull.Edges[i];
+            if (!TryBoxEdgeIndex(hull.Vertices[edge.VertexA], hull.Vertices[edge.VertexB], halfExtents, out int index))
+            {
+                return false;
+            }
+
+            edgeFeatures[i] = (byte)index;
+        }
+
+        var faceFeatures = new byte[hull.Faces.Length];
+        for (int i = 0; i < hull.Faces.Length; i++)
+        {
+            if (!TryBoxFaceIndex(hull.Planes[hull.Faces[i].PlaneIndex], out int index))
+            {
+                return false;
+            }
+
+            faceFeatures[i] = (byte)index;
+        }
+
+        topology = new BoxHullTopology3D(hull, vertexFeatures, edgeFeatures, faceFeatures);
+        return true;
+    }
+
+    /// <summary>
+    /// Rewrites the box half of every feature id in a manifold built against <see cref="Topology"/>
+    /// into box feature tokens, then restores ascending feature order.
+    /// </summary>
+    public bool TryRemapManifold(in ContactManifold3D source, bool boxIsA, out ContactManifold3D manifold)
+    {
+        manifold = default;
+        if (source.Count < 1 || source.Count > 4)
+        {
+            return false;
+        }
+
+        Span<RemappedPoint> points = stackalloc RemappedPoint[4];
+        for (int i = 0; i < source.Count; i++)
+        {
+            ManifoldPoint3D point = source.GetPoint(i);
+            int shift = boxIsA ? 0 : 12;
+            if (point.FeatureId == 0u)
+            {
+                // A point without a stable feature stays without one (never warm-started).
+                points[i] = new RemappedPoint(point, source.GetPenetration(i));
+                continue;
+            }
+
+            if (!TryRemapToken((point.FeatureId >> shift) & 0xFFFu, out uint boxToken))
+            {
+                return false;
+            }
+
+            uint feature = (point.FeatureId & ~(0xFFFu << shift)) | (boxToken << shift);
+            points[i] = new RemappedPoint(new ManifoldPoint3D(point.PointA, point.PointB, feature), source.GetPenetration(i));
+        }
+
+        for (int i = 1; i < source.Count; i++)
+        {
+            RemappedPoint key = points[i];
+            int j = i - 1;
+            while (j >= 0 && points[j].Point.FeatureId > key.Point.FeatureId)
+            {
+                points[j + 1] = points[j];
+                j--;
+            }
+
+            points[j + 1] = key;
+        }
+
+        for (int i = 1; i < source.Count; i++)
+        {
+            if (points[i].Point.FeatureId != 0u && points[i].Point.FeatureId == points[i - 1].Point.FeatureId)
+            {
+                return false;
+            }
+        }
+
+        manifold = source.Count switch
+        {
+            1 => ContactManifold3D.PersistentSingle(source.Normal, source.Penetration, points[0].Point, points[0].Penetration),
+            2 => ContactManifold3D.TwoPoint(source.Normal, source.Penetration,
+                points[0].Point, points[0].Penetration, points[1].Point, points[1].Penetration),
+            _ => new ContactManifold3D(source.Normal, source.Penetration, source.Count,
+                points[0].Point, points[1].Point, points[2].Point,
+                source.Count > 3 ? points[3].Point : default),
+        };
+        return true;
+    }
+
     private bool TryRemapToken(uint token, out uint remapped)
     {
         int localIndex = (int)(token & 1023u);

@@ -76,6 +76,122 @@ internal static partial class BoxManifold3D
         return true;
     }
 
+    // Face contact: clip the incident box's face (the one most opposed to the normal) against
+    // the side planes of the reference face, keep the clipped points at or below the reference
+    // face, and pair each with its projection onto that face. The normal points from the
+    // reference box toward the incident box.
+    private static int BuildFacePoints(
+        FixVec3 referenceCenter, FixVec3 referenceHalf, FixQuat referenceOrientation, int referenceAxis,
+        FixVec3 normal, int referenceOffset,
+        FixVec3 incidentCenter, FixVec3 incidentHalf, FixQuat incidentOrientation, int incidentOffset,
+        Span<ManifoldPoint3D> points)
+    {
+        Span<FixVec3> referenceEdges = stackalloc FixVec3[3];
+        Span<FixVec3> referenceNormals = stackalloc FixVec3[3];
+        Span<FixVec3> incidentEdges = stackalloc FixVec3[3];
+        Span<FixVec3> incidentNormals = stackalloc FixVec3[3];
+        Sat3D.BuildFrame(referenceOrientation, referenceEdges, referenceNormals);
+        Sat3D.BuildFrame(incidentOrientation, incidentEdges, incidentNormals);
+
+        int faceSign = DotNumerator(referenceEdges[referenceAxis], normal) >= 0 ? 1 : -1;
+        FixVec3 faceNormal = faceSign > 0 ? referenceNormals[referenceAxis] : -referenceNormals[referenceAxis];
+        FixVec3 faceCenter = referenceCenter + referenceEdges[referenceAxis] * Signed(Extent(referenceHalf, referenceAxis), faceSign);
+        int uAxis = (referenceAxis + 1) % 3;
+        int vAxis = (referenceAxis + 2) % 3;
+
+        int incidentAxis = 0;
+        Int128 bestAlignment = -1;
+        int incidentSign = 1;
+        for (int axis = 0; axis < 3; axis++)
+        {
+            Int128 alignment = DotNumerator(incidentNormals[axis], normal);
+            Int128 magnitude = alignment < 0 ? -alignment : alignment;
+            if (magnitude > bestAlignment)
+            {
+                bestAlignment = magnitude;
+                incidentAxis = axis;
+                incidentSign = alignment > 0 ? -1 : 1;
+            }
+        }
+
+        int incidentU = (incidentAxis + 1) % 3;
+        int incidentV = (incidentAxis + 2) % 3;
+        FixVec3 incidentFace = incidentCenter + incidentEdges[incidentAxis] * Signed(Extent(incidentHalf, incidentAxis), incidentSign);
+        Span<ClipVertex> input = stackalloc ClipVertex[PolygonCapacity];
+        Span<ClipVertex> output = stackalloc ClipVertex[PolygonCapacity];
+        for (int corner = 0; corner < 4; corner++)
+        {
+            int uSign = corner == 0 || corner == 3 ? 1 : -1;
+            int vSign = corner < 2 ? 1 : -1;
+            FixVec3 position = incidentFace
+                + incidentEdges[incidentU] * Signed(Extent(incidentHalf, incidentU), uSign)
+                + incidentEdges[incidentV] * Signed(Extent(incidentHalf, incidentV), vSign);
+            input[corner] = IncidentVertex(position, incidentAxis, incidentSign, incidentU, uSign, incidentV, vSign, incidentOffset);
+        }
+
+        int count = 4;
+        for (int side = 0; side < 4 && count > 0; side++)
+        {
+            int boundaryAxis = side < 2 ? uAxis : vAxis;
+            int parallelAxis = side < 2 ? vAxis : uAxis;
+            int boundarySign = (side & 1) == 0 ? 1 : -1;
+            FixVec3 sideNormal = boundarySign > 0 ? referenceEdges[boundaryAxis] : -referenceEdges[boundaryAxis];
+            FixVec3 sideCenter = referenceCenter + referenceEdges[boundaryAxis] * Signed(Extent(referenceHalf, boundaryAxis), boundarySign);
+            uint mask = ReferenceEdgeMask(referenceAxis, faceSign, boundaryAxis, boundarySign, parallelAxis, referenceOffset);
+            count = ClipAgainstPlane(input, count, output, sideCenter, sideNormal, mask);
+            Swap(ref input, ref output);
+        }
+
+        bool referenceIsA = referenceOffset == 0;
+        Int128 slop = (Int128)ContactSlop.Raw * Fixed32.One.Raw;
+        Span<ContactCandidate> candidates = stackalloc ContactCandidate[PolygonCapacity];
+        Span<FixVec3> positions = stackalloc FixVec3[PolygonCapacity];
+        Span<Int128> separations = stackalloc Int128[PolygonCapacity];
+        int kept = 0;
+        for (int i = 0; i < count; i++)
+        {
+            ClipVertex vertex = input[i];
+            Int128 separation = DirectionValue(vertex.Position, faceCenter, faceNormal);
+            if (separation > slop) continue;
+            FixVec3 onReference = PointOnReferenceFace(
+                vertex.Position, faceCenter, referenceEdges[uAxis], referenceEdges[vAxis],
+                Extent(referenceHalf, uAxis), Extent(referenceHalf, vAxis), faceNormal, separation);
+            candidates[kept] = new ContactCandidate(
+                referenceIsA ? onReference : vertex.Position,
+                referenceIsA ? vertex.Position : onReference,
+                vertex.Position,
+                vertex.FeatureMask);
+            positions[kept] = candidates[kept].SortPoint;
+            separations[kept++] = separation;
+        }
+
+        Span<int> chosen = stackalloc int[ContactPointSelection3D.MaxPoints];
+        int selected = ContactPointSelection3D.Select(positions, separations, kept, chosen);
+        for (int i = 0; i < selected; i++)
+        {
+            ContactCandidate candidate = candidates[chosen[i]];
+            points[i] = new ManifoldPoint3D(candidate.PointA, candidate.PointB, candidate.FeatureMask);
+        }
+
+        Sort(points, selected);
+        return selected;
+    }
+
+    // The point where the polygon side from one vertex to the next crosses a clip plane; it
+    // keeps the incident edge the two vertices share and gains the plane's reference edge.
+    private static ClipVertex Intersect(
+        ClipVertex from, ClipVertex to, Int128 fromValue, Int128 toValue, uint planeFeatureMask)
+    {
+        Int128 denominator = fromValue - toValue;
+        FixVec3 position = new FixVec3(
+            Fixed32.FromRaw(InterpolateRaw(from.Position.X.Raw, to.Position.X.Raw, fromValue, denominator)),
+            Fixed32.FromRaw(InterpolateRaw(from.Position.Y.Raw, to.Position.Y.Raw, fromValue, denominator)),
+            Fixed32.FromRaw(InterpolateRaw(from.Position.Z.Raw, to.Position.Z.Raw, fromValue, denominator)));
+        return new ClipVertex(position, (from.FeatureMask & to.FeatureMask) | planeFeatureMask);
+    }
+
+    private static Fixed32 Signed(Fixed32 value, int sign) => sign > 0 ? value : -value;
+
     private static ManifoldPoint3D BuildEdgePoint(
         FixVec3 centerA, FixVec3 halfA, FixQuat orientationA, int axisA,
         FixVec3 centerB, FixVec3 halfB, FixQuat orientationB, int axisB)

@@ -56,6 +56,200 @@ namespace Lornera.Engine.Physics.Physics3D
             }
         }
 
+        /// <summary>
+        /// Manifold between a hull and a box whose face <paramref name="boxAxisIndex"/> is the
+        /// separating-axis reference; <paramref name="normalAB"/> points out of that box face
+        /// toward the hull. The hull's support feature against the face decides the shape:
+        /// a unique vertex gives one point, a unique edge two clipped points, a face the
+        /// clipped polygon reduced to four points.
+        /// </summary>
+        public static bool TryBuild(
+            HullTopology3D topology,
+            FixVec3 convexCenter,
+            FixQuat convexOrientation,
+            FixVec3 boxCenter,
+            FixVec3 boxHalf,
+            FixQuat boxOrientation,
+            int boxAxisIndex,
+            FixVec3 normalAB,
+            Fixed32 penetration,
+            bool convexIsA,
+            out ContactManifold3D manifold)
+        {
+            manifold = default;
+            if (penetration.Raw <= 0 || (uint)boxAxisIndex > 2u || !IsCanonicalTopology(topology))
+                return false;
+
+            Span<FixVec3> edges = stackalloc FixVec3[3];
+            Span<FixVec3> faceNormals = stackalloc FixVec3[3];
+            Sat3D.BuildFrame(boxOrientation, edges, faceNormals);
+            FixVec3 referenceNormal = normalAB;
+            int referenceSign = DotNumerator(edges[boxAxisIndex], referenceNormal) >= 0 ? 1 : -1;
+            int uAxis = (boxAxisIndex + 1) % 3;
+            int vAxis = (boxAxisIndex + 2) % 3;
+            Fixed32 extentU = Extent(boxHalf, uAxis);
+            Fixed32 extentV = Extent(boxHalf, vAxis);
+            Fixed32 extentN = Extent(boxHalf, boxAxisIndex);
+            FixVec3 faceCenter = boxCenter + edges[boxAxisIndex] * (referenceSign > 0 ? extentN : -extentN);
+            FixVec3 positiveUPoint = boxCenter + edges[uAxis] * extentU;
+            FixVec3 negativeUPoint = boxCenter - edges[uAxis] * extentU;
+            FixVec3 positiveVPoint = boxCenter + edges[vAxis] * extentV;
+            FixVec3 negativeVPoint = boxCenter - edges[vAxis] * extentV;
+            FixVec3 positiveUNormal = edges[uAxis];
+            FixVec3 negativeUNormal = -edges[uAxis];
+            FixVec3 positiveVNormal = edges[vAxis];
+            FixVec3 negativeVNormal = -edges[vAxis];
+
+            if (TryBuildVertex(
+                    topology, convexCenter, convexOrientation, faceCenter, referenceNormal,
+                    positiveUPoint, positiveUNormal, negativeUPoint, negativeUNormal,
+                    positiveVPoint, positiveVNormal, negativeVPoint, negativeVNormal,
+                    boxAxisIndex, referenceSign, uAxis, vAxis, penetration, convexIsA, out manifold))
+                return true;
+
+            Span<FixVec3> offsets = stackalloc FixVec3[topology.Vertices.Length];
+            for (int index = 0; index < offsets.Length; index++)
+            {
+                if (!LocalHullSupport3D.TryRotate(convexOrientation, topology.Vertices[index], out offsets[index]))
+                    return false;
+            }
+            if (!TryNegate(referenceNormal, out FixVec3 supportDirection))
+                return false;
+
+            Span<ClipVertex> input = stackalloc ClipVertex[PolygonCapacity];
+            Span<ClipVertex> output = stackalloc ClipVertex[PolygonCapacity];
+            int count;
+            int incidentFace = -1;
+            bool edgeContact = TryUniqueSupportEdge(
+                topology, offsets, supportDirection, out int firstVertex, out int secondVertex, out int edgeIndex);
+            if (edgeContact)
+            {
+                if (!TryWorldPoint(convexCenter, offsets[firstVertex], out FixVec3 start) ||
+                    !TryWorldPoint(convexCenter, offsets[secondVertex], out FixVec3 end))
+                    return false;
+                ClipVertex first = new ClipVertex(start, firstVertex, -1, 0);
+                ClipVertex second = new ClipVertex(end, secondVertex, -1, 0);
+                if (!ClipSegmentAgainstPlane(topology, ref first, ref second, positiveUPoint, positiveUNormal, 1) ||
+                    !ClipSegmentAgainstPlane(topology, ref first, ref second, negativeUPoint, negativeUNormal, 2) ||
+                    !ClipSegmentAgainstPlane(topology, ref first, ref second, positiveVPoint, positiveVNormal, 4) ||
+                    !ClipSegmentAgainstPlane(topology, ref first, ref second, negativeVPoint, negativeVNormal, 8))
+                    return false;
+                input[0] = first;
+                input[1] = second;
+                count = first.Position.Equals(second.Position) ? 1 : 2;
+            }
+            else
+            {
+                if (!TrySelectIncidentFace(topology, convexOrientation, referenceNormal, out incidentFace, out long alignment) ||
+                    alignment > -FaceAlignment.Raw)
+                    return false;
+                int[] loop = topology.Faces[incidentFace].VertexIndices;
+                for (int corner = 0; corner < loop.Length; corner++)
+                {
+                    if (!TryWorldPoint(convexCenter, offsets[loop[corner]], out FixVec3 position))
+                        return false;
+                    input[corner] = new ClipVertex(position, loop[corner], -1, 0);
+                }
+                count = loop.Length;
+                count = ClipAgainstPlane(topology, input, count, output, positiveUPoint, positiveUNormal, 1);
+                Swap(ref input, ref output);
+                if (count > 0) { count = ClipAgainstPlane(topology, input, count, output, negativeUPoint, negativeUNormal, 2); Swap(ref input, ref output); }
+                if (count > 0) { count = ClipAgainstPlane(topology, input, count, output, positiveVPoint, positiveVNormal, 4); Swap(ref input, ref output); }
+                if (count > 0) { count = ClipAgainstPlane(topology, input, count, output, negativeVPoint, negativeVNormal, 8); Swap(ref input, ref output); }
+                if (count == 0)
+                    return false;
+            }
+
+            System.Int128 slop = (System.Int128)ContactSlop.Raw * Fixed32.One.Raw;
+            Span<ContactCandidate> candidates = stackalloc ContactCandidate[PolygonCapacity];
+            Span<FixVec3> positions = stackalloc FixVec3[PolygonCapacity];
+            Span<System.Int128> separations = stackalloc System.Int128[PolygonCapacity];
+            int kept = 0;
+            for (int index = 0; index < count; index++)
+            {
+                ClipVertex vertex = input[index];
+                System.Int128 separation = DirectionValue(vertex.Position, faceCenter, referenceNormal);
+                if (separation > slop)
+                    continue;
+                FixVec3 onFace = PointOnReferenceFace(
+                    vertex.Position, faceCenter, edges[uAxis], edges[vAxis], extentU, extentV, referenceNormal, separation);
+                uint boxToken = TryBoxBoundaryMask(
+                        onFace, positiveUPoint, positiveUNormal, negativeUPoint, negativeUNormal,
+                        positiveVPoint, positiveVNormal, negativeVPoint, negativeVNormal,
+                        vertex.BoundaryMask, out int boundaryMask)
+                    ? BoxFeatureToken(boundaryMask, boxAxisIndex, referenceSign, uAxis, vAxis)
+                    : 0u;
+                uint convexToken = ConvexFeatureToken(topology, vertex, incidentFace);
+                uint featureId = boxToken == 0u || convexToken == 0u
+                    ? 0u
+                    : convexIsA ? convexToken | (boxToken << 12) : boxToken | (convexToken << 12);
+                candidates[kept] = new ContactCandidate(
+                    convexIsA ? vertex.Position : onFace,
+                    convexIsA ? onFace : vertex.Position,
+                    vertex.Position,
+                    featureId);
+                positions[kept] = candidates[kept].SortPoint;
+                separations[kept++] = separation;
+            }
+            if (kept == 0)
+                return false;
+
+            FixVec3 manifoldNormal = convexIsA ? -referenceNormal : referenceNormal;
+            if (edgeContact && kept == 2)
+            {
+                // Both ends of a supporting edge sit at the face depth: keep each one's own depth.
+                ManifoldPoint3D first = candidates[0].ToPoint();
+                ManifoldPoint3D second = candidates[1].ToPoint();
+                if (!TrySolverPenetration(first.PointA, first.PointB, manifoldNormal, penetration.Raw, out Fixed32 firstDepth) ||
+                    !TrySolverPenetration(second.PointA, second.PointB, manifoldNormal, penetration.Raw, out Fixed32 secondDepth))
+                    return false;
+                Span<ManifoldPoint3D> pair = stackalloc ManifoldPoint3D[2] { first, second };
+                DisableFeatureCollisions(pair, 2);
+                bool swap = Compare(pair[0], pair[1]) > 0;
+                manifold = ContactManifold3D.TwoPoint(manifoldNormal, penetration,
+                    swap ? pair[1] : pair[0], swap ? secondDepth : firstDepth,
+                    swap ? pair[0] : pair[1], swap ? firstDepth : secondDepth);
+                return true;
+            }
+
+            Span<int> chosen = stackalloc int[ContactPointSelection3D.MaxPoints];
+            int selected = ContactPointSelection3D.Select(positions, separations, kept, chosen);
+            Span<ManifoldPoint3D> points = stackalloc ManifoldPoint3D[ContactPointSelection3D.MaxPoints];
+            for (int index = 0; index < selected; index++)
+                points[index] = candidates[chosen[index]].ToPoint();
+            DisableFeatureCollisions(points, selected);
+            Sort(points, selected);
+            manifold = new ContactManifold3D(
+                manifoldNormal, penetration, selected,
+                points[0],
+                selected > 1 ? points[1] : default,
+                selected > 2 ? points[2] : default,
+                selected > 3 ? points[3] : default);
+            return true;
+        }
+
+        // The point where a hull polygon side crosses a box side plane: it keeps the hull edge
+        // the two ends share and the box sides both ends already lay on, plus this side.
+        private static ClipVertex Intersect(
+            HullTopology3D topology,
+            ClipVertex from,
+            ClipVertex to,
+            System.Int128 fromDistance,
+            System.Int128 toDistance,
+            int boundaryBit)
+        {
+            System.Int128 denominator = fromDistance - toDistance;
+            FixVec3 position = new FixVec3(
+                Fixed32.FromRaw(InterpolateRaw(from.Position.X.Raw, to.Position.X.Raw, fromDistance, denominator)),
+                Fixed32.FromRaw(InterpolateRaw(from.Position.Y.Raw, to.Position.Y.Raw, fromDistance, denominator)),
+                Fixed32.FromRaw(InterpolateRaw(from.Position.Z.Raw, to.Position.Z.Raw, fromDistance, denominator)));
+            return new ClipVertex(
+                position, -1, CommonEdge(topology, from, to), (from.BoundaryMask & to.BoundaryMask) | boundaryBit);
+        }
+
+        private static Fixed32 Extent(FixVec3 half, int axis)
+            => axis == 0 ? half.X : axis == 1 ? half.Y : half.Z;
+
         private static bool TryBuildVertex(
             HullTopology3D topology,
             FixVec3 convexCenter,

@@ -73,6 +73,98 @@ internal static class ConvexVertexManifold3D
         }
     }
 
+    /// <summary>
+    /// One-point manifold for a face separating axis whose opposing hull touches with a
+    /// single vertex: the vertex paired with its projection onto the reference face, tagged
+    /// with the vertex and with the face, edge or corner of the reference face it lands on.
+    /// </summary>
+    public static bool TryBuild(
+        HullTopology3D topologyA,
+        FixVec3 centerA,
+        FixQuat orientationA,
+        int identityA,
+        HullTopology3D topologyB,
+        FixVec3 centerB,
+        FixQuat orientationB,
+        int identityB,
+        in ConvexSatContact3D contact,
+        out ContactManifold3D manifold)
+    {
+        manifold = default;
+        bool referenceIsA = contact.AxisKind == ConvexSatAxisKind3D.FaceA;
+        if (!referenceIsA && contact.AxisKind != ConvexSatAxisKind3D.FaceB)
+            return false;
+
+        HullTopology3D reference = referenceIsA ? topologyA : topologyB;
+        HullTopology3D incident = referenceIsA ? topologyB : topologyA;
+        int faceIndex = referenceIsA ? contact.AxisA : contact.AxisB;
+        if (contact.Depth.Raw <= 0 || !IsUnitNormal(contact.Normal) ||
+            reference.Vertices is null || incident.Vertices is null ||
+            reference.Vertices.Length > 64 || incident.Vertices.Length > 64 ||
+            (uint)faceIndex >= (uint)reference.Faces.Length || faceIndex >= (int)VertexToken ||
+            !HasCanonicalVertexFeatures(reference) || !HasCanonicalVertexFeatures(incident))
+            return false;
+
+        System.Span<FixVec3> referenceOffsets = stackalloc FixVec3[reference.Vertices.Length];
+        System.Span<FixVec3> incidentOffsets = stackalloc FixVec3[incident.Vertices.Length];
+        if (!TryRotate(reference.Vertices, referenceIsA ? orientationA : orientationB, referenceOffsets) ||
+            !TryRotate(incident.Vertices, referenceIsA ? orientationB : orientationA, incidentOffsets))
+            return false;
+
+        FixVec3 referenceOutward = contact.Normal;
+        if (!referenceIsA && !TryNegate(contact.Normal, out referenceOutward))
+            return false;
+        if (!TryNegate(referenceOutward, out FixVec3 inward) ||
+            !IsSupportingFace(reference, referenceOffsets, faceIndex, referenceOutward) ||
+            !TryUniqueSupportVertex(incident, incidentOffsets, inward, out int vertex, out int vertexFeature))
+            return false;
+
+        FixVec3 referenceCenter = referenceIsA ? centerA : centerB;
+        if (!TryWorldPoint(referenceIsA ? centerB : centerA, incidentOffsets[vertex], out FixVec3 incidentPoint))
+            return false;
+
+        ConvexFace3D face = reference.Faces[faceIndex];
+        int sides = face.VertexIndices.Length;
+        System.Span<FixVec3> facePoints = stackalloc FixVec3[sides];
+        for (int i = 0; i < sides; i++)
+        {
+            if (!TryWorldPoint(referenceCenter, referenceOffsets[face.VertexIndices[i]], out facePoints[i]))
+                return false;
+        }
+
+        System.Span<SideAxis> sideAxes = stackalloc SideAxis[sides];
+        for (int i = 0; i < sides; i++)
+        {
+            SideAxis axis = SideAxis.Cross(facePoints[i], facePoints[(i + 1) % sides], referenceOutward);
+            if (axis.IsZero)
+                return false;
+            // Side axes point out of the face whatever the loop's winding.
+            sideAxes[i] = axis.Dot(facePoints[(i + 2) % sides], facePoints[i]) > 0 ? -axis : axis;
+        }
+
+        long normalLength = FixMath.LengthRaw(referenceOutward);
+        System.Int128 separation = DirectionValue(incidentPoint, facePoints[0], referenceOutward);
+        if (!TryWitnessDepth(separation, normalLength, contact.Depth.Raw) ||
+            !TryProjectToPlane(incidentPoint, referenceOutward, separation, out FixVec3 referencePoint) ||
+            !TryReferenceFeature(referencePoint, facePoints, sideAxes, face, reference, referenceOutward, faceIndex,
+                out uint referenceToken))
+            return false;
+
+        uint incidentToken = VertexToken | (uint)vertexFeature;
+        uint feature = referenceIsA
+            ? referenceToken | (incidentToken << 12)
+            : incidentToken | (referenceToken << 12);
+        manifold = ContactManifold3D.PersistentSingle(
+            contact.Normal,
+            contact.Depth,
+            new ManifoldPoint3D(
+                referenceIsA ? referencePoint : incidentPoint,
+                referenceIsA ? incidentPoint : referencePoint,
+                feature),
+            contact.Depth);
+        return true;
+    }
+
     private static bool TryRotate(
         FixVec3[] vertices,
         FixQuat orientation,

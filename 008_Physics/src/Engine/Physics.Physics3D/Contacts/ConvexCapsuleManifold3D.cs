@@ -133,6 +133,66 @@ internal static partial class ConvexCapsuleManifold3D
         return true;
     }
 
+    // A capsule lying flat on a hull face touches it along its whole segment: one point under
+    // each end, tagged with the face and with the capsule's end (surface tokens 0 and 1).
+    private static bool TryBuildTangentFace(
+        HullTopology3D topology, FixVec3 convexCenter, FixQuat convexOrientation,
+        FixVec3 endpoint0, FixVec3 endpoint1, Fixed32 capsuleRadius,
+        FixVec3 manifoldNormal, Fixed32 contactDepth, bool convexIsA,
+        out ContactManifold3D manifold)
+    {
+        manifold = default;
+        FixVec3 faceOutward;
+        if (convexIsA)
+            faceOutward = manifoldNormal;
+        else if (!TryNegate(manifoldNormal, out faceOutward))
+            return false;
+        if (!TrySelectNearAlignedFace(topology, convexOrientation, faceOutward, out int faceIndex, out FixVec3 outward) ||
+            (uint)faceIndex >= 1024u ||
+            !TryAnalyticFaceDepth(topology, convexCenter, convexOrientation, faceIndex, outward,
+                endpoint0, capsuleRadius, out Fixed32 depth0) ||
+            !TryAnalyticFaceDepth(topology, convexCenter, convexOrientation, faceIndex, outward,
+                endpoint1, capsuleRadius, out Fixed32 depth1) ||
+            !TryFacePoint(endpoint0, outward, capsuleRadius, depth0, 0u, faceIndex, convexIsA, out ManifoldPoint3D point0) ||
+            !TryFacePoint(endpoint1, outward, capsuleRadius, depth1, 1u, faceIndex, convexIsA, out ManifoldPoint3D point1))
+            return false;
+
+        manifold = ContactManifold3D.TwoPoint(manifoldNormal, contactDepth, point0, depth0, point1, depth1);
+        return true;
+    }
+
+    // The capsule's deepest point under one end and its projection onto the hull face.
+    private static bool TryFacePoint(
+        FixVec3 endpoint, FixVec3 faceOutward, Fixed32 capsuleRadius, Fixed32 depth,
+        uint capsuleEnd, int faceIndex, bool convexIsA, out ManifoldPoint3D point)
+    {
+        point = default;
+        long radius = capsuleRadius.Raw;
+        long toFace = radius - depth.Raw;
+        long surfaceX = endpoint.X.Raw - ((faceOutward.X.Raw * radius) >> 16);
+        long surfaceY = endpoint.Y.Raw - ((faceOutward.Y.Raw * radius) >> 16);
+        long surfaceZ = endpoint.Z.Raw - ((faceOutward.Z.Raw * radius) >> 16);
+        long faceX = endpoint.X.Raw - ((faceOutward.X.Raw * toFace) >> 16);
+        long faceY = endpoint.Y.Raw - ((faceOutward.Y.Raw * toFace) >> 16);
+        long faceZ = endpoint.Z.Raw - ((faceOutward.Z.Raw * toFace) >> 16);
+        if (!FitsRaw(surfaceX) || !FitsRaw(surfaceY) || !FitsRaw(surfaceZ) ||
+            !FitsRaw(faceX) || !FitsRaw(faceY) || !FitsRaw(faceZ))
+            return false;
+
+        FixVec3 capsulePoint = new FixVec3(
+            Fixed32.FromRaw((int)surfaceX), Fixed32.FromRaw((int)surfaceY), Fixed32.FromRaw((int)surfaceZ));
+        FixVec3 convexPoint = new FixVec3(
+            Fixed32.FromRaw((int)faceX), Fixed32.FromRaw((int)faceY), Fixed32.FromRaw((int)faceZ));
+        uint convexToken = FaceToken | (uint)faceIndex;
+        uint capsuleToken = FaceToken | capsuleEnd;
+        point = convexIsA
+            ? new ManifoldPoint3D(convexPoint, capsulePoint, convexToken | (capsuleToken << 12))
+            : new ManifoldPoint3D(capsulePoint, convexPoint, capsuleToken | (convexToken << 12));
+        return true;
+    }
+
+    private static bool FitsRaw(long value) => value >= int.MinValue && value <= int.MaxValue;
+
     private static bool TrySelectNearAlignedFace(
         HullTopology3D topology, FixQuat convexOrientation, FixVec3 referenceOutward,
         out int selectedFace, out FixVec3 faceOutward)

@@ -8,6 +8,61 @@ internal static class ConvexEdgeManifold3D
 {
     private const uint EdgeToken = 2048U;
 
+    /// <summary>
+    /// One-point manifold for an edge-edge separating axis: the closest points of the two
+    /// supporting edges, tagged with both edge ids. The pair is solved in a canonical order
+    /// (lower identity first) so both argument orders give the same witnesses.
+    /// </summary>
+    public static bool TryBuild(
+        HullTopology3D topologyA,
+        FixVec3 centerA,
+        FixQuat orientationA,
+        int identityA,
+        HullTopology3D topologyB,
+        FixVec3 centerB,
+        FixQuat orientationB,
+        int identityB,
+        in ConvexSatContact3D contact,
+        out ContactManifold3D manifold)
+    {
+        manifold = default;
+        if (contact.AxisKind != ConvexSatAxisKind3D.Edge ||
+            contact.Depth.Raw <= 0 ||
+            topologyA.Vertices is null || topologyB.Vertices is null ||
+            topologyA.Vertices.Length > 64 || topologyB.Vertices.Length > 64 ||
+            (uint)contact.AxisA >= (uint)topologyA.Edges.Length ||
+            (uint)contact.AxisB >= (uint)topologyB.Edges.Length ||
+            contact.AxisA >= 1024 || contact.AxisB >= 1024)
+        {
+            return false;
+        }
+
+        FixVec3 pointA;
+        FixVec3 pointB;
+        if (identityA <= identityB)
+        {
+            if (!TryBuildCanonical(
+                    topologyA, centerA, orientationA, contact.AxisA,
+                    topologyB, centerB, orientationB, contact.AxisB,
+                    contact.Normal, out pointA, out pointB))
+            {
+                return false;
+            }
+        }
+        else if (!TryBuildCanonical(
+                     topologyB, centerB, orientationB, contact.AxisB,
+                     topologyA, centerA, orientationA, contact.AxisA,
+                     -contact.Normal, out pointB, out pointA))
+        {
+            return false;
+        }
+
+        uint feature = (EdgeToken | (uint)contact.AxisA) | ((EdgeToken | (uint)contact.AxisB) << 12);
+        manifold = ContactManifold3D.PersistentSingle(
+            contact.Normal, contact.Depth, new ManifoldPoint3D(pointA, pointB, feature), contact.Depth);
+        return true;
+    }
+
     private static bool TryBuildCanonical(
         HullTopology3D topologyA,
         FixVec3 centerA,

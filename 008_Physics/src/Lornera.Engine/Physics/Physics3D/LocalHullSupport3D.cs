@@ -30,6 +30,21 @@ internal readonly struct LocalHullSupport3D : ISupport3D
         return true;
     }
 
+    /// <summary>Rotated hull vertex farthest along <paramref name="direction"/> (lowest index on ties),
+    /// offset by the center. Every rotation and sum was checked to fit in <see cref="TryCreate"/>.</summary>
+    public FixVec3 Support(FixVec3 direction)
+    {
+        FixVec3 best = default;
+        long bestDot = long.MinValue;
+        for (int i = 0; i < _vertices.Length; i++)
+        {
+            TryRotate(_orientation, _vertices[i], out FixVec3 rotated);
+            long dot = FixMath.DotRaw(rotated, direction);
+            if (dot > bestDot) { bestDot = dot; best = rotated; }
+        }
+        return _center + best;
+    }
+
     private static bool CanAdd(FixVec3 l, FixVec3 r) =>
         IsRaw((long)l.X.Raw + r.X.Raw) &&
         IsRaw((long)l.Y.Raw + r.Y.Raw) &&

@@ -456,7 +456,7 @@ internal static class ConvexRayPlaneBuilder3D
         UInt128 yy = Square(sy);
         UInt128 zz = Square(sz);
         UInt128 length2 = xx + yy + zz;
-        UInt128 unitSquare = (UInt128)Fixed32.One.Raw * Fixed32.One.Raw;
+        UInt128 unitSquare = (UInt128)Fixed32.One.Raw * (uint)Fixed32.One.Raw;
         nx = SignedComponent(sx, xx, length2, unitSquare);
         ny = SignedComponent(sy, yy, length2, unitSquare);
         nz = SignedComponent(sz, zz, length2, unitSquare);

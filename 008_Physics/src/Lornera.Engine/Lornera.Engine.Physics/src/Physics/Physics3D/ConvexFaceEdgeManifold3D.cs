@@ -128,6 +128,137 @@ internal static class ConvexFaceEdgeManifold3D
     private const int DepthAgreementRaw = 16;
     private const int MaximumPromotedDepthRaw = 524288;
 
+    /// <summary>
+    /// Two-point manifold for a face separating axis whose opposing hull touches with a
+    /// single edge: the edge is clipped to the reference face's sides, and each clipped end
+    /// is paired with its projection onto the face, carrying its own depth.
+    /// </summary>
+    public static bool TryBuild(
+        HullTopology3D topologyA,
+        FixVec3 centerA,
+        FixQuat orientationA,
+        int identityA,
+        HullTopology3D topologyB,
+        FixVec3 centerB,
+        FixQuat orientationB,
+        int identityB,
+        in ConvexSatContact3D contact,
+        out ContactManifold3D manifold)
+    {
+        manifold = default;
+        bool referenceIsA = contact.AxisKind == ConvexSatAxisKind3D.FaceA;
+        if (!referenceIsA && contact.AxisKind != ConvexSatAxisKind3D.FaceB)
+        {
+            return false;
+        }
+
+        HullTopology3D reference = referenceIsA ? topologyA : topologyB;
+        HullTopology3D incident = referenceIsA ? topologyB : topologyA;
+        int faceIndex = referenceIsA ? contact.AxisA : contact.AxisB;
+        if (contact.Depth.Raw <= 0 || !IsUnitNormal(contact.Normal) ||
+            !IsTopologyShapeValid(reference) || !IsTopologyShapeValid(incident) ||
+            (uint)faceIndex >= (uint)reference.Faces.Length || faceIndex >= 1024)
+        {
+            return false;
+        }
+
+        Span<FixVec3> referenceOffsets = stackalloc FixVec3[reference.Vertices.Length];
+        Span<FixVec3> incidentOffsets = stackalloc FixVec3[incident.Vertices.Length];
+        if (!TryRotate(reference.Vertices, referenceIsA ? orientationA : orientationB, referenceOffsets) ||
+            !TryRotate(incident.Vertices, referenceIsA ? orientationB : orientationA, incidentOffsets))
+        {
+            return false;
+        }
+
+        FixVec3 referenceOutward = contact.Normal;
+        if (!referenceIsA && !TryNegate(contact.Normal, out referenceOutward))
+        {
+            return false;
+        }
+
+        if (!TryNegate(referenceOutward, out FixVec3 inward) ||
+            !IsSupportingFace(reference, referenceOffsets, faceIndex, referenceOutward) ||
+            !TryUniqueSupportEdge(incident, incidentOffsets, inward, out int incidentEdge))
+        {
+            return false;
+        }
+
+        FixVec3 referenceCenter = referenceIsA ? centerA : centerB;
+        FixVec3 incidentCenter = referenceIsA ? centerB : centerA;
+        ConvexEdge3D edge = incident.Edges[incidentEdge];
+        if (!TryWorldPoint(incidentCenter, incidentOffsets[edge.VertexA], out FixVec3 start) ||
+            !TryWorldPoint(incidentCenter, incidentOffsets[edge.VertexB], out FixVec3 end))
+        {
+            return false;
+        }
+
+        ConvexFace3D face = reference.Faces[faceIndex];
+        int sides = face.VertexIndices.Length;
+        Span<FixVec3> referencePoints = stackalloc FixVec3[sides];
+        for (int i = 0; i < sides; i++)
+        {
+            if (!TryWorldPoint(referenceCenter, referenceOffsets[face.VertexIndices[i]], out referencePoints[i]))
+            {
+                return false;
+            }
+        }
+
+        Span<SideAxis> sideAxes = stackalloc SideAxis[sides];
+        for (int i = 0; i < sides; i++)
+        {
+            SideAxis axis = SideAxis.Cross(referencePoints[i], referencePoints[(i + 1) % sides], referenceOutward);
+            if (axis.IsZero)
+            {
+                return false;
+            }
+
+            // Side axes point out of the face whatever the loop's winding.
+            sideAxes[i] = axis.Dot(referencePoints[(i + 2) % sides], referencePoints[i]) > 0 ? -axis : axis;
+        }
+
+        if (!TryClassifyEndpointOwnership(start, referencePoints, sideAxes, face, reference, faceIndex, referenceOutward, out ReferenceOwnership startOwnership) ||
+            !TryClassifyEndpointOwnership(end, referencePoints, sideAxes, face, reference, faceIndex, referenceOutward, out ReferenceOwnership endOwnership) ||
+            !TryClip(start, end, referencePoints, sideAxes, face, reference, startOwnership, endOwnership,
+                out Fraction lower, out ReferenceOwnership lowerOwnership, out Fraction upper, out ReferenceOwnership upperOwnership) ||
+            !TryPointOnSegment(start, end, lower, out FixVec3 lowerPoint) ||
+            !TryPointOnSegment(start, end, upper, out FixVec3 upperPoint) ||
+            !ValidateClippedPoint(lowerPoint, lowerOwnership, referencePoints, sideAxes, face, reference, referenceOutward) ||
+            !ValidateClippedPoint(upperPoint, upperOwnership, referencePoints, sideAxes, face, reference, referenceOutward))
+        {
+            return false;
+        }
+
+        // The deeper clipped end must agree with the separating-axis depth.
+        long normalLength = FixMath.LengthRaw(referenceOutward);
+        System.Int128 lowerSeparation = DirectionValue(lowerPoint, referencePoints[0], referenceOutward);
+        System.Int128 upperSeparation = DirectionValue(upperPoint, referencePoints[0], referenceOutward);
+        if (!TryWitnessDepth(System.Int128.Min(lowerSeparation, upperSeparation), normalLength, contact.Depth.Raw, out _))
+        {
+            return false;
+        }
+
+        int featureA = incident.VertexFeatureIndices[edge.VertexA];
+        int featureB = incident.VertexFeatureIndices[edge.VertexB];
+        if (!TryMakePoint(lowerPoint, lower, lowerOwnership, incidentEdge, featureA, featureB, incident, reference,
+                referenceIsA, referenceOutward, referencePoints[0], contact.Normal, out ManifoldPoint3D first, out Fixed32 firstDepth) ||
+            !TryMakePoint(upperPoint, upper, upperOwnership, incidentEdge, featureA, featureB, incident, reference,
+                referenceIsA, referenceOutward, referencePoints[0], contact.Normal, out ManifoldPoint3D second, out Fixed32 secondDepth) ||
+            first.FeatureId == second.FeatureId)
+        {
+            return false;
+        }
+
+        bool swap = Compare(first, second) > 0;
+        manifold = ContactManifold3D.TwoPoint(
+            contact.Normal,
+            contact.Depth,
+            swap ? second : first,
+            swap ? secondDepth : firstDepth,
+            swap ? first : second,
+            swap ? firstDepth : secondDepth);
+        return true;
+    }
+
     private static bool IsTopologyShapeValid(HullTopology3D topology)
     {
         if (topology.Vertices == null ||
