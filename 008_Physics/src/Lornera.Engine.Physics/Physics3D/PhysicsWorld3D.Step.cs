@@ -346,7 +346,9 @@ namespace Lornera.Engine.Physics.Physics3D
 
         // Each GJK/EPA query runs in a frame centred between the two bodies, so large world
         // coordinates keep the precision of a small overlap. The normal points from the
-        // pair's A body to its B body; the point is midway between the two deepest supports.
+        // pair's A body to its B body. The point is the rounded body's deepest support moved
+        // half the depth back toward the other body (a hull's support along a face normal is
+        // an arbitrary corner of that face); between two hulls it is midway between both.
 
         private bool CollideConvexSphereGjk(int convex, int sphere, bool convexIsA,
             out FixVec3 normal, out Fixed32 penetration, out FixVec3 point, out bool boundaryAccepted)
@@ -360,9 +362,9 @@ namespace Lornera.Engine.Physics.Physics3D
                 return NoContact(out normal, out penetration, out point, out boundaryAccepted);
             var ball = new SphereSupport3D(localSphere, _radius[sphere]);
             return convexIsA
-                ? CollideLocalGjk(hull, ball, origin, localConvex, localSphere,
+                ? CollideLocalGjk(hull, ball, origin, localConvex, localSphere, RoundedB,
                     out normal, out penetration, out point, out boundaryAccepted)
-                : CollideLocalGjk(ball, hull, origin, localSphere, localConvex,
+                : CollideLocalGjk(ball, hull, origin, localSphere, localConvex, RoundedA,
                     out normal, out penetration, out point, out boundaryAccepted);
         }
 
@@ -382,9 +384,9 @@ namespace Lornera.Engine.Physics.Physics3D
                 return NoContact(out normal, out penetration, out point, out boundaryAccepted);
             var pill = new CapsuleSupport3D(end0, end1, _radius[capsule]);
             return convexIsA
-                ? CollideLocalGjk(hull, pill, origin, localConvex, localCapsule,
+                ? CollideLocalGjk(hull, pill, origin, localConvex, localCapsule, RoundedB,
                     out normal, out penetration, out point, out boundaryAccepted)
-                : CollideLocalGjk(pill, hull, origin, localCapsule, localConvex,
+                : CollideLocalGjk(pill, hull, origin, localCapsule, localConvex, RoundedA,
                     out normal, out penetration, out point, out boundaryAccepted);
         }
 
@@ -397,7 +399,7 @@ namespace Lornera.Engine.Physics.Physics3D
                 !LocalHullSupport3D.TryCreate(_hulls[_radius[a].Raw].Vertices, localA, _orient[a], out LocalHullSupport3D hullA) ||
                 !LocalHullSupport3D.TryCreate(_hulls[_radius[b].Raw].Vertices, localB, _orient[b], out LocalHullSupport3D hullB))
                 return NoContact(out normal, out penetration, out point, out boundaryAccepted);
-            return CollideLocalGjk(hullA, hullB, origin, localA, localB,
+            return CollideLocalGjk(hullA, hullB, origin, localA, localB, RoundedNone,
                 out normal, out penetration, out point, out boundaryAccepted);
         }
 
@@ -409,9 +411,14 @@ namespace Lornera.Engine.Physics.Physics3D
             if (!TryRelativePoint(origin, _pos[a], out FixVec3 localA) ||
                 !TryRelativePoint(origin, _pos[b], out FixVec3 localB))
                 return NoContact(out normal, out penetration, out point, out boundaryAccepted);
-            return CollideLocalGjk(LocalSupport(a, localA), LocalSupport(b, localB), origin, localA, localB,
+            int rounded = IsRounded(b) ? RoundedB : IsRounded(a) ? RoundedA : RoundedNone;
+            return CollideLocalGjk(LocalSupport(a, localA), LocalSupport(b, localB), origin, localA, localB, rounded,
                 out normal, out penetration, out point, out boundaryAccepted);
         }
+
+        private const int RoundedNone = 0, RoundedA = 1, RoundedB = 2;
+
+        private bool IsRounded(int idx) => _shape[idx] is ShapeType3D.Sphere or ShapeType3D.Capsule;
 
         private BodySupport3D LocalSupport(int idx, FixVec3 center)
         {
@@ -440,7 +447,7 @@ namespace Lornera.Engine.Physics.Physics3D
         // counts as a contact, but is not accepted as a boundary for the exact manifolds: it
         // keeps the centre-to-centre normal, or the capped depth.
         private static bool CollideLocalGjk<TA, TB>(TA a, TB b, FixVec3 origin, FixVec3 centerA, FixVec3 centerB,
-            out FixVec3 normal, out Fixed32 penetration, out FixVec3 point, out bool boundaryAccepted)
+            int rounded, out FixVec3 normal, out Fixed32 penetration, out FixVec3 point, out bool boundaryAccepted)
             where TA : struct, ISupport3D
             where TB : struct, ISupport3D
         {
@@ -471,7 +478,10 @@ namespace Lornera.Engine.Physics.Physics3D
                 penetration = Fixed32.Min(Fixed32.Max(penetration, Fixed32.Zero), MaxConvexPenetration);
             }
 
-            FixVec3 deepest = MidpointWide(a.Support(normal), b.Support(-normal));
+            FixVec3 halfDepth = normal * (penetration * Fixed32.Half);
+            FixVec3 deepest = rounded == RoundedB ? b.Support(-normal) + halfDepth
+                : rounded == RoundedA ? a.Support(normal) - halfDepth
+                : MidpointWide(a.Support(normal), b.Support(-normal));
             if (!TryTranslatePoint(origin, deepest, out point))
                 return NoContact(out normal, out penetration, out point, out boundaryAccepted);
             return true;
