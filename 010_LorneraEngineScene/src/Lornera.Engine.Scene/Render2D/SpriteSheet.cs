@@ -33,7 +33,7 @@ public sealed class SpriteSheet
             sheet.Image = img.GetString() ?? "";
         }
 
-        if (root.TryGetProperty("size", out var size))
+        if (root.TryGetProperty("size", out var size) || (root.TryGetProperty("meta", out var sizeMeta) && sizeMeta.TryGetProperty("size", out size)))
         {
             sheet.AtlasWidth = GetInt(size, "w");
             sheet.AtlasHeight = GetInt(size, "h");

@@ -344,7 +344,7 @@ public static class FontText
         ArgumentNullException.ThrowIfNull(font);
         ArgumentNullException.ThrowIfNull(layout);
         font.ThrowIfDisposed();
-        if (font.Data.Encoding != FontBitmapEncoding.Coverage)
+        if (font.Data.Encoding != GlyphAtlasEncoding.Coverage)
         {
             throw new InvalidOperationException(
                 "Signed-distance fonts must be drawn with SignedDistanceFontRenderer.");
