@@ -2,6 +2,7 @@ using System.IO;
 using Lornera.Engine.Core;
 using Lornera.Engine.Physics;
 using Lornera.Engine.Physics.Physics3D;
+using ContactPhase = Lornera.Engine.Physics.Physics3D.ContactPhase;
 
 namespace Lornera.Tests.Physics;
 
@@ -41,7 +42,7 @@ public class PhysicsWorld3DTests
         {
             world.Step(Dt);
             foreach (ContactTransition3D t in world.DrainContactTransitions())
-                began |= t.Phase == Lornera.Engine.Physics.Physics3D.ContactPhase.Begin && t.A == floor && t.B == ball;
+                began |= t.Phase == ContactPhase.Begin && t.A == floor && t.B == ball;
         }
 
         Assert.True(began);
@@ -53,7 +54,7 @@ public class PhysicsWorld3DTests
         world.SetPosition(ball, V(0, 5, 0));
         world.Step(Dt);
         Assert.Contains(world.DrainContactTransitions(),
-            t => t.Phase == Lornera.Engine.Physics.Physics3D.ContactPhase.End && t.B == ball);
+            t => t.Phase == ContactPhase.End && t.B == ball);
     }
 
     [Fact]
