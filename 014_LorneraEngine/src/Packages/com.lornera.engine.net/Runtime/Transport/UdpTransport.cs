@@ -44,7 +44,7 @@ namespace Lornera.Engine.Net.Transport
         private const int MaxBatchDepth = 4;
         private const int MaxTrackedHandshakeAttempts = 65536;
         private const int MaxTrackedConsumedCookies = 65536;
-        private const int MaxFragmentChunk = MaxInnerDatagram - 9;
+        private const int MaxFragmentChunk = MaxInnerDatagram - 3 - 9; // batch tag and length prefix, then the fragment header
 
         private sealed class Peer
         {
