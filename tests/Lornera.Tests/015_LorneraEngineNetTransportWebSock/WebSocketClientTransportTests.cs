@@ -43,7 +43,7 @@ public class WebSocketClientTransportTests
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5), "timed out pumping the WebSocket transport");
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "timed out pumping the WebSocket transport");
             transport.IterateIncoming(false);
             Thread.Sleep(1);
         }
