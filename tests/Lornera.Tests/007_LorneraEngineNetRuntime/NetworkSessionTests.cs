@@ -1,6 +1,7 @@
 using System.Numerics;
 using System.Text;
 using Lornera.Engine.Net.Runtime;
+using Lornera.Engine.Net.Transport;
 
 namespace Lornera.Tests.NetRuntime;
 
@@ -44,6 +45,27 @@ public class NetworkSessionTests
             c => c.AuthPayload = Encoding.UTF8.GetBytes("guess"));
         Assert.False(refused.Client.Client.IsAuthenticated);
         Assert.Empty(refused.Server.Server.Clients);
+    }
+
+    [Fact]
+    public void MalformedPacketsAreCountedAndCloseOnlyUnauthenticatedPeers()
+    {
+        var session = new NetworkSession();
+        session.Transport.SendToServer(Channel.Reliable, new byte[] { 200 });      // unknown packet id
+        session.Transport.SendToServer(Channel.Reliable, new byte[] { 3, 1 });     // truncated broadcast
+        session.Pump();
+        Assert.Equal(2, session.Server.Server.MalformedPackets);
+        Assert.True(session.Client.Client.IsAuthenticated);
+
+        var transport = new LoopbackTransport();
+        var server = new NetworkManager(transport);
+        server.StartServer();
+        transport.StartConnection(false);
+        transport.SendToServer(Channel.Reliable, new byte[] { 4 });                // a spawn before any handshake
+        server.Pump();
+        Assert.Equal(1, server.Server.MalformedPackets);
+        Assert.Empty(server.Server.Clients);
+        Assert.Equal(LocalConnectionState.Stopped, transport.GetConnectionState(false));
     }
 
     [Fact]
@@ -268,5 +290,5 @@ public class NetworkSessionTests
         Assert.False(lag.RaycastNearest(10, new WorldPoint(3f, -5f), new WorldPoint(3f, 5f), 0.5f, out _, out _));
     }
 
-    private const int LoopbackClientId = Lornera.Engine.Net.Transport.LoopbackTransport.LocalClientId;
+    private const int LoopbackClientId = LoopbackTransport.LocalClientId;
 }
