@@ -1,0 +1,48 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace Lornera.Tests.Desktop;
+
+/// <summary>An X server of its own for the window tests: Debian's Xvfb (installed by .ci/run) on a free display
+/// number, made this process's DISPLAY, and xdotool to send it input.</summary>
+public sealed class XvfbDisplay : IDisposable
+{
+    private readonly Process _server;
+    public string Display { get; }
+
+    public XvfbDisplay()
+    {
+        int n = 90;
+        while (File.Exists($"/tmp/.X{n}-lock") || File.Exists($"/tmp/.X11-unix/X{n}")) n++;
+        Display = ":" + n;
+        _server = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1024x768x24 -nolisten tcp")
+            { RedirectStandardError = true })!;
+        _server.ErrorDataReceived += (_, _) => { };
+        _server.BeginErrorReadLine();
+        var watch = Stopwatch.StartNew();
+        while (!File.Exists($"/tmp/.X11-unix/X{n}") && watch.Elapsed < TimeSpan.FromSeconds(15)) Thread.Sleep(20);
+        Assert.True(File.Exists($"/tmp/.X11-unix/X{n}"), "Xvfb did not start");
+        setenv("DISPLAY", Display, 1); // GLFW reads the C environment, not .NET's copy of it
+    }
+
+    /// <summary>Runs xdotool against this display and returns its output.</summary>
+    public string XDoTool(string arguments)
+    {
+        var start = new ProcessStartInfo("xdotool", arguments) { RedirectStandardOutput = true };
+        start.Environment["DISPLAY"] = Display;
+        using var tool = Process.Start(start)!;
+        string output = tool.StandardOutput.ReadToEnd();
+        Assert.True(tool.WaitForExit(15_000), "xdotool " + arguments + " hung");
+        return output.Trim();
+    }
+
+    public void Dispose()
+    {
+        unsetenv("DISPLAY");
+        _server.Kill();
+        _server.WaitForExit();
+    }
+
+    [DllImport("libc.so.6")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc.so.6")] private static extern int unsetenv(string name);
+}
