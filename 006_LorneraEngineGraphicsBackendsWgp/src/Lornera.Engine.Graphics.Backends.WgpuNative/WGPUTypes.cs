@@ -532,3 +532,7 @@ internal enum WgpuCallbackOperation : byte
     DeviceRequest,
     BufferMap,
 }
+
+/// <summary>What one adapter, device or map callback delivered: its status, the handle it
+/// carried (if any) and its message. <c>default</c> means the callback has not fired yet.</summary>
+internal readonly record struct WgpuCallbackResult(bool Completed, int Status, nint Handle, string Message);

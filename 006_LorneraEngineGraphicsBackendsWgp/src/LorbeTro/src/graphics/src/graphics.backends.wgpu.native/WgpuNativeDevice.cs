@@ -633,7 +633,7 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
             var sm = new WGPUShaderModuleDescriptor { nextInChain = (IntPtr)(&src) };
             nint module = WgpuNativeMethods.wgpuDeviceCreateShaderModule(_device, (IntPtr)(&sm));
             _shaders[id.Value] = module;
-            _shaderEntries[id.Value] = (desc.VertexEntry, desc.FragmentEntry);
+            _shaderEntries[id.Value] = (desc.VertexEntry, (desc.Stages & ShaderStage.Fragment) != 0 ? desc.FragmentEntry : string.Empty);
 
             // log the WGSL compile result
             Log($"shader {id.Value}: {(module != IntPtr.Zero ? "ok" : "FAILED")} ({bytes.Length} bytes wgsl)");
@@ -660,9 +660,19 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
                 case BindingType.UniformBuffer:
                     o.buffer = new WGPUBufferBindingLayout { type = WGPUBufferBindingType.Uniform }; break;
                 case BindingType.StorageBuffer:
-                    o.buffer = new WGPUBufferBindingLayout { type = WGPUBufferBindingType.ReadOnlyStorage }; break;
-                case BindingType.ReadWriteStorageBuffer:
                     o.buffer = new WGPUBufferBindingLayout { type = WGPUBufferBindingType.Storage }; break;
+                case BindingType.ReadOnlyStorageBuffer:
+                    o.buffer = new WGPUBufferBindingLayout { type = WGPUBufferBindingType.ReadOnlyStorage }; break;
+                case BindingType.DepthTexture:
+                case BindingType.DepthTextureMultisampled:
+                    o.texture = new WGPUTextureBindingLayout
+                    {
+                        sampleType = WGPUTextureSampleType.Depth,
+                        viewDimension = WGPUTextureViewDimension._2D,
+                        multisampled = e.Type == BindingType.DepthTextureMultisampled ? 1u : 0u
+                    }; break;
+                case BindingType.ComparisonSampler:
+                    o.sampler = new WGPUSamplerBindingLayout { type = WGPUSamplerBindingType.Comparison }; break;
                 case BindingType.SampledTexture:
                     o.texture = new WGPUTextureBindingLayout
                     {
@@ -727,7 +737,7 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
             {
                 case BindingType.UniformBuffer:
                 case BindingType.StorageBuffer:
-                case BindingType.ReadWriteStorageBuffer:
+                case BindingType.ReadOnlyStorageBuffer:
                     _buffers.TryGetValue(e.Buffer.Value, out nint buf);
                     ulong sz = e.BufferSize > 0 ? (ulong)e.BufferSize
                         : _bufferSizes.TryGetValue(e.Buffer.Value, out ulong bufferSize) ? bufferSize : 0UL;
@@ -739,11 +749,14 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
                 case BindingType.SampledTextureNonFiltering:
                 case BindingType.SampledTextureMultisampled:
                 case BindingType.SampledCubeTexture:
+                case BindingType.DepthTexture:
+                case BindingType.DepthTextureMultisampled:
                     _textureViews.TryGetValue(e.Texture.Value, out nint view);
                     o.textureView = view;
                     break;
                 case BindingType.Sampler:
                 case BindingType.NonFilteringSampler:
+                case BindingType.ComparisonSampler:
                     _samplers.TryGetValue(e.Sampler.Value, out nint s);
                     o.sampler = s;
                     break;
