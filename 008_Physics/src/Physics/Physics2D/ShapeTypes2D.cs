@@ -9,4 +9,10 @@ public enum ShapeType2D : byte
     Polygon,
     /// <summary>Capsule (segment swept by radius): closest-segment support, not SAT-as-polygon.</summary>
     Capsule,
+    /// <summary>Convex polygon (the name authoring code uses).</summary>
+    ConvexPolygon = Polygon,
+    /// <summary>Box: a four-vertex polygon.</summary>
+    Box = Polygon,
+    /// <summary>Convex hull of authored points: a polygon.</summary>
+    ConvexHull = Polygon,
 }

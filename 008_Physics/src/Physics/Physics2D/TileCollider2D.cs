@@ -63,7 +63,7 @@ public sealed class TileCollider2D
         var wingLo = (axisX ? baseY : baseX) - (axisX ? half.Y : half.X);
         var wingHi = (axisX ? baseY : baseX) + (axisX ? half.Y : half.X);
         var wLo = Div(wingLo);
-        var wHi = Div(wingHi);
+        var wHi = Div(wingHi - Fixed32.FromRaw(1)); // a far edge on a cell line does not reach into that cell
 
         // Step one cell at a time along the move path.
         Fixed32 halfExtent = axisX ? half.X : half.Y;

@@ -12,4 +12,10 @@ public readonly struct CircleSupport : ISupport2D
         _center = center;
         _radius = radius;
     }
+
+    public FixVec2 Support(FixVec2 direction)
+    {
+        FixVec2 unit = FixMath.Normalize(direction);
+        return _center + unit * _radius;
+    }
 }
