@@ -1552,7 +1552,7 @@ public sealed class Entity
     private static void InvokePoolDespawnCleanup(Component component, IPoolable poolable,
         ScriptExecutionWatchdog? policy)
     {
-        using var _ = World.EnterSaveApplicationCallback(component, cleanupAfterDestroy: true);
+        using var _ = World.EnterSaveApplicationCallback(component, allowOwnedSchedulerCancellation: true);
         try
         {
             if (policy is null) { poolable.OnDespawn(); return; }
@@ -1569,7 +1569,7 @@ public sealed class Entity
 
     private static void InvokeDisableCleanup(Component component, ScriptExecutionWatchdog? policy)
     {
-        using var _ = World.EnterSaveApplicationCallback(component, cleanupAfterDestroy: true);
+        using var _ = World.EnterSaveApplicationCallback(component, allowOwnedSchedulerCancellation: true);
         try
         {
             if (policy is null) { component.OnDisable(); return; }
@@ -1586,7 +1586,7 @@ public sealed class Entity
 
     private static void InvokeWorldExitCleanup(Component component, World? world, ScriptExecutionWatchdog? policy)
     {
-        using var _ = World.EnterSaveApplicationCallback(component, cleanupAfterDestroy: true);
+        using var _ = World.EnterSaveApplicationCallback(component, allowOwnedSchedulerCancellation: true);
         try
         {
             if (world is null) throw new InvalidOperationException("An entered world lifecycle has no exact cleanup world.");
@@ -1606,7 +1606,7 @@ public sealed class Entity
 
     private static void InvokeDetachCleanup(Component component, ScriptExecutionWatchdog? policy)
     {
-        using var _ = World.EnterSaveApplicationCallback(component, cleanupAfterDestroy: true);
+        using var _ = World.EnterSaveApplicationCallback(component, allowOwnedSchedulerCancellation: true);
         try
         {
             if (policy is null) { component.OnDetach(); return; }
@@ -1623,7 +1623,7 @@ public sealed class Entity
 
     private static void InvokeDestroyCleanup(Component component, ScriptExecutionWatchdog? policy)
     {
-        using var _ = World.EnterSaveApplicationCallback(component, cleanupAfterDestroy: true);
+        using var _ = World.EnterSaveApplicationCallback(component, allowOwnedSchedulerCancellation: true);
         if (policy is null) { component.OnDestroy(); return; }
         var lease = policy.BeginCleanup(component, ScriptExecutionPhase.Destroy);
         try { component.OnDestroy(); }

@@ -252,7 +252,7 @@ public sealed class ScriptExecutionWatchdog
     }
 
     internal ScriptExecutionLease BeginCleanup(Component component, ScriptExecutionPhase phase,
-        WorldScheduler executionDomain)
+        WorldScheduler? executionDomain = null)
     {
         ArgumentNullException.ThrowIfNull(component);
         if (phase is not (ScriptExecutionPhase.Disable or ScriptExecutionPhase.WorldExit or

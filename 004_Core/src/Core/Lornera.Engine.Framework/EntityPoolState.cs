@@ -9,4 +9,9 @@ internal enum EntityPoolState : byte
     Despawning,
     Retired,
     Faulted,
+    Failed,
+    Cancelling,
+    Rethrowing,
+    Rolling,
+    Compromised,
 }

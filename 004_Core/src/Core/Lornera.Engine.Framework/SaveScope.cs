@@ -5,4 +5,5 @@ public enum SaveScope : byte
     Player,
     World,
     Global,
+    Machine,
 }

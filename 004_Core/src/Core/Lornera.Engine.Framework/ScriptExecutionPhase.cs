@@ -20,4 +20,6 @@ public enum ScriptExecutionPhase : byte
     SaveSerialize,
     SaveDeserialize,
     EventDispatch,
+    SaveRollback,
+    Event,
 }

@@ -59,11 +59,11 @@ public sealed class ArchetypeWorld
     public ulong Tick => _tick;
 
     /// <summary>
-    /// Advances the clock and returns the new value — the ack handle for <see cref="QueryChanged"/>.
+    /// Advances the clock and returns the tick it closes — the ack handle for <see cref="QueryChanged"/>.
     /// A typical loop: <c>ulong last = world.NextTick();</c> then later
     /// <c>world.QueryChanged&lt;Transform&gt;(last, …)</c> for everything mutated since.
     /// </summary>
-    public ulong NextTick() => ++_tick;
+    public ulong NextTick() => _tick++;
 
     /// <summary>Creates an entity with no components (it still gets a real location row).</summary>
     public int CreateEntity()

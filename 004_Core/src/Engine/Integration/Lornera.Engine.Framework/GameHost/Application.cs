@@ -28,6 +28,7 @@ public abstract class Application
         _speech = _defaultSpeech;
         Actions = InputActionMap.CreateDefault(Input);
         Lifecycle.StateChanged += (_, _) => _accumulator.Reset();
+        Lifecycle.FocusChanged += focused => { if (!focused) Input.ReleaseAll(); };
         _clock.PauseChanged += _ => _accumulator.Reset();
         World = new World();
     }

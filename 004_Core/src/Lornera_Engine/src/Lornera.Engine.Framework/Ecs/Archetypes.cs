@@ -2,12 +2,6 @@ namespace Lornera.Engine.Framework.Ecs;
 
 using System.Collections.Generic;
 
-/// <summary>Per-component-type index: stable array index of every type, fixed by registration order.</summary>
-internal static class ComponentTypeId<T> where T : struct
-{
-    internal static readonly int Id = ComponentTypeRegistry.Next++;
-}
-
 /// <summary>Dense typed storage that keeps a change tick aligned with every row.</summary>
 internal sealed class Column<T> : IColumn where T : struct
 {
