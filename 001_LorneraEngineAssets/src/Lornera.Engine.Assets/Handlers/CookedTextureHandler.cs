@@ -37,7 +37,7 @@ public sealed class CookedTextureHandler : IAssetHandler<TextureAsset>
         TextureDesc desc = new(
             data.Width, data.Height, gpuFormat, data.MipCount,
             false, data.Pixels, reference.Address);
-        ITexture texture = ctx.Device.CreateTexture(ref desc);
+        TextureId texture = ctx.Device.CreateTexture(ref desc);
         return new TextureAsset(texture, data.Width, data.Height, data.Pixels.Length);
     }
 
@@ -105,9 +105,9 @@ public sealed class CookedTextureHandler : IAssetHandler<TextureAsset>
     private static ValidatedTexture ValidateContainer(
         ReadOnlySpan<byte> blob, string address, int? requiredSourceFormat)
     {
-        BoundedBlobReader reader = new(blob, "CQTX", address);
+        BoundedBlobReader reader = new(blob, "QCTX", address);
         if (reader.ReadUInt32("magic") != Magic)
-            throw reader.Invalid("magic is not CQTX");
+            throw reader.Invalid("magic is not QCTX");
 
         int version = reader.ReadInt32("version");
         if (version is not (LegacyVersion or Version))

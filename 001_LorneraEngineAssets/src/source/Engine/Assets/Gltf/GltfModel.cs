@@ -148,7 +148,7 @@ public sealed class GltfModel : IResidentAsset
     /// Alpha is averaged along with color (premultiplied-free), which is adequate for the
     /// opaque/alpha-mask textures the upload path keeps.
     /// </summary>
-    private static DecodedImage Downsample(DecodedImage img, int cap)
+    internal static DecodedImage Downsample(DecodedImage img, int cap)
     {
         if (cap <= 0 || (img.Width <= cap && img.Height <= cap))
             return img;
