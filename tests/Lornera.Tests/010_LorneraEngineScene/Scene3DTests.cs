@@ -180,4 +180,50 @@ public class Scene3DTests
         Assert.Same(far, lod.Select(20f));
         Assert.Null(lod.Select(150f));
     }
+
+    [Fact]
+    public void SceneGraphComposesParentTransformsAndCameraBuildsViews()
+    {
+        var root = new GraphNode { LocalPosition = new Vector3(10, 0, 0) };
+        var child = new GraphNode { LocalPosition = new Vector3(0, 2, 0), LocalScale = new Vector3(2) };
+        root.AddChild(child);
+        Assert.Equal(new Vector3(10, 2, 0), child.WorldPosition);
+        root.LocalRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2f);
+        Assert.True(Vector3.Distance(new Vector3(8, 0, 0), child.WorldPosition) < 1e-4f); // rotation propagates down
+        Assert.Throws<InvalidOperationException>(() => child.AddChild(root));
+
+        var camera = new Camera();
+        camera.Node.LocalPosition = new Vector3(0, 0, 5);
+        camera.UpdateMono(200, 100);
+        Vector4 clip = Vector4.Transform(new Vector4(0, 0, 0, 1), camera.Views[0].ViewProjection);
+        Assert.True(MathF.Abs(clip.X / clip.W) < 1e-5f && clip.W > 0f); // origin is centred in front of the eye
+        camera.UpdateStereo(200, 100);
+        Assert.True(camera.IsStereo);
+        Assert.Equal(new Rect(0.5f, 0f, 0.5f, 1f), camera.Views[1].Viewport);
+    }
+
+    [Fact]
+    public void CinematicSequenceParsesSamplesCameraAndCrossesCues()
+    {
+        var seq = CinematicSequence.FromJson("""
+        {"duration":4,"tracks":[
+          {"kind":"camera","keys":[{"time":0,"position":[0,0,0],"fov":40},{"time":1,"position":[8,0,0],"fov":80}]},
+          {"kind":"geometry","target":"6f9619ff-8b86-d011-b42d-00c04fc964ff","clip":"Walk","start":0.5},
+          {"kind":"audio","cues":[{"time":0.25,"asset":"boom.wav","volume":0.5}]},
+          {"kind":"event","events":[{"time":1,"name":"end"}]}]}
+        """);
+        Assert.Equal(0.5f, seq.Normalize(2f));
+        Assert.True(CinematicSequence.SampleCamera(seq.Tracks[0], 0.25f, out var pos, out _, out float fov));
+        Assert.Equal((new Vector3(2, 0, 0), 50f), (pos, fov));
+        Assert.False(CinematicSequence.SampleCamera(seq.Tracks[1], 0.25f, out _, out _, out _));
+        Assert.Equal("Walk", seq.Tracks[1].ClipName);
+        var cues = new List<AudioCue>();
+        seq.CrossAudio(0f, 0.3f, cues);
+        seq.CrossAudio(0.3f, 0.6f, cues);
+        Assert.Equal("boom.wav", Assert.Single(cues).Asset);
+        var events = new List<string>();
+        seq.CrossEvents(0.9f, seq.Normalize(10f), events); // clamped at the end: the final key fires once
+        seq.CrossEvents(1f, 1f, events);
+        Assert.Equal(new[] { "end" }, events);
+    }
 }
