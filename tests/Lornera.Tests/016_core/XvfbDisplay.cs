@@ -36,6 +36,21 @@ public sealed class XvfbDisplay : IDisposable
         return output.Trim();
     }
 
+    /// <summary>Asks a window to close the way a window manager does: a WM_DELETE_WINDOW client message.</summary>
+    public void RequestClose(ulong window)
+    {
+        nint display = XOpenDisplay(Display);
+        Assert.True(display != 0, "cannot open " + Display);
+        var message = new XClientMessageEvent
+        {
+            Type = 33, Display = display, Window = window, Format = 32,   // ClientMessage
+            MessageType = XInternAtom(display, "WM_PROTOCOLS", 0),
+            Data0 = (long)XInternAtom(display, "WM_DELETE_WINDOW", 0),
+        };
+        XSendEvent(display, window, 0, 0, ref message);
+        XCloseDisplay(display);                                           // flushes the event
+    }
+
     public void Dispose()
     {
         unsetenv("DISPLAY");
@@ -45,4 +60,22 @@ public sealed class XvfbDisplay : IDisposable
 
     [DllImport("libc.so.6")] private static extern int setenv(string name, string value, int overwrite);
     [DllImport("libc.so.6")] private static extern int unsetenv(string name);
+    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string name);
+    [DllImport("libX11.so.6")] private static extern ulong XInternAtom(nint display, string name, int onlyIfExists);
+    [DllImport("libX11.so.6")] private static extern int XSendEvent(nint display, ulong window, int propagate, long mask, ref XClientMessageEvent e);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
+
+    /// <summary>Xlib's XClientMessageEvent, padded to the size of the XEvent union (24 longs).</summary>
+    [StructLayout(LayoutKind.Sequential, Size = 192)]
+    private struct XClientMessageEvent
+    {
+        public int Type;
+        public ulong Serial;
+        public int SendEvent;
+        public nint Display;
+        public ulong Window;
+        public ulong MessageType;
+        public int Format;
+        public long Data0, Data1, Data2, Data3, Data4;
+    }
 }

@@ -103,6 +103,18 @@ public static class DesktopHost
         return resolvedOutput;
     }
 
+    /// <summary>
+    /// Desktop saves live on disk, one folder per program under the user's local
+    /// application data; a store the app chose itself is left in place.
+    /// </summary>
+    private static FileSaveStore? InstallSaveStore(Lornera.Engine.Framework.Application app)
+    {
+        FileSaveStore store = new FileSaveStore(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "Lornera", AppDomain.CurrentDomain.FriendlyName, "saves"));
+        return app.TryInstallPlatformSaveStore(store) ? store : null;
+    }
+
     public static void Run(
         Lornera.Engine.Framework.Application app,
         IGraphicsDevice? device = null,
@@ -115,12 +127,14 @@ public static class DesktopHost
         IGraphicsDevice d = device ?? GraphicsDeviceValidation.DebugDefault(
             new WgpuNativeDevice(width, height, 1, false, WgpuNativePresentMode.Auto));
         IAudioOutput? audio = null;
+        FileSaveStore? saves = null;
         try
         {
             app.Device = d;
             app.Surface = null;
             app.Capabilities = DetectCapabilities(d);
             audio = AttachAudio(app, audioOutput);
+            saves = InstallSaveStore(app);
             app.Start();
             StopwatchClock clock = new StopwatchClock();
             double last = clock.NowSeconds;
@@ -142,6 +156,7 @@ public static class DesktopHost
             }
             finally
             {
+                if (saves != null) app.TryRollbackPlatformSaveStore(saves);
                 try
                 {
                     audio?.Dispose();
@@ -204,11 +219,13 @@ public static class DesktopHost
             ToNativePresentMode(resolvedMode));
         IGraphicsDevice d = GraphicsDeviceValidation.DebugDefault(nat);
         IAudioOutput? audio = null;
+        FileSaveStore? saves = null;
         try
         {
             // Attach the surface before anything else.
             nat.AttachSurface(window.GetSurfaceSource());
             audio = AttachAudio(app, audioOutput);
+            saves = InstallSaveStore(app);
             app.Device = d;
             app.Surface = window;
             app.Capabilities = DetectCapabilities(d, window.HasConnectedGamepad);
@@ -243,6 +260,7 @@ public static class DesktopHost
             }
             finally
             {
+                if (saves != null) app.TryRollbackPlatformSaveStore(saves);
                 if (ReferenceEquals(app.Surface, window)) app.Surface = null;
                 try
                 {
@@ -287,11 +305,13 @@ public static class DesktopHost
             window.IsTransparent, ToNativePresentMode(resolvedMode));
         IGraphicsDevice d = GraphicsDeviceValidation.DebugDefault(nat);
         IAudioOutput? audio = null;
+        FileSaveStore? saves = null;
         try
         {
             onWindow?.Invoke(window);
             nat.AttachSurface(window.GetSurfaceSource());
             audio = AttachAudio(app, audioOutput);
+            saves = InstallSaveStore(app);
             app.Device = d;
             app.Surface = window;
             app.Capabilities = DetectCapabilities(d, window.HasConnectedGamepad);
@@ -325,6 +345,7 @@ public static class DesktopHost
             }
             finally
             {
+                if (saves != null) app.TryRollbackPlatformSaveStore(saves);
                 if (ReferenceEquals(app.Surface, window)) app.Surface = null;
                 try
                 {

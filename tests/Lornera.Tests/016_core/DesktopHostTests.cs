@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using Lornera.Engine.Audio;
+using Lornera.Engine.Framework;
+using Lornera.Engine.Graphics;
+using Lornera.Engine.Platform;
+using Lornera.Engine.Platform.Desktop;
+
+namespace Lornera.Tests.Desktop;
+
+public class DesktopHostTests
+{
+    private sealed class CountingApp : Application
+    {
+        public int FixedUpdates;
+        protected override void OnFixedUpdate(in TickContext ctx) => FixedUpdates++;
+    }
+
+    [Fact]
+    public void RunFramesTicksTheAppHeadless()
+    {
+        var app = new CountingApp();                  // 30 Hz
+        DesktopHost.RunFrames(app, 10, 1 / 30.0);
+        Assert.True(app.IsRunning);
+        Assert.Equal(10, app.FixedUpdates);
+        Assert.Null(app.Surface);
+        Assert.Equal(PlatformKind.Desktop, app.Capabilities.Kind);
+    }
+
+    [Fact]
+    public void CapabilitiesDescribeThisMachineAndTheDevice()
+    {
+        PlatformCapabilities caps = DesktopHost.DetectCapabilities(new NullGraphicsDevice(), hasGamepad: true);
+        Assert.Equal(Environment.ProcessorCount, caps.CpuCores);
+        Assert.Equal(Environment.ProcessorCount - 1, caps.WorkerThreads);
+        Assert.Equal(GpuTier.Headless, caps.GpuTier);
+        Assert.True(caps.HasGamepad && caps.HasKeyboardMouse && !caps.HasTouch);
+        Assert.Equal("Linux", caps.Os);
+        Assert.True(caps.TotalMemoryBytes > 0);
+        Assert.Equal(GpuTier.Unknown, DesktopHost.DetectCapabilities().GpuTier);
+    }
+
+    /// <summary>Plays a tone from OnStart and stops once the output has carried it.</summary>
+    private sealed class ToneApp : Application
+    {
+        public float Heard;
+        public ISaveStore? SavesWhileRunning;
+        private readonly Stopwatch _watch = Stopwatch.StartNew();
+
+        protected override void OnStart()
+        {
+            var tone = new float[4800];
+            for (int i = 0; i < tone.Length; i++) tone[i] = 0.5f * MathF.Sin(i * 2 * MathF.PI * 440 / 48000);
+            Audio.Play(Audio.LoadClip("tone.wav", WavDecoder.EncodePcm16(tone, 1, 48000)), 1f, loop: true);
+            SavesWhileRunning = SaveStore;
+        }
+
+        protected override void OnRender(in RenderContext ctx)
+        {
+            if (Volatile.Read(ref Heard) > 0.4f || _watch.Elapsed > TimeSpan.FromSeconds(10)) Stop();
+        }
+    }
+
+    [Fact]
+    public void RunPlaysTheAppsAudioThroughTheOutputAndKeepsSavesOnDisk()
+    {
+        var app = new ToneApp();
+        var pump = new ThreadedAudioPump(256, (block, frames) =>
+        {
+            float peak = 0;
+            for (int i = 0; i < frames * 2; i++) peak = Math.Max(peak, Math.Abs(block[i]));
+            if (peak > Volatile.Read(ref app.Heard)) Volatile.Write(ref app.Heard, peak);
+        });
+        DesktopHost.Run(app, new NullGraphicsDevice(64, 64), targetFps: 120, audioOutput: pump);
+
+        Assert.InRange(app.Heard, 0.45f, 0.55f);
+        Assert.IsType<MixerAudioDevice>(app.Audio);
+        Assert.IsType<FileSaveStore>(app.SavesWhileRunning);
+        Assert.IsType<MemorySaveStore>(app.SaveStore);   // the host takes its store back when the run ends
+        Assert.False(app.IsRunning);
+    }
+}
