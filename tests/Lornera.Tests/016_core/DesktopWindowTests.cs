@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Lornera.Engine.Audio;
 using Lornera.Engine.Framework;
-using Lornera.Engine.Graphics;
+using Lornera.Engine.Graphics.Backends.WgpuNative;
 using Lornera.Engine.Platform;
 using Lornera.Engine.Platform.Desktop;
 
@@ -17,16 +17,19 @@ public class DesktopWindowTests : IClassFixture<XvfbDisplay>
     private sealed class KeyApp : Application
     {
         public volatile bool SawKey;
-        public IGameSurface? Surface0;
+        public (int, int) Size;
+        public bool DrawsToTheWindow;
         public GpuTier Tier;
         public ISaveStore? Saves;
         private readonly Stopwatch _watch = Stopwatch.StartNew();
 
         protected override void OnRender(in RenderContext ctx)
         {
-            if (!SawKey && Input.IsDown(Key.K))
+            if (!SawKey && ctx.Input!.IsDown(Key.K))
             {
-                (Surface0, Tier, Saves) = (Surface, Capabilities.GpuTier, SaveStore);
+                Size = (ctx.SurfaceWidth, ctx.SurfaceHeight);
+                DrawsToTheWindow = Surface is NativeWindow && ctx.Device is WgpuNativeDevice { IsNativeReady: true, HasSurface: true };
+                (Tier, Saves) = (Capabilities.GpuTier, SaveStore);
                 SawKey = true;
             }
             if (_watch.Elapsed > TimeSpan.FromSeconds(20)) Stop();   // never hang the suite
@@ -40,7 +43,7 @@ public class DesktopWindowTests : IClassFixture<XvfbDisplay>
         var user = Task.Run(() =>
         {
             string id = _x.XDoTool("search --sync --name lornera-run-windowed");
-            _x.XDoTool($"windowfocus --sync {id} keydown k");
+            _x.XDoTool($"windowsize --sync {id} 400 300 windowfocus --sync {id} keydown k");
             var watch = Stopwatch.StartNew();
             while (!app.SawKey && watch.Elapsed < TimeSpan.FromSeconds(15)) Thread.Sleep(10);
             _x.XDoTool("keyup k");
@@ -50,7 +53,8 @@ public class DesktopWindowTests : IClassFixture<XvfbDisplay>
         user.Wait();
 
         Assert.True(app.SawKey);
-        Assert.Equal((320, 200), (((NativeWindow)app.Surface0!).Width, ((NativeWindow)app.Surface0!).Height));
+        Assert.Equal((400, 300), app.Size);                                  // the surface followed the window
+        Assert.True(app.DrawsToTheWindow);                                   // wgpu (the stand-in) on the X11 window
         Assert.Equal(GpuTier.Discrete, app.Tier);
         Assert.IsType<FileSaveStore>(app.Saves);
         Assert.False(app.IsRunning);
