@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Lornera.Engine.Audio;
 using Lornera.Engine.Framework;
 using Lornera.Engine.Graphics;
+using Lornera.Engine.Graphics.Backends.WgpuNative;
 using Lornera.Engine.Platform;
 using Lornera.Engine.Platform.Desktop;
 
@@ -44,6 +45,7 @@ public class DesktopHostTests
     {
         public float Heard;
         public ISaveStore? SavesWhileRunning;
+        public bool Offscreen;
         private readonly Stopwatch _watch = Stopwatch.StartNew();
 
         protected override void OnStart()
@@ -56,12 +58,13 @@ public class DesktopHostTests
 
         protected override void OnRender(in RenderContext ctx)
         {
+            Offscreen |= ctx.Device is WgpuNativeDevice { IsHeadlessReady: true };
             if (Volatile.Read(ref Heard) > 0.4f || _watch.Elapsed > TimeSpan.FromSeconds(10)) Stop();
         }
     }
 
     [Fact]
-    public void RunPlaysTheAppsAudioThroughTheOutputAndKeepsSavesOnDisk()
+    public void RunDrawsOffscreenPlaysTheAppsAudioThroughTheOutputAndKeepsSavesOnDisk()
     {
         var app = new ToneApp();
         var pump = new ThreadedAudioPump(256, (block, frames) =>
@@ -70,8 +73,10 @@ public class DesktopHostTests
             for (int i = 0; i < frames * 2; i++) peak = Math.Max(peak, Math.Abs(block[i]));
             if (peak > Volatile.Read(ref app.Heard)) Volatile.Write(ref app.Heard, peak);
         });
-        DesktopHost.Run(app, new NullGraphicsDevice(64, 64), targetFps: 120, audioOutput: pump);
+        DesktopHost.Run(app, width: 64, height: 64, targetFps: 120, audioOutput: pump);
 
+        Assert.True(app.Offscreen);                       // its own wgpu device (the stand-in), without a window
+        Assert.Null(app.Device);                          // and disposed it at the end
         Assert.InRange(app.Heard, 0.45f, 0.55f);
         Assert.IsType<MixerAudioDevice>(app.Audio);
         Assert.IsType<FileSaveStore>(app.SavesWhileRunning);

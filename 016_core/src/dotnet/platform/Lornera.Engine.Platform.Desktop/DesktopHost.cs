@@ -130,6 +130,7 @@ public static class DesktopHost
         FileSaveStore? saves = null;
         try
         {
+            if (ownsDevice && d is WgpuNativeDevice offscreen) offscreen.InitializeHeadless();
             app.Device = d;
             app.Surface = null;
             app.Capabilities = DetectCapabilities(d);
