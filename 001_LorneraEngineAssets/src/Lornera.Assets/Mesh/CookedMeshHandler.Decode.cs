@@ -67,9 +67,9 @@ public sealed partial class CookedMeshHandler
 
         var nodes = new CookedMeshNodeData[ReadCount(ref reader, "node", MaxNodes)];
         long edges = 0;
+        Span<float> m = stackalloc float[16];
         for (var i = 0; i < nodes.Length; i++)
         {
-            Span<float> m = stackalloc float[16];
             for (var k = 0; k < 16; k++) m[k] = ReadFinite(ref reader, $"node {i} transform");
             var mesh = reader.ReadInt32($"node {i} mesh");
             if (mesh < -1 || mesh >= meshes.Length) throw reader.Invalid($"node {i} mesh index is out of range");
