@@ -24,7 +24,7 @@ public static class InputActionMapJson
         using (var writer = new Utf8JsonWriter(stream, WriterOptions))
         {
             writer.WriteStartObject();
-            writer.WriteNumber("schemaVersion", InputActionMapDefinition.SchemaVersion);
+            writer.WriteNumber("schemaVersion", InputActionMapDefinition.CurrentSchemaVersion);
             writer.WriteStartArray("buttons");
             foreach (var action in definition.Buttons.OrderBy(value => value.Name, StringComparer.Ordinal))
             {
@@ -123,8 +123,8 @@ public static class InputActionMapJson
     {
         ValidateObject(root, "root", "schemaVersion", "buttons", "axes", "vectors");
         var version = ReadInt(root, "schemaVersion", "root");
-        if (version != InputActionMapDefinition.SchemaVersion)
-            throw new InvalidOperationException($"unsupported input-action schemaVersion {version}; expected {InputActionMapDefinition.SchemaVersion}");
+        if (version != InputActionMapDefinition.CurrentSchemaVersion)
+            throw new InvalidOperationException($"unsupported input-action schemaVersion {version}; expected {InputActionMapDefinition.CurrentSchemaVersion}");
 
         var buttonItems = ReadArray(root, "buttons", "root");
         BoundArray(buttonItems, MaximumItems, "buttons");

@@ -22,12 +22,12 @@ public static class SceneSerializer
     private const int MaxInstanceDepth = 64;
 
     /// <summary>Serializes the hierarchy below the world root.</summary>
-    /// <param name="prefabOf">Optional capture predicate → (assetPath, assetGuid). Entities it matches are written
+    /// <param name="prefabOf">Optional capture predicate → (prefab key, prefab JSON). Entities it matches are written
     /// as prefab-instance records instead of plain entity data.</param>
     public static string Serialize(
         World world,
         ComponentSerializerRegistry? registry = null,
-        Func<Entity, (string Source, string Guid)?>? prefabOf = null)
+        Func<Entity, (string Source, string Json)?>? prefabOf = null)
     {
         registry ??= new ComponentSerializerRegistry();
         using var stream = new MemoryStream();
@@ -40,6 +40,7 @@ public static class SceneSerializer
             WriteEntity(writer, world, child, registry, prefabOf);
         writer.WriteEndArray();
         writer.WriteEndObject();
+        writer.Flush();
         return Encoding.UTF8.GetString(stream.ToArray());
     }
 
@@ -48,11 +49,11 @@ public static class SceneSerializer
         World world,
         Entity e,
         ComponentSerializerRegistry registry,
-        Func<Entity, (string Source, string Guid)?>? prefabOf = null)
+        Func<Entity, (string Source, string Json)?>? prefabOf = null)
     {
         if (prefabOf?.Invoke(e) is { } prefab)
         {
-            using var doc = JsonDocument.Parse(PrefabInstance.Serialize(prefab.Source, prefab.Guid,
+            using var doc = JsonDocument.Parse(PrefabInstance.Serialize(prefab.Source, prefab.Json,
                 SerializeEntity(world, e, registry, prefabOf), e.Id));
             doc.RootElement.WriteTo(w);
             return;
@@ -65,7 +66,7 @@ public static class SceneSerializer
         World world,
         Entity e,
         ComponentSerializerRegistry registry,
-        Func<Entity, (string Source, string Guid)?>? prefabOf = null)
+        Func<Entity, (string Source, string Json)?>? prefabOf = null)
     {
         w.WriteStartObject();
         w.WriteString("name", e.Name);
@@ -165,7 +166,7 @@ public static class SceneSerializer
     /// </summary>
     public static string SerializeSubtree(
         World world, Entity parent, ComponentSerializerRegistry registry, string sceneName,
-        Func<Entity, (string Source, string Guid)?>? prefabOf = null)
+        Func<Entity, (string Source, string Json)?>? prefabOf = null)
     {
         using var stream = new MemoryStream();
         using var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true });
@@ -177,6 +178,7 @@ public static class SceneSerializer
             WriteEntity(writer, world, child, registry, prefabOf);
         writer.WriteEndArray();
         writer.WriteEndObject();
+        writer.Flush();
         return Encoding.UTF8.GetString(stream.ToArray());
     }
 
@@ -184,11 +186,12 @@ public static class SceneSerializer
     /// descendants written as prefab-instance records.</summary>
     public static string SerializeEntity(
         World world, Entity entity, ComponentSerializerRegistry registry,
-        Func<Entity, (string Source, string Guid)?>? prefabOf = null)
+        Func<Entity, (string Source, string Json)?>? prefabOf = null)
     {
         using var stream = new MemoryStream();
         using var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true });
         WriteEntityFull(writer, world, entity, registry, prefabOf);
+        writer.Flush();
         return Encoding.UTF8.GetString(stream.ToArray());
     }
 
