@@ -14,7 +14,11 @@ public sealed class SaveComponentRegistry
     public static SaveComponentRegistry CreateDefault()
     {
         var registry = new SaveComponentRegistry();
-        registry.Register<CurrencyComponent>("Currency");
+        registry.Register<CurrencyComponent>("Currency")
+            .Register<InventoryComponent>("Inventory")
+            .Register<ResourceComponent>("Resource")
+            .Register<ProgressionComponent>("Progression")
+            .Register<QuestComponent>("Quest");
         return registry;
     }
 
