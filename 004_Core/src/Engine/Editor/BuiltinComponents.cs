@@ -787,7 +787,7 @@ public static partial class BuiltinComponents
 
         internal bool UsesHullVertices3D(Lornera.Engine.Framework.PhysicsBody3D c)
         {
-            return c.Shape == Lornera.Engine.Physics.Physics3D.ShapeType3D.ConvexHull;
+            return c.Shape == Lornera.Engine.Physics.Physics3D.ShapeType3D.Convex;
         }
 
         internal System.Numerics.Vector3 GetBody3DInitialLinearVelocity(
