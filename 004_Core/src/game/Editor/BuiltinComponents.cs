@@ -5,6 +5,7 @@ using Lornera.Engine.Graphics;
 using Lornera.Engine.Physics.Physics2D;
 using Lornera.Engine.Physics.Physics3D;
 using Lornera.Engine.Scene;
+using Lornera.Engine.Scene.Render3D;
 
 namespace Lornera.Engine.Editor;
 
@@ -415,11 +416,9 @@ public static partial class BuiltinComponents
         r.Register<PulseComponent>("Pulse", "Pulse (script)")
             .Struct("Settings", c => c.Settings, (c, v) => c.Settings = v,
                 nested => nested
-                    .Float("Baseline", p => p.Baseline, (p, v) => p.Baseline = v)
-                    .Float("Amplitude", p => p.Amplitude, (p, v) => p.Amplitude = v)
-                    .Float("Frequency", p => p.Frequency, (p, v) => p.Frequency = v)
-                    .Vec3("AxisMask", p => p.AxisMask, (p, v) => p.AxisMask = v, speed: 0.05f)
-                    .Bool("Pulsing", p => p.Pulsing, (p, v) => p.Pulsing = v));
+                    .Float("Min", p => p.Min, (ref p, v) => p.Min = v)
+                    .Float("Max", p => p.Max, (ref p, v) => p.Max = v)
+                    .Float("Speed", p => p.Speed, (ref p, v) => p.Speed = v));
 
         r.Register<MusicPlayerComponent>("MusicPlayer", "Music Player")
             .Str("SongAsset", c => c.SongAsset, (c, v) => c.SongAsset = v, asset: true)
