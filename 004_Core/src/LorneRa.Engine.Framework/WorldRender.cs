@@ -4,15 +4,12 @@ using Lornera.Engine.Core;
 using Lornera.Engine.Graphics;
 using Lornera.Engine.Platform;
 using Lornera.Engine.Scene;
-using GPUMesh = global::Lornera.Engine.Graphics.Mesh;
 using Mesh = global::Lornera.Engine.Scene.Mesh;
 
 namespace Lornera.Engine.Framework;
 
 public sealed partial class WorldRenderSystem : IDisposable
 {
-    private readonly partial record struct TerrainMeshKey;
-
     private sealed class TerrainMeshCacheEntry(
         TerrainMeshKey key,
         Mesh mesh,

@@ -18,7 +18,9 @@ namespace Lornera.Engine.Framework;
 
 public sealed partial class WorldRenderSystem : IDisposable
 {
-    private readonly partial record struct SourceRecordingUse;
+    private readonly record struct RenderRecordingUse(FrameRecorder Recorder, long RecordingId);
+
+    private readonly record struct SourceRecordingUse(object Owner, FrameRecorder Recorder, long RecordingId);
 
     private readonly struct MaterialKey(
         uint rgba,

@@ -56,9 +56,7 @@ public sealed partial class WorldRenderSystem : IDisposable
             }
             else
             {
-                var touched = resolved;
-                touched.LastUseStamp = ++_terrainResolvedHeightmapUseStamp;
-                resolved = touched;
+                resolved = resolved with { LastUseStamp = ++_terrainResolvedHeightmapUseStamp };
                 _terrainResolvedHeightmaps[heightmapAsset] = resolved;
             }
             resolvedHeightmap = resolved;

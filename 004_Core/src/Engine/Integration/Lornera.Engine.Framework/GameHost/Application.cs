@@ -19,6 +19,7 @@ public abstract class Application
     public AppLifecycle Lifecycle { get; } = new AppLifecycle();
     public SystemScheduler Systems { get; } = new SystemScheduler();
     private IAudioDevice _audio = new NullAudioDevice();
+    private WorldFrameRenderer? _frameRenderer;
 
     protected Application(int tickRate = 30)
     {
@@ -36,6 +37,8 @@ public abstract class Application
     public GameClock Clock => _clock;
     public World World { get; protected set; }
     public IGraphicsDevice? Device { get; set; }
+    /// <summary>The world-to-renderer bridge of the current <see cref="Device"/>; null before a device frame rendered.</summary>
+    public WorldRenderSystem? WorldRender => _frameRenderer?.WorldRender;
     public InputActionMap Actions { get; }
     public IGameSurface? Surface { get; set; }
     public ISaveStore SaveStore
@@ -192,7 +195,14 @@ public abstract class Application
         if (hasPreparedInput) world.UpdateAfterInputRouting(in ctx);
         else world.Update(in ctx);
         world.LateUpdate(in ctx);
+        if (!ReferenceEquals(_frameRenderer?.Device, Device))
+        {
+            _frameRenderer?.Dispose();
+            _frameRenderer = new WorldFrameRenderer(Device);
+        }
+        _frameRenderer.RenderWorld(world, in ctx);
         OnRender(in ctx);
+        _frameRenderer.DrawHud(world.Hud, in ctx);
         Device.SubmitFrame(recorder);
     }
 
