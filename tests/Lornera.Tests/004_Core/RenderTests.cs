@@ -3,6 +3,7 @@ using Lornera.Engine.Core;
 using Lornera.Engine.Framework;
 using Lornera.Engine.Graphics;
 using Lornera.Engine.Scene;
+using Lornera.Tests.Assets;
 
 namespace Lornera.Tests.Framework;
 
@@ -110,5 +111,41 @@ public class RenderTests
         app.World.FindByName("Map")!.Get<TileMapComponent>()!.Set(1, 1, 2);
         app.Frame(1 / 30.0);
         Assert.Equal(2, render.TileCacheRebuildCount);
+    }
+
+    [Fact]
+    public void MeshAssetsLoadThroughTheAssetReaderAndFailuresDrawNothing()
+    {
+        byte[] bin = [.. TestAssets.Floats(0, 0, 0, 1, 0, 0, 0, 1, 0), 0, 0, 1, 0, 2, 0, 0, 0];
+        var assets = new Dictionary<string, byte[]>
+        {
+            ["models/tri.gltf"] = System.Text.Encoding.UTF8.GetBytes($$"""
+                {"asset":{"version":"2.0"},"buffers":[{"uri":"tri.bin","byteLength":{{bin.Length}} }],
+                 "bufferViews":[{"buffer":0,"byteLength":36},{"buffer":0,"byteOffset":36,"byteLength":6}],
+                 "accessors":[{"bufferView":0,"componentType":5126,"count":3,"type":"VEC3"},{"bufferView":1,"componentType":5123,"count":3,"type":"SCALAR"}],
+                 "meshes":[{"primitives":[{"attributes":{"POSITION":0},"indices":1}]}],"nodes":[{"mesh":0}]}
+                """),
+            ["models/tri.bin"] = bin,
+        };
+        var device = new NullGraphicsDevice(160, 90);
+        var app = StartApp(world =>
+        {
+            Camera(world, new Vector3(0, 0, 5));
+            world.CreateEntity("Tri").Add<MeshRendererComponent>().MeshAsset = "models/tri.gltf";
+            world.CreateEntity("Ghost").Add<MeshRendererComponent>().MeshAsset = "models/ghost.gltf";
+        }, device);
+        var render = app.WorldRender!;
+        render.ReadAssetBytes = a => assets.GetValueOrDefault(a)!;
+
+        app.Frame(1 / 30.0);
+        Assert.Equal(1, device.Stats.DrawIndexedCalls);
+        Assert.Null(render.GetCachedModelLoadError("models/tri.gltf"));
+        Assert.IsType<FileNotFoundException>(render.GetCachedModelLoadError("models/ghost.gltf"));
+
+        int destroyed = device.DestroyedBuffers;
+        render.ReadAssetBytes = _ => null!;                         // a new source drops the loaded models
+        Assert.Equal(destroyed + 2, device.DestroyedBuffers);
+        app.Frame(1 / 30.0);
+        Assert.Equal(0, device.Stats.DrawIndexedCalls);
     }
 }

@@ -37,8 +37,8 @@ public abstract class Application
     public GameClock Clock => _clock;
     public World World { get; protected set; }
     public IGraphicsDevice? Device { get; set; }
-    /// <summary>The world-to-renderer bridge of the current <see cref="Device"/>; null before a device frame rendered.</summary>
-    public WorldRenderSystem? WorldRender => _frameRenderer?.WorldRender;
+    /// <summary>The world-to-renderer bridge of the current <see cref="Device"/> (its asset readers are set here); null without a device.</summary>
+    public WorldRenderSystem? WorldRender => Device is null ? null : FrameRendererFor(Device).WorldRender;
     public InputActionMap Actions { get; }
     public IGameSurface? Surface { get; set; }
     public ISaveStore SaveStore
@@ -195,15 +195,18 @@ public abstract class Application
         if (hasPreparedInput) world.UpdateAfterInputRouting(in ctx);
         else world.Update(in ctx);
         world.LateUpdate(in ctx);
-        if (!ReferenceEquals(_frameRenderer?.Device, Device))
-        {
-            _frameRenderer?.Dispose();
-            _frameRenderer = new WorldFrameRenderer(Device);
-        }
-        _frameRenderer.RenderWorld(world, in ctx);
+        WorldFrameRenderer frameRenderer = FrameRendererFor(Device);
+        frameRenderer.RenderWorld(world, in ctx);
         OnRender(in ctx);
-        _frameRenderer.DrawHud(world.Hud, in ctx);
+        frameRenderer.DrawHud(world.Hud, in ctx);
         Device.SubmitFrame(recorder);
+    }
+
+    private WorldFrameRenderer FrameRendererFor(IGraphicsDevice device)
+    {
+        if (ReferenceEquals(_frameRenderer?.Device, device)) return _frameRenderer!;
+        _frameRenderer?.Dispose();
+        return _frameRenderer = new WorldFrameRenderer(device);
     }
 
     public void Stop()
