@@ -61,7 +61,8 @@ public class HollowCrownServerTests
         var url = $"ws://127.0.0.1:{port}/ws";
         using var serverTransport = new WebSocketServerTransport(url);
         var serverNetwork = new NetworkManager(serverTransport, typeof(HelloRequest).Assembly);
-        _ = new HollowCrownServer(serverNetwork);
+        var ticksSent = -1; // match ticks the server has sent; -1 until the match begins
+        _ = new HollowCrownServer(serverNetwork) { Log = line => { if (line.Contains(" starts with ")) ticksSent = 0; } };
         serverNetwork.StartServer();
         Assert.True(serverNetwork.IsServerStarted);
 
@@ -99,8 +100,24 @@ public class HollowCrownServerTests
         guest.Send(new ReadyRequest(true));
         Pump(() => host.Last<LobbyState>().Members.All(member => member.IsReady));
         host.Send(new StartMatchRequest(0));
-        Pump(() => host.Has<MatchStart>() && guest.Has<MatchStart>());
+        Pump(() => ticksSent == 0);
         Assert.Equal(LobbyPhase.Countdown, host.Last<LobbyState>().Phase);
+
+        // From here the server runs one tick at a time, each once both clients hold every tick it sent,
+        // so the test never outruns the sockets.
+        int Ticks(ProtocolClient client) => client.Received.OfType<AuthoritativeTick>().Count();
+        void StepUntil(Func<bool> done) => PumpUntil(() =>
+        {
+            if (Ticks(host) < ticksSent || Ticks(guest) < ticksSent)
+                return false;
+            if (done())
+                return true;
+            serverNetwork.Pump();
+            ticksSent++;
+            return false;
+        }, host.Network, guest.Network);
+
+        StepUntil(() => host.Has<MatchStart>() && guest.Has<MatchStart>());
         var start = guest.Last<MatchStart>();
         Assert.Equal((byte)1, host.Last<MatchStart>().LocalMawId);
         Assert.Equal((byte)2, start.LocalMawId);
@@ -109,26 +126,26 @@ public class HollowCrownServerTests
         // The guest steers east; the server must apply that input and hash the state its replay reaches.
         var steer = QuantizedMawInput.FromDirection(new FixVec2(Fixed32.One, Fixed32.Zero));
         guest.Network.Client.Broadcast(new InputRequest(1, 1, steer), Channel.UnreliableSequenced);
-        Pump(() => guest.Received.OfType<AuthoritativeTick>().Count() >= 60 && host.Received.OfType<AuthoritativeTick>().Count() >= 60);
+        StepUntil(() => guest.Received.OfType<AuthoritativeTick>().Any(tick => tick.HumanInputs[1] == new AuthoritativeMawInput(2, 1, steer)));
+        int steered = Ticks(guest);
+        StepUntil(() => Ticks(guest) >= steered + 30);
 
         var replay = new HollowCrownSimulation(start.Seed,
             start.Participants.Select(participant => new MawParticipant(participant.Label, participant.IsBot)).ToArray(),
             start.MatchMode);
         replay.TryGetMaw(2, out var guestMaw);
         var origin = guestMaw.Position;
-        foreach (var tick in guest.Received.OfType<AuthoritativeTick>().Take(60))
+        foreach (var tick in guest.Received.OfType<AuthoritativeTick>())
         {
             Assert.Equal(replay.TickIndex + 1, tick.Tick);
             Assert.Equal(new byte[] { 1, 2 }, tick.HumanInputs.Select(input => input.MawId));
             replay.Tick(tick.HumanInputs.Select(input => new MawInput(input.MawId, input.Input.ToDirection())).ToArray());
             Assert.Equal(replay.StateHash(), tick.StateHash);
         }
-        Assert.Contains(guest.Received.OfType<AuthoritativeTick>().Take(60),
-            tick => tick.HumanInputs[1] == new AuthoritativeMawInput(2, 1, steer));
         replay.TryGetMaw(2, out guestMaw);
         Assert.True(guestMaw.Position.X > origin.X);
-        Assert.Equal(guest.Received.OfType<AuthoritativeTick>().Take(60).Select(tick => tick.StateHash),
-            host.Received.OfType<AuthoritativeTick>().Take(60).Select(tick => tick.StateHash));
+        Assert.Equal(guest.Received.OfType<AuthoritativeTick>().Select(tick => tick.StateHash),
+            host.Received.OfType<AuthoritativeTick>().Select(tick => tick.StateHash));
     }
 
     [Fact]
