@@ -35,7 +35,7 @@ internal sealed partial class HollowCrownArt : IDisposable
         Cube = MeshPrimitives.Cube(device); Cylinder = MeshPrimitives.Cylinder(device); Sphere = MeshPrimitives.Sphere(device, radius: 0.5f); Cone = MeshPrimitives.Cone(device);
         Capsule = MeshPrimitives.Capsule(device); Plane = MeshPrimitives.Plane(device); Torus = BuildTorus(device, 0.82f, 0.18f, 40, 10); Ground = BuildGround(device, 96, 24);
         _grassSampler = device.CreateSampler(in SamplerDesc.TrilinearRepeatAniso);
-        _grassTexture = device.CreateTexture(new TextureDesc(64, 64, TextureFormat.Rgba8UnormSrgb, Data: MakeGrassTexture(), DebugName: "hc.grass"));
+        _grassTexture = device.CreateTexture(new TextureDesc(64, 64, TextureFormat.Rgba8UnormSrgb, initialData: MakeGrassTexture(), label: "hc.grass"));
         Grass = Mat("Aldermere grass", 0.62f, 0.72f, 0.52f, 0, 0.98f); Grass.BaseColorTexture = _grassTexture; Grass.Sampler = _grassSampler;
         _rims = [Rim("Cursed violet", new Color(0.50f, 0.12f, 0.88f), new Vector3(1.35f, 0.24f, 2.4f)), Rim("Royal gold", new Color(0.93f, 0.57f, 0.08f), new Vector3(2.2f, 0.72f, 0.08f)),
             Rim("Blood", new Color(0.82f, 0.07f, 0.05f), new(2.10f, 0.08f, 0.04f)), Rim("Witchlight", new Color(0.05f, 0.66f, 0.55f), new Vector3(0.04f, 1.8f, 1.25f)),

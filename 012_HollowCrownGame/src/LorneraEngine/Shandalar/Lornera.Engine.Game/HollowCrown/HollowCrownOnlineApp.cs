@@ -273,7 +273,7 @@ public sealed partial class HollowCrownOnlineApp : Application
 
     private void ObserveClientState(HollowCrownOnlineClient client)
     {
-        if (client.State is HollowCrownOnlineState.Faulted or HollowCrownOnlineState.Disconnected)
+        if (client.State is HollowCrownOnlineState.Failed or HollowCrownOnlineState.Disconnected)
         {
             var reason = string.IsNullOrWhiteSpace(client.ErrorMessage)
                 ? "THE SERVER CONNECTION CLOSED." : client.ErrorMessage;
