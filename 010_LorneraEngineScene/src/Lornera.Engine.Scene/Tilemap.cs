@@ -51,8 +51,6 @@ public sealed class Tilemap
     public bool Visible { get; set; } = true;
     public float OffsetX { get; set; }
     public float OffsetY { get; set; }
-    /// <summary>Seconds accumulated by <see cref="AdvanceAnimations"/>.</summary>
-    public double AnimationTime => _time;
 
     public int GetTile(int x, int y) => _tiles[Index(x, y)];
     public TileTransform GetTransform(int x, int y) => _transforms[Index(x, y)];

@@ -23,8 +23,6 @@ public sealed class AnimationStateMachine
     }
 
     public string? CurrentState { get; private set; }
-    /// <summary>Seconds spent in the current state.</summary>
-    public float StateTime { get; private set; }
 
     /// <summary>Add a state; the first one added becomes the current state.</summary>
     public AnimationStateMachine AddState(string name, IPoseNode node)
@@ -50,7 +48,6 @@ public sealed class AnimationStateMachine
         if (!_states.ContainsKey(state)) throw new ArgumentException($"Unknown state '{state}'.", nameof(state));
         if (state == CurrentState) return;
         CurrentState = state;
-        StateTime = 0f;
         _pendingBlend = blendSeconds;
     }
 
@@ -65,7 +62,6 @@ public sealed class AnimationStateMachine
                 break;
             }
         }
-        StateTime += dt;
         _pendingDt += dt;
     }
 

@@ -47,8 +47,6 @@ public sealed class SpriteAnimator
     public float Speed { get; set; } = 1f;
     /// <summary>Sheet frame shown now; -1 before anything plays.</summary>
     public int CurrentFrame => _animation is null ? -1 : _animation.Frames[_index];
-    /// <summary>Position within the animation's sequence.</summary>
-    public int SequenceIndex => _index;
     /// <summary>True once a non-looping animation has shown its last frame for its full duration.</summary>
     public bool IsFinished { get; private set; }
     /// <summary>Raised with the event name each time playback enters a position carrying events.</summary>
