@@ -64,11 +64,10 @@ public sealed class ClusteredForwardRenderer : IDisposable
     {
         _device = device ?? throw new ArgumentNullException(nameof(device));
         _surfaceFormat = device.Capabilities.PreferredSurfaceFormat;
-        var pre = new ShaderPreprocessor(new ShaderChunkRegistry(), ShaderLanguage.Wgsl);
         const ShaderStage VsFs = ShaderStage.Vertex | ShaderStage.Fragment, Fs = ShaderStage.Fragment;
         _pbr = device.CreateShaderModule(new ShaderModuleDesc(VsFs, BuiltinShaders.StandardPbrWgsl, label: "pbr"));
         _skinned = device.CreateShaderModule(new ShaderModuleDesc(VsFs, BuiltinShaders.SkinnedPbrWgsl, label: "pbr.skinned"));
-        _particle = device.CreateShaderModule(new ShaderModuleDesc(VsFs, pre.Process(BuiltinShaders.ParticleWgsl, new HashSet<string>()), label: "particles"));
+        _particle = device.CreateShaderModule(new ShaderModuleDesc(VsFs, BuiltinShaders.ParticleWgsl, label: "particles"));
         _composite = device.CreateShaderModule(new ShaderModuleDesc(VsFs, BuiltinShaders.HdrCompositeWgsl, label: "hdr.composite"));
         _frameLayout = Layout("pbr.frame", (BindingType.UniformBuffer, VsFs), (BindingType.UniformBuffer, Fs), (BindingType.DepthTexture, Fs),
             (BindingType.ComparisonSampler, Fs), (BindingType.UniformBuffer, Fs), (BindingType.CubeTexture, Fs), (BindingType.Sampler, Fs),
