@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using System.Runtime.InteropServices;
 using Lornera.Engine.Core;
 using Lornera.Engine.Graphics;
 
@@ -32,7 +31,6 @@ public static class HeightfieldMeshBuilder
 
         var vertices = new MeshVertex[resolution * resolution];
         float maxU = resolution - 1;
-        Vector3 min = new(float.MaxValue), max = new(float.MinValue);
         for (int z = 0; z < resolution; z++)
             for (int x = 0; x < resolution; x++)
             {
@@ -41,10 +39,7 @@ public static class HeightfieldMeshBuilder
                 float dx = (Height(x + 1, z) - Height(x - 1, z)) / ((Math.Min(x + 1, resolution - 1) - Math.Max(x - 1, 0)) * spacing);
                 float dz = (Height(x, z + 1) - Height(x, z - 1)) / ((Math.Min(z + 1, resolution - 1) - Math.Max(z - 1, 0)) * spacing);
                 var n = Vector3.Normalize(new Vector3(-dx, 1f, -dz));
-                var p = new Vector3(x * spacing, h, z * spacing);
-                vertices[z * resolution + x] = new MeshVertex(p.X, p.Y, p.Z, n.X, n.Y, n.Z, x / maxU, z / maxU);
-                min = Vector3.Min(min, p);
-                max = Vector3.Max(max, p);
+                vertices[z * resolution + x] = new MeshVertex(x * spacing, h, z * spacing, n.X, n.Y, n.Z, x / maxU, z / maxU);
             }
 
         int cells = resolution - 1;
@@ -58,10 +53,7 @@ public static class HeightfieldMeshBuilder
                 indices[i++] = b; indices[i++] = c; indices[i++] = d;
             }
 
-        var mesh = Mesh.Create(device, MemoryMarshal.AsBytes(vertices.AsSpan()), vertices.Length, MeshPrimitives.VertexLayout,
-            MemoryMarshal.AsBytes(indices.AsSpan()), indices.Length, IndexFormat.UInt16, label);
-        mesh.Bounds = new Aabb(min, max);
-        return mesh;
+        return MeshPrimitives.Build(device, vertices, indices, label);
 
         float Height(int x, int z) =>
             heights[Math.Clamp(z, 0, resolution - 1) * resolution + Math.Clamp(x, 0, resolution - 1)] * heightScale;

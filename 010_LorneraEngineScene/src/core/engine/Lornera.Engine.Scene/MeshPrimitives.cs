@@ -312,7 +312,7 @@ public static class MeshPrimitives
         }
     }
 
-    private static Mesh Build(IGraphicsDevice device, MeshVertex[] verts, ushort[] indices, string label)
+    internal static Mesh Build(IGraphicsDevice device, MeshVertex[] verts, ushort[] indices, string label)
     {
         var vbBytes = MemoryMarshal.AsBytes(verts.AsSpan()).ToArray();   // 32B stride, no pad
         var ibBytes = MemoryMarshal.AsBytes(indices.AsSpan()).ToArray();
