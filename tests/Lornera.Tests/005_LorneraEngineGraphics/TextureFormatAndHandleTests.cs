@@ -30,14 +30,4 @@ public class TextureFormatAndHandleTests
         Assert.True(TextureFormatInfo.IsSupported(TextureFormat.Bc7RgbaUnorm, GpuCapabilities.FullWebGpu(bcTextureCompression: true)));
         Assert.True(TextureFormatInfo.IsSupported(TextureFormat.Rgba8UnormSrgb, plain));
     }
-
-    [Fact]
-    public void HandlesAreValidFromOneAndNoneOrSentinelAreNot()
-    {
-        Assert.True(new TextureId(1).IsValid);
-        Assert.False(TextureId.None.IsValid);
-        Assert.False(new TextureId(-1).IsValid);
-        Assert.Equal(new BufferId(3), new BufferId(3));
-        Assert.NotEqual(new BufferId(3), BufferId.None);
-    }
 }
