@@ -50,7 +50,6 @@ internal static class WGPUErrorType
 
 internal static class WGPULogLevel
 {
-    public const int Off = W.LogLevel_Off;
     public const int Error = W.LogLevel_Error;
     public const int Warn = W.LogLevel_Warn;
     public const int Info = W.LogLevel_Info;
