@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.IO;
 using System.Text;
+using Lornera.Engine.Core;
 
 namespace Lornera.Engine.Net.Serialization;
 
@@ -73,17 +74,9 @@ public class Reader
 
     public uint ReadPackedUInt32() => (uint)ReadPackedUInt64(32);
 
-    public int ReadPackedInt32()
-    {
-        uint value = (uint)ReadPackedUInt64(32);
-        return (int)(value >> 1) ^ -(int)(value & 1);
-    }
+    public int ReadPackedInt32() => (int)Varint.ZigZagDecode(ReadPackedUInt64(32));
 
-    public long ReadPackedInt64()
-    {
-        ulong value = ReadPackedUInt64(64);
-        return (long)(value >> 1) ^ -(long)(value & 1);
-    }
+    public long ReadPackedInt64() => Varint.ZigZagDecode(ReadPackedUInt64(64));
 
     /// <summary>Reads a string written by <see cref="Writer.WriteString"/>; null when it was null.</summary>
     public string? ReadString()

@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.IO;
 using System.Text;
+using Lornera.Engine.Core;
 
 namespace Lornera.Engine.Net.Serialization;
 
@@ -65,9 +66,9 @@ public class Writer
 
     public void WritePackedUInt32(uint value) => WritePackedUInt64(value);
 
-    public void WritePackedInt32(int value) => WritePackedUInt64((uint)((value << 1) ^ (value >> 31)));
+    public void WritePackedInt32(int value) => WritePackedUInt64(Varint.ZigZagEncode(value));
 
-    public void WritePackedInt64(long value) => WritePackedUInt64((ulong)((value << 1) ^ (value >> 63)));
+    public void WritePackedInt64(long value) => WritePackedUInt64(Varint.ZigZagEncode(value));
 
     /// <summary>Writes a UTF-8 string with a packed <c>byte length + 1</c> prefix; null writes 0.</summary>
     public void WriteString(string? value)
@@ -101,15 +102,7 @@ public class Writer
     /// <summary>Appends bytes as they are, with no length prefix.</summary>
     public void WriteRaw(ArraySegment<byte> data) => data.AsSpan().CopyTo(Reserve(data.Count));
 
-    private void WritePackedUInt64(ulong value)
-    {
-        while (value >= 0x80)
-        {
-            WriteByte((byte)(value | 0x80));
-            value >>= 7;
-        }
-        WriteByte((byte)value);
-    }
+    private void WritePackedUInt64(ulong value) => Varint.Write(Reserve(Varint.SizeOf(value)), value);
 
     private Span<byte> Reserve(int count)
     {
