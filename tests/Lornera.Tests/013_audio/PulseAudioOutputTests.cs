@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Lornera.Engine.Audio;
 using Lornera.Engine.Audio.Backends.PulseAudio;
@@ -11,7 +12,10 @@ namespace Lornera.Tests.Audio;
 /// <summary>
 /// Plays the mix through libpulse-simple into a PulseAudio server the test starts itself (Debian's pulseaudio,
 /// installed by .ci/run) with one null sink, and reads the sound back from that sink's monitor.
+/// It sets PULSE_SERVER in the C environment, which libpulse reads with DISPLAY, so it shares a collection with the
+/// window tests that set DISPLAY: setenv while another thread's native code calls getenv is not safe.
 /// </summary>
+[Collection("C environment")]
 public class PulseAudioOutputTests
 {
     [Fact]
@@ -32,9 +36,11 @@ public class PulseAudioOutputTests
         setenv("PULSE_SERVER", "unix:" + socket, 1);
         try
         {
+            // The socket file appears at bind(), a moment before pulseaudio listens on it: wait until it takes a connection.
             var watch = Stopwatch.StartNew();
-            while (!File.Exists(socket) && watch.Elapsed < TimeSpan.FromSeconds(15)) Thread.Sleep(20);
-            Assert.True(File.Exists(socket), "pulseaudio did not open its socket");
+            bool listening;
+            while (!(listening = Accepts(socket)) && watch.Elapsed < TimeSpan.FromSeconds(15)) Thread.Sleep(20);
+            Assert.True(listening, "pulseaudio did not open its socket");
 
             var device = new MixerAudioDevice(48000);
             device.Play(device.LoadClip(new AudioClipData(Sine(1000, 1), 1, 48000)), 1f, loop: true);
@@ -82,6 +88,13 @@ public class PulseAudioOutputTests
             Assert.Equal(0, device.ActiveVoiceCount);
         }
         finally { unsetenv("PULSE_SERVER"); }
+    }
+
+    private static bool Accepts(string path)
+    {
+        using var probe = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        try { probe.Connect(new UnixDomainSocketEndPoint(path)); return true; }
+        catch (SocketException) { return false; }
     }
 
     [DllImport("libc.so.6")] private static extern int setenv(string name, string value, int overwrite);

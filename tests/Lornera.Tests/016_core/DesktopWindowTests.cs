@@ -7,7 +7,9 @@ using Lornera.Engine.Platform.Desktop;
 
 namespace Lornera.Tests.Desktop;
 
-/// <summary>GLFW windows (Debian's libglfw3) on an Xvfb display, one at a time.</summary>
+/// <summary>GLFW windows (Debian's libglfw3) on an Xvfb display, one at a time; never beside 013's PulseAudio test,
+/// since both set variables of the C environment (DISPLAY, PULSE_SERVER) that native libraries read.</summary>
+[Collection("C environment")]
 public class DesktopWindowTests : IClassFixture<XvfbDisplay>
 {
     private readonly XvfbDisplay _x;

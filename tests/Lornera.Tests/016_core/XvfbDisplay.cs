@@ -12,16 +12,15 @@ public sealed class XvfbDisplay : IDisposable
 
     public XvfbDisplay()
     {
-        int n = 90;
-        while (File.Exists($"/tmp/.X{n}-lock") || File.Exists($"/tmp/.X11-unix/X{n}")) n++;
-        Display = ":" + n;
-        _server = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1024x768x24 -nolisten tcp")
-            { RedirectStandardError = true })!;
+        // -displayfd: Xvfb takes a free display number itself (no race with another run picking the same one) and
+        // prints it once it accepts connections (its socket file appears before it listens).
+        _server = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
         _server.ErrorDataReceived += (_, _) => { };
         _server.BeginErrorReadLine();
-        var watch = Stopwatch.StartNew();
-        while (!File.Exists($"/tmp/.X11-unix/X{n}") && watch.Elapsed < TimeSpan.FromSeconds(15)) Thread.Sleep(20);
-        Assert.True(File.Exists($"/tmp/.X11-unix/X{n}"), "Xvfb did not start");
+        var number = _server.StandardOutput.ReadLineAsync();
+        Assert.True(number.Wait(TimeSpan.FromSeconds(15)) && !string.IsNullOrEmpty(number.Result), "Xvfb did not start");
+        Display = ":" + number.Result;
         setenv("DISPLAY", Display, 1); // GLFW reads the C environment, not .NET's copy of it
     }
 
@@ -54,12 +53,14 @@ public sealed class XvfbDisplay : IDisposable
     public void Dispose()
     {
         unsetenv("DISPLAY");
-        _server.Kill();
+        kill(_server.Id, 15);           // SIGTERM lets Xvfb remove its socket and lock files; a SIGKILL leaves them in /tmp
+        if (!_server.WaitForExit(5000)) _server.Kill();
         _server.WaitForExit();
     }
 
     [DllImport("libc.so.6")] private static extern int setenv(string name, string value, int overwrite);
     [DllImport("libc.so.6")] private static extern int unsetenv(string name);
+    [DllImport("libc.so.6")] private static extern int kill(int pid, int signal);
     [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string name);
     [DllImport("libX11.so.6")] private static extern ulong XInternAtom(nint display, string name, int onlyIfExists);
     [DllImport("libX11.so.6")] private static extern int XSendEvent(nint display, ulong window, int propagate, long mask, ref XClientMessageEvent e);
