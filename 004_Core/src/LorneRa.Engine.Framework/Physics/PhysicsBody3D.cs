@@ -33,7 +33,6 @@ public sealed class PhysicsBody3D : ScriptComponent
     public bool IsSensor { get; set; }
     public int UserData { get; set; }
     public BodyId3D Body { get; private set; } = BodyId3D.Invalid;
-    public bool HasLiveBody => _scene is not null && _scene.World.IsValid(Body);
 
     public PhysicsScene3D? Scene => _scene;
 
