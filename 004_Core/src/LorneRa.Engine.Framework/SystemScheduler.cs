@@ -10,8 +10,6 @@ public sealed class SystemScheduler
 {
     private readonly List<Action<Fixed32>> _systems = new();
 
-    public int Count => _systems.Count;
-
     public void Add(Action<Fixed32> system)
     {
         ArgumentNullException.ThrowIfNull(system);
