@@ -106,7 +106,7 @@ public sealed class ParticleEmitter
     }
 
     private Particle[] _particles = [];
-    private uint _random;
+    private DetRandom _random;
     private float _spawnCarry;
     private float _elapsed;
     private bool _started;
@@ -114,7 +114,7 @@ public sealed class ParticleEmitter
     public ParticleEmitter(ParticleEmitterConfig config, uint seed = 0x9E3779B9u)
     {
         Config = config ?? throw new ArgumentNullException(nameof(config));
-        _random = seed == 0 ? 1u : seed;
+        _random = DetRandom.CreateSeeded(seed, 0, 0);
     }
 
     public ParticleEmitterConfig Config { get; set; }
@@ -225,15 +225,7 @@ public sealed class ParticleEmitter
 
     private Vector3 RandomUnit() => Jitter(Vector3.UnitY, MathF.PI);
 
-    private float Next()
-    {
-        uint x = _random;
-        x ^= x << 13;
-        x ^= x >> 17;
-        x ^= x << 5;
-        _random = x;
-        return (x >> 8) * (1f / 16777216f);
-    }
+    private float Next() => (_random.NextUInt() >> 8) * (1f / 16777216f);
 
     private float Signed() => Next() * 2f - 1f;
 
