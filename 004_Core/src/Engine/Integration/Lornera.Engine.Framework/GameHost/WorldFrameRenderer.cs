@@ -77,23 +77,17 @@ internal sealed class WorldFrameRenderer : IDisposable
         {
             if (command.IsText) DrawText(batch, command);
             // An image's asset has no texture here: it is drawn as its tinted rectangle, a blank placeholder.
-            else DrawRect(batch, command.X, command.Y, command.W, command.H, command);
+            else DrawRect(batch, command);
         }
         batch.End();
         ctx.Recorder.EndRenderPass();
     }
 
-    private void DrawRect(SpriteBatcher batch, float x, float y, float w, float h, in HudCommand command)
+    private void DrawRect(SpriteBatcher batch, in HudCommand command)
     {
-        if (command.HasClip)
-        {
-            float right = Math.Min(x + w, command.ClipX + command.ClipW), bottom = Math.Min(y + h, command.ClipY + command.ClipH);
-            x = Math.Max(x, command.ClipX);
-            y = Math.Max(y, command.ClipY);
-            w = right - x;
-            h = bottom - y;
-        }
-        if (w > 0f && h > 0f) batch.Draw(_white, x, y, w, h, 0f, 0f, 1f, 1f, command.Color);
+        var rect = new UiRect(command.X, command.Y, command.W, command.H);
+        if (command.HasClip) rect = rect.Intersect(new UiRect(command.ClipX, command.ClipY, command.ClipW, command.ClipH));
+        if (rect.Width > 0f && rect.Height > 0f) batch.Draw(_white, rect.X, rect.Y, rect.Width, rect.Height, 0f, 0f, 1f, 1f, command.Color);
     }
 
     /// <summary>Lines of the debug font, aligned in the command's rectangle (or at its point for a plain label).</summary>
