@@ -30,11 +30,11 @@ internal sealed class WorldFrameRenderer : IDisposable
     public IGraphicsDevice Device => _device;
     public WorldRenderSystem WorldRender { get; }
 
-    /// <summary>Draws <paramref name="world"/> through its highest-priority active camera; false when it has none.</summary>
-    public bool RenderWorld(World world, in RenderContext ctx)
+    /// <summary>Draws <paramref name="world"/> through its highest-priority active camera; nothing when it has none.</summary>
+    public void RenderWorld(World world, in RenderContext ctx)
     {
         var camera = SceneCameraResolver.ResolveMainCamera(world, _camera);
-        if (camera is null) return false;
+        if (camera is null) return;
         _camera = camera;
         float dt = (float)ctx.FrameSeconds;
         _time += ctx.FrameSeconds;
@@ -61,7 +61,6 @@ internal sealed class WorldFrameRenderer : IDisposable
         WorldRender.SubmitSprites(world, sprites, dt, _time);
         sprites.End();
         ctx.Recorder.EndRenderPass();
-        return true;
     }
 
     /// <summary>Draws the HUD commands in surface pixels (Y down) over whatever the frame holds.</summary>
