@@ -126,7 +126,10 @@ public sealed partial class WorldRenderSystem
         return sheet;
     }
 
-    /// <summary>The uploaded image of a sprite; a blank white 1×1 placeholder when it is missing or unreadable.</summary>
+    /// <summary>
+    /// The uploaded image of a sprite; a blank white 1×1 placeholder when it is missing or unreadable,
+    /// kept for the asset like a loaded image so it is not read again every frame.
+    /// </summary>
     private (TextureId Texture, int Width, int Height) GetSpriteTexture(string asset)
     {
         if (asset.Length != 0 && _spriteTextures.TryGetValue(asset, out var cached)) return cached;
@@ -146,6 +149,7 @@ public sealed partial class WorldRenderSystem
         }
         if (!_whiteTexture.IsValid)
             _whiteTexture = _device.CreateTexture(new TextureDesc(1, 1, TextureFormat.Rgba8Unorm, 1, false, new byte[] { 255, 255, 255, 255 }, "sprite.white"));
+        if (asset.Length != 0) _spriteTextures[asset] = (_whiteTexture, 1, 1);
         return (_whiteTexture, 1, 1);
     }
 
@@ -154,6 +158,7 @@ public sealed partial class WorldRenderSystem
     {
         foreach (var (texture, _, _) in _spriteTextures.Values)
         {
+            if (texture == _whiteTexture) continue;                 // the shared placeholder lives until Dispose
             try { _device.DestroyTexture(texture); }
             catch (Exception ex) { failures.Add(ex); }
         }
