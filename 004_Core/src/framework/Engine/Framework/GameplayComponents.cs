@@ -10,7 +10,6 @@ public sealed class InventoryComponent : Component
     private readonly Dictionary<string, int> _stacks = new(StringComparer.Ordinal);
 
     public int Capacity { get; set; }
-    public IReadOnlyDictionary<string, int> Stacks => _stacks;
 
     public int Count(string item) => _stacks.TryGetValue(item, out int n) ? n : 0;
 
@@ -65,8 +64,6 @@ public sealed class ResourceComponent : ScriptComponent
     public float Max { get; set; } = 100f;
     public float Current { get; set; } = 100f;
     public float RegenPerSecond { get; set; }
-
-    public bool IsDepleted => Current <= 0f;
 
     /// <summary>Changes the pool by <paramref name="delta"/>, clamped to [0, Max].</summary>
     public void Change(float delta) => Current = Math.Clamp(Current + delta, 0f, Max);
