@@ -7,7 +7,12 @@ using Lornera.Engine.Scene;
 
 namespace Lornera.Tests.Framework;
 
-// One class: both jobs install the static asset reader (SequenceRuntime.ReadAssetBytes), so they never run in parallel.
+// Both jobs install the static asset reader (SequenceRuntime.ReadAssetBytes) and play through the static
+// AudioSystem.Active that every Application with audio replaces: run alone, not beside other test classes.
+[CollectionDefinition(nameof(PlaybackTests), DisableParallelization = true)]
+public class PlaybackTestsCollection { }
+
+[Collection(nameof(PlaybackTests))]
 public class PlaybackTests
 {
     private sealed class PlaybackApp : Application
