@@ -327,10 +327,9 @@ namespace Lornera.Engine.Physics.Physics3D
         /// <summary>32-bit FNV-1a digest of <see cref="Snapshot"/>: equal for equal world states.</summary>
         public uint StateHash()
         {
-            byte[] state = Snapshot();
-            uint h = 2166136261u;
-            for (int k = 0; k < state.Length; k++) h = (h ^ state[k]) * 0x01000193u;
-            return h;
+            var hash = Fnv1a32.Create();
+            foreach (byte b in Snapshot()) hash.FoldByte(b);
+            return hash.Value;
         }
 
         private static void WriteVector(List<byte> w, FixVec3 v)
