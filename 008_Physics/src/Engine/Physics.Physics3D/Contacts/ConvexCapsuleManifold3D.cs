@@ -167,22 +167,10 @@ internal static partial class ConvexCapsuleManifold3D
         uint capsuleEnd, int faceIndex, bool convexIsA, out ManifoldPoint3D point)
     {
         point = default;
-        long radius = capsuleRadius.Raw;
-        long toFace = radius - depth.Raw;
-        long surfaceX = endpoint.X.Raw - ((faceOutward.X.Raw * radius) >> 16);
-        long surfaceY = endpoint.Y.Raw - ((faceOutward.Y.Raw * radius) >> 16);
-        long surfaceZ = endpoint.Z.Raw - ((faceOutward.Z.Raw * radius) >> 16);
-        long faceX = endpoint.X.Raw - ((faceOutward.X.Raw * toFace) >> 16);
-        long faceY = endpoint.Y.Raw - ((faceOutward.Y.Raw * toFace) >> 16);
-        long faceZ = endpoint.Z.Raw - ((faceOutward.Z.Raw * toFace) >> 16);
-        if (!FitsRaw(surfaceX) || !FitsRaw(surfaceY) || !FitsRaw(surfaceZ) ||
-            !FitsRaw(faceX) || !FitsRaw(faceY) || !FitsRaw(faceZ))
+        if (!TryEndpoint(endpoint, faceOutward * capsuleRadius, subtract: true, out FixVec3 capsulePoint) ||
+            !TryEndpoint(endpoint, faceOutward * (capsuleRadius - depth), subtract: true, out FixVec3 convexPoint))
             return false;
 
-        FixVec3 capsulePoint = new FixVec3(
-            Fixed32.FromRaw((int)surfaceX), Fixed32.FromRaw((int)surfaceY), Fixed32.FromRaw((int)surfaceZ));
-        FixVec3 convexPoint = new FixVec3(
-            Fixed32.FromRaw((int)faceX), Fixed32.FromRaw((int)faceY), Fixed32.FromRaw((int)faceZ));
         uint convexToken = FaceToken | (uint)faceIndex;
         uint capsuleToken = FaceToken | capsuleEnd;
         point = convexIsA
@@ -190,8 +178,6 @@ internal static partial class ConvexCapsuleManifold3D
             : new ManifoldPoint3D(capsulePoint, convexPoint, capsuleToken | (convexToken << 12));
         return true;
     }
-
-    private static bool FitsRaw(long value) => value >= int.MinValue && value <= int.MaxValue;
 
     private static bool TrySelectNearAlignedFace(
         HullTopology3D topology, FixQuat convexOrientation, FixVec3 referenceOutward,
