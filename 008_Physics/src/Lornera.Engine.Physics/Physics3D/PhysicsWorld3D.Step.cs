@@ -402,45 +402,13 @@ namespace Lornera.Engine.Physics.Physics3D
                 out normal, out penetration, out point, out boundaryAccepted);
         }
 
-        // Any shape pair through GJK/EPA on the bodies' support functions.
+        // Collide's GJK fallback: every other pair with a convex or capsule body has its own
+        // branch there, so only two hulls reach it, and they take the hull-hull query.
         private bool CollideGjk(int a, int b,
             out FixVec3 normal, out Fixed32 penetration, out FixVec3 point, out bool boundaryAccepted)
-        {
-            FixVec3 origin = ContactFrameOrigin(_pos[a], _pos[b]);
-            if (!TryRelativePoint(origin, _pos[a], out FixVec3 localA) ||
-                !TryRelativePoint(origin, _pos[b], out FixVec3 localB))
-                return NoContact(out normal, out penetration, out point, out boundaryAccepted);
-            int rounded = IsRounded(b) ? RoundedB : IsRounded(a) ? RoundedA : RoundedNone;
-            return CollideLocalGjk(LocalSupport(a, localA), LocalSupport(b, localB), origin, localA, localB, rounded,
-                out normal, out penetration, out point, out boundaryAccepted);
-        }
+            => CollideConvexConvexGjk(a, b, out normal, out penetration, out point, out boundaryAccepted);
 
         private const int RoundedNone = 0, RoundedA = 1, RoundedB = 2;
-
-        private bool IsRounded(int idx) => _shape[idx] is ShapeType3D.Sphere or ShapeType3D.Capsule;
-
-        private BodySupport3D LocalSupport(int idx, FixVec3 center)
-        {
-            FixQuat q = _orient[idx];
-            switch (_shape[idx])
-            {
-                case ShapeType3D.Sphere:
-                    return new BodySupport3D(new SphereSupport3D(center, _radius[idx]));
-                case ShapeType3D.Convex:
-                    return new BodySupport3D(new TransformedHullSupport3D(_hulls[_radius[idx].Raw].Vertices, center, q));
-                case ShapeType3D.Capsule:
-                {
-                    FixVec3 axis = q.Rotate(new FixVec3(Fixed32.Zero, _half[idx].Y, Fixed32.Zero));
-                    return new BodySupport3D(new CapsuleSupport3D(center - axis, center + axis, _radius[idx]));
-                }
-                default:
-                    return new BodySupport3D(new BoxSupport3D(center,
-                        q.Rotate(new FixVec3(Fixed32.One, Fixed32.Zero, Fixed32.Zero)),
-                        q.Rotate(new FixVec3(Fixed32.Zero, Fixed32.One, Fixed32.Zero)),
-                        q.Rotate(new FixVec3(Fixed32.Zero, Fixed32.Zero, Fixed32.One)),
-                        _half[idx]));
-            }
-        }
 
         // An unresolved overlap (EPA gave up, or went deeper than MaxConvexPenetration) still
         // counts as a contact, but is not accepted as a boundary for the exact manifolds: it
