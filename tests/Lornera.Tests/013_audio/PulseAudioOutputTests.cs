@@ -49,13 +49,15 @@ public class PulseAudioOutputTests
             output.Start(device);
             Assert.True(output is PulseSimpleAudioOutput { Active: true });
 
-            // Read until a quarter second of the tone has arrived (the server buffers ahead), at most ten seconds.
+            // Read until a tenth of a second holds the tone throughout, at most ten seconds. The server keeps only
+            // about 0.1 s of the stream, so on a loaded machine the output thread can miss its turn and the sink plays
+            // a stretch of silence; a block with such a gap has a phase jump that moves the spectrum's peak.
             var block = new float[4800 * 2];
             float[] heard = Array.Empty<float>();
             for (int i = 0; i < 100 && heard.Length == 0; i++)
             {
                 monitor.Read(block);
-                if (Rms(block, 0) > 0.2 && Rms(block, 1) > 0.2) heard = (float[])block.Clone();
+                if (HoldsToneThroughout(block)) heard = (float[])block.Clone();
             }
             output.Stop();
             Assert.NotEmpty(heard);
@@ -88,6 +90,14 @@ public class PulseAudioOutputTests
             Assert.Equal(0, device.ActiveVoiceCount);
         }
         finally { unsetenv("PULSE_SERVER"); }
+    }
+
+    /// <summary>Every 10 ms of both channels carries the 0.5 tone (RMS 0.354): no silent stretch longer than ~3 ms.</summary>
+    private static bool HoldsToneThroughout(float[] stereo)
+    {
+        for (int from = 0; from < stereo.Length / 2; from += 480)
+            if (Rms(stereo, 0, from, from + 480) < 0.3 || Rms(stereo, 1, from, from + 480) < 0.3) return false;
+        return true;
     }
 
     private static bool Accepts(string path)
