@@ -1,6 +1,6 @@
 using Lornera.Engine.Core;
 
-namespace Lornera.Tests.Core;
+namespace Lornera.Tests.EngineCore;
 
 public class VarintTests
 {
