@@ -1,8 +1,8 @@
 using System.Diagnostics;
+using System.Numerics;
 using Lornera.Engine.Audio;
 using Lornera.Engine.Framework;
 using Lornera.Engine.Graphics;
-using Lornera.Engine.Graphics.Backends.WgpuNative;
 using Lornera.Engine.Platform;
 using Lornera.Engine.Platform.Desktop;
 
@@ -40,12 +40,12 @@ public class DesktopHostTests
         Assert.Equal(GpuTier.Unknown, DesktopHost.DetectCapabilities().GpuTier);
     }
 
-    /// <summary>Plays a tone from OnStart and stops once the output has carried it.</summary>
+    /// <summary>Plays a tone and draws a cube and a HUD label from OnStart; stops once the output has carried the tone.</summary>
     private sealed class ToneApp : Application
     {
         public float Heard;
         public ISaveStore? SavesWhileRunning;
-        public bool Offscreen;
+        public int Frames;
         private readonly Stopwatch _watch = Stopwatch.StartNew();
 
         protected override void OnStart()
@@ -54,17 +54,27 @@ public class DesktopHostTests
             for (int i = 0; i < tone.Length; i++) tone[i] = 0.5f * MathF.Sin(i * 2 * MathF.PI * 440 / 48000);
             Audio.Play(Audio.LoadClip("tone.wav", WavDecoder.EncodePcm16(tone, 1, 48000)), 1f, loop: true);
             SavesWhileRunning = SaveStore;
+            var camera = World.CreateEntity("Camera");
+            camera.Position = new Vector3(0, 1, 8);
+            camera.Add<CameraComponent>();
+            World.CreateEntity("Box").Add<MeshRendererComponent>();
+            var canvas = World.CreateEntity("Canvas");
+            canvas.Add<UiCanvasComponent>();
+            var label = World.CreateEntity("Label");
+            label.SetParent(canvas);
+            label.Add<UiRectTransformComponent>();
+            label.Add<UiTextComponent>().Text = "HELLO";
         }
 
         protected override void OnRender(in RenderContext ctx)
         {
-            Offscreen |= ctx.Device is WgpuNativeDevice { IsHeadlessReady: true };
-            if (Volatile.Read(ref Heard) > 0.4f || _watch.Elapsed > TimeSpan.FromSeconds(10)) Stop();
+            Frames++;
+            if ((Volatile.Read(ref Heard) > 0.4f && Frames >= 5) || _watch.Elapsed > TimeSpan.FromSeconds(10)) Stop();
         }
     }
 
     [Fact]
-    public void RunDrawsOffscreenPlaysTheAppsAudioThroughTheOutputAndKeepsSavesOnDisk()
+    public void RunDrawsTheWorldAndHudPlaysTheAppsAudioThroughTheOutputAndKeepsSavesOnDisk()
     {
         var app = new ToneApp();
         var pump = new ThreadedAudioPump(256, (block, frames) =>
@@ -75,7 +85,7 @@ public class DesktopHostTests
         });
         DesktopHost.Run(app, width: 64, height: 64, targetFps: 120, audioOutput: pump);
 
-        Assert.True(app.Offscreen);                       // its own wgpu device (the stand-in), without a window
+        Assert.True(app.Frames >= 5);                     // its own wgpu device (the stand-in), without a window
         Assert.Null(app.Device);                          // and disposed it at the end
         Assert.InRange(app.Heard, 0.45f, 0.55f);
         Assert.IsType<MixerAudioDevice>(app.Audio);

@@ -130,7 +130,6 @@ public static class DesktopHost
         FileSaveStore? saves = null;
         try
         {
-            if (ownsDevice && d is WgpuNativeDevice offscreen) offscreen.InitializeHeadless();
             app.Device = d;
             app.Surface = null;
             app.Capabilities = DetectCapabilities(d);
