@@ -157,12 +157,14 @@ public sealed class SpriteBatcher : IDisposable
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         int vertexStart = _vertices.Count, segmentStart = _segments.Count, sprites = SpriteCount;
+        var previous = segmentStart > 0 ? _segments[segmentStart - 1] : default;   // the captured quads may merge into it
         draw(this);
         var captured = CollectionsMarshal.AsSpan(_vertices)[vertexStart..];
         byte[] bytes = MemoryMarshal.AsBytes(captured).ToArray();
         int count = captured.Length / 4;
         _vertices.RemoveRange(vertexStart, _vertices.Count - vertexStart);
         _segments.RemoveRange(segmentStart, _segments.Count - segmentStart);
+        if (segmentStart > 0) _segments[segmentStart - 1] = previous;
         SpriteCount = sprites;
         BufferId buffer = count == 0 ? BufferId.None
             : _device.CreateBuffer(new BufferDesc(BufferUsage.Vertex, bytes.Length, bytes, "sprite.static"));

@@ -89,7 +89,14 @@ public class Scene2DTests
         var device = new NullGraphicsDevice(64, 64);
         var map = new Tilemap(2, 1, 8, 8) { Texture = Tex(device) };
         map.SetTile(0, 0, 1);
-        var batch = Frame(device, s => map.Draw(s));
+        TextureId other = Tex(device);
+        var batch = Frame(device, s =>
+        {
+            s.Draw(map.Texture, 0, 0, 8, 8, 0, 0, 1, 1);    // the capture follows a quad of its own texture
+            map.Draw(s);
+            s.Draw(other, 0, 0, 8, 8, 0, 0, 1, 1);
+        });
+        Assert.Equal((3, 6), (batch.DrawCalls, device.Stats.TrianglesApprox));
         int buffers = device.CreatedBuffers.Count();
         Frame(device, s => map.Draw(s), batch);
         Assert.Equal(buffers, device.CreatedBuffers.Count()); // replayed, not re-uploaded
