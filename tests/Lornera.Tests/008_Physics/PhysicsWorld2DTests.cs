@@ -43,6 +43,23 @@ public class PhysicsWorld2DTests
         Assert.InRange(world.GetPosition(box).X.ToFloat(), 0.45f, 0.55f);
     }
 
+    [Theory]
+    [InlineData(0.3)]
+    [InlineData(1.0)]
+    public void BoxWithFrictionStaysWhereItLanded(double friction)
+    {
+        var world = new PhysicsWorld2D();
+        world.CreateBody(BodyDef2D.BoxShape(V(0, -0.5), V(10, 0.5), BodyType2D.Static));
+        var def = BodyDef2D.BoxShape(V(0, 3), V(0.5, 0.5));
+        def.Friction = F(friction);
+        var box = world.CreateBody(def);
+
+        Run(world, 120);
+        float landed = world.GetPosition(box).X.ToFloat();
+        Run(world, 600);
+        Assert.InRange(world.GetPosition(box).X.ToFloat() - landed, -0.0001f, 0.0001f);
+    }
+
     [Fact]
     public void DistanceAndRevoluteJointsHoldTheirAnchors()
     {

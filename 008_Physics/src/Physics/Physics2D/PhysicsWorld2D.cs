@@ -424,8 +424,8 @@ public sealed class PhysicsWorld2D : IPhysicsWorld2D
         {
             ref Body b = ref _bodies[i];
             if (!b.Alive || b.Type == BodyType2D.Static) continue;
-            FixVec2 dp = b.LinearVelocity * h;
-            Fixed32 da = b.AngularVelocity * h;
+            FixVec2 dp = new(MulRound(b.LinearVelocity.X, h), MulRound(b.LinearVelocity.Y, h));
+            Fixed32 da = MulRound(b.AngularVelocity, h);
             b.Position += dp;
             b.Angle += da;
             b.DeltaPosition += dp;
@@ -1047,6 +1047,10 @@ public sealed class PhysicsWorld2D : IPhysicsWorld2D
 
     private static long CrossRaw(FixVec2 a, FixVec2 b)
         => ((long)a.X.Raw * b.Y.Raw - (long)a.Y.Raw * b.X.Raw) >> 16;
+
+    // Rounded to nearest: a resting body moves well under one raw unit a substep, and a flooring
+    // product steps it a whole unit for any negative speed and none for a small positive one.
+    private static Fixed32 MulRound(Fixed32 a, Fixed32 b) => Fixed32.FromRaw((int)(((long)a.Raw * b.Raw + 0x8000) >> 16));
 
     private static ref SolverPoint PointAt(ref ContactConstraint c, int p)
     {
