@@ -2,6 +2,7 @@ using System.Numerics;
 using Lornera.Engine.Framework;
 using Lornera.Engine.Graphics;
 using Lornera.Engine.Platform;
+using Lornera.Tests.Assets;
 
 namespace Lornera.Tests.Framework;
 
@@ -28,6 +29,34 @@ public class UiTests
             label.Add<UiTextComponent>().Text = "PLAY";
             World.Events.Subscribe<UiClickEvent>(Clicks.Add);
         }
+    }
+
+    private sealed class BadgeApp : Application
+    {
+        protected override void OnStart()
+        {
+            var canvas = World.CreateEntity("Canvas");
+            canvas.Add<UiCanvasComponent>();
+            var badge = World.CreateEntity("Badge");
+            badge.SetParent(canvas);
+            badge.Add<UiRectTransformComponent>();
+            badge.Add<UiImageComponent>().TextureAsset = "ui/badge.png";
+        }
+    }
+
+    [Fact]
+    public void ImageDrawsItsAssetsTextureOnTheHud()
+    {
+        var device = new NullGraphicsDevice(800, 600);
+        var app = new BadgeApp { Device = device };
+        app.Start();
+        var render = app.WorldRender!;
+        render.ReadAssetBytes = a => a == "ui/badge.png" ? TestAssets.Png(2, 1, new byte[8]) : null!;
+        app.Frame(1 / 30.0);
+        var (texture, width, _) = render.GetSpriteTexture("ui/badge.png");               // cached by the draw
+        Assert.Equal(2, width);                                                          // the PNG, not the placeholder
+        Assert.Contains(Enumerable.Range(1, 1000), id =>                                 // bound for the HUD's draw
+            device.TryGetBindGroupDesc(new BindGroupId(id), out var group) && group.Entries.Any(e => e.Texture == texture));
     }
 
     [Fact]

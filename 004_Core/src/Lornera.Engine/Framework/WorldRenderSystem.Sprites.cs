@@ -130,7 +130,7 @@ public sealed partial class WorldRenderSystem
     /// The uploaded image of a sprite; a blank white 1×1 placeholder when it is missing or unreadable,
     /// kept for the asset like a loaded image so it is not read again every frame.
     /// </summary>
-    private (TextureId Texture, int Width, int Height) GetSpriteTexture(string asset)
+    internal (TextureId Texture, int Width, int Height) GetSpriteTexture(string asset)
     {
         if (asset.Length != 0 && _spriteTextures.TryGetValue(asset, out var cached)) return cached;
         if (asset.Length != 0)

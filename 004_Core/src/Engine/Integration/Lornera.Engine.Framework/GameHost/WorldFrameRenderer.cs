@@ -75,7 +75,7 @@ internal sealed class WorldFrameRenderer : IDisposable
         foreach (var command in hud.Commands)
         {
             if (command.IsText) DrawText(batch, command);
-            // An image's asset has no texture here: it is drawn as its tinted rectangle, a blank placeholder.
+            else if (command.IsImage) DrawImage(batch, command);
             else DrawRect(batch, command);
         }
         batch.End();
@@ -83,10 +83,37 @@ internal sealed class WorldFrameRenderer : IDisposable
     }
 
     private void DrawRect(SpriteBatcher batch, in HudCommand command)
+        => DrawQuad(batch, command, _white, new UiRect(command.X, command.Y, command.W, command.H), 0f, 0f, 1f, 1f);
+
+    /// <summary>The image's texture from the sprite cache, fitted centred when it keeps its aspect, in nine slices (borders in source pixels times BorderScale; none when zero).</summary>
+    private void DrawImage(SpriteBatcher batch, in HudCommand command)
     {
+        var (texture, width, height) = WorldRender.GetSpriteTexture(command.ImageAsset!);
         var rect = new UiRect(command.X, command.Y, command.W, command.H);
-        if (command.HasClip) rect = rect.Intersect(new UiRect(command.ClipX, command.ClipY, command.ClipW, command.ClipH));
-        if (rect.Width > 0f && rect.Height > 0f) batch.Draw(_white, rect.X, rect.Y, rect.Width, rect.Height, 0f, 0f, 1f, 1f, command.Color);
+        if (command.PreserveAspect)
+        {
+            float fit = MathF.Min(rect.Width / width, rect.Height / height);
+            rect = new UiRect(rect.X + (rect.Width - width * fit) * 0.5f, rect.Y + (rect.Height - height * fit) * 0.5f, width * fit, height * fit);
+        }
+        float s = command.BorderScale;
+        Span<float> xs = stackalloc float[] { rect.X, rect.X + command.BorderLeft * s, rect.Right - command.BorderRight * s, rect.Right };
+        Span<float> ys = stackalloc float[] { rect.Y, rect.Y + command.BorderTop * s, rect.Bottom - command.BorderBottom * s, rect.Bottom };
+        Span<float> us = stackalloc float[] { 0f, command.BorderLeft / width, 1f - command.BorderRight / width, 1f };
+        Span<float> vs = stackalloc float[] { 0f, command.BorderTop / height, 1f - command.BorderBottom / height, 1f };
+        for (int row = 0; row < 3; row++)
+            for (int column = 0; column < 3; column++)
+                DrawQuad(batch, command, texture, new UiRect(xs[column], ys[row], xs[column + 1] - xs[column], ys[row + 1] - ys[row]),
+                    us[column], vs[row], us[column + 1], vs[row + 1]);
+    }
+
+    /// <summary>The part of a texture between the UVs over <paramref name="rect"/>, tinted and cut to the command's clip (its UVs cut alike).</summary>
+    private static void DrawQuad(SpriteBatcher batch, in HudCommand command, TextureId texture, UiRect rect, float u0, float v0, float u1, float v1)
+    {
+        var shown = command.HasClip ? rect.Intersect(new UiRect(command.ClipX, command.ClipY, command.ClipW, command.ClipH)) : rect;
+        if (shown.Width <= 0f || shown.Height <= 0f) return;
+        float du = (u1 - u0) / rect.Width, dv = (v1 - v0) / rect.Height;
+        batch.Draw(texture, shown.X, shown.Y, shown.Width, shown.Height, u0 + (shown.X - rect.X) * du, v0 + (shown.Y - rect.Y) * dv,
+            u0 + (shown.Right - rect.X) * du, v0 + (shown.Bottom - rect.Y) * dv, command.Color);
     }
 
     /// <summary>Lines of the debug font, aligned in the command's rectangle (or at its point for a plain label).</summary>
