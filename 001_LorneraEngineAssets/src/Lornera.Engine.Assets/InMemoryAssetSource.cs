@@ -13,7 +13,7 @@ public sealed class InMemoryAssetSource : IAssetSource
 
     public ValueTask<byte[]> ReadBytesAsync(string address, CancellationToken ct = default)
         => _blobs.TryGetValue(address, out var b)
-            ? new ValueTask<byte[]>(b)
+            ? new ValueTask<byte[]>((byte[])b.Clone())
             : throw new FileNotFoundException("Asset not found: " + address);
 
     public ValueTask<bool> ExistsAsync(string address, CancellationToken ct = default)

@@ -61,6 +61,8 @@ public class AssetLoadingTests
 
         source.Add("tex/missing-handler", "x");
         Assert.Throws<InvalidOperationException>(() => registry.Load<string>(new AssetRef("tex/missing-handler")));
+        (await source.ReadBytesAsync("tex/missing-handler"))[0] = 0;
+        Assert.Equal((byte)'x', (await source.ReadBytesAsync("tex/missing-handler"))[0]);
     }
 
     [Fact]
