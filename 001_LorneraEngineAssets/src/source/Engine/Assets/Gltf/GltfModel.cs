@@ -199,10 +199,14 @@ public sealed class GltfModel : IResidentAsset
         // forest and emit parents first (Skeleton requires Parent(i) < i).
         var order = new List<int>(count);
         var visited = new bool[count];
+        var inProgress = new bool[count];
         void Visit(int node)
         {
             if (node < 0 || visited[node])
                 return;
+            if (inProgress[node])
+                throw new InvalidDataException("glTF node hierarchy contains a cycle.");
+            inProgress[node] = true;
             if (parent[node] >= 0 && !visited[parent[node]])
                 Visit(parent[node]);
             visited[node] = true;
