@@ -157,6 +157,7 @@ public class AudioMixerTests
         using (var writer = new Utf8JsonWriter(buffer)) SfxParameterSerializer.Write(writer, hit);
         var back = SfxParameterSerializer.Read(JsonDocument.Parse(buffer.ToArray()).RootElement, strict: true);
         Assert.Equal(SfxSynth.Render(hit).Samples, SfxSynth.Render(back).Samples);
+        Assert.Equal(hit.Seed, SfxParameterSerializer.Read(JsonDocument.Parse("{\"seed\":\"7\"}").RootElement, hit).Seed);
     }
 
     [Fact]

@@ -267,7 +267,7 @@ public static class SfxParameterSerializer
         }
         if (element.TryGetProperty("seed", out var seedElement))
         {
-            if (!seedElement.TryGetInt64(out var seed) || seed < 0)
+            if (seedElement.ValueKind != JsonValueKind.Number || !seedElement.TryGetInt64(out var seed) || seed < 0)
             {
                 if (strict) throw new InvalidOperationException("SFX seed must be a non-negative integer.");
             }
