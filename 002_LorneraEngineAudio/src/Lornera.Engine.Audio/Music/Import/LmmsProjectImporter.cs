@@ -136,7 +136,7 @@ public static class LmmsProjectImporter
         1 => Wave.Triangle,
         2 => Wave.Saw,
         3 => Wave.Square,
-        5 => Wave.Noise,
+        6 => Wave.Noise,
         _ => Wave.Off,
     };
 
