@@ -7,6 +7,7 @@ using Lornera.Engine.Audio;
 using Lornera.Engine.Audio.Music;
 using Lornera.Engine.Audio.Music.Effects;
 using Lornera.Engine.Audio.Music.Import;
+using Lornera.Engine.Audio.Music.Instruments;
 using static Lornera.Tests.Audio.AudioTestSignals;
 
 namespace Lornera.Tests.Audio;
@@ -121,6 +122,20 @@ public class MusicTests
         Run(2.5);                                                  // around a 2 s loop
         Assert.Equal(0.5, engine.State.PositionSeconds, 3);
         Assert.True(engine.State.Playing);
+    }
+
+    [Fact]
+    public void PolySynthStealsTheOldestOfEquallyLoudVoices()
+    {
+        var settings = InstrumentSettings.DefaultSynth();
+        settings.Voices = 2;
+        settings.Amp = new AdsrSettings(0, 0, 1, 0);
+        var synth = new PolySynth(settings);
+        for (int id = 1; id <= 4; id++) synth.NoteOn(id, 60 + id, 1, 0);
+        synth.NoteOff(3);
+        synth.NoteOff(4);
+        synth.Render(new float[64], 32, 48000);
+        Assert.False(synth.HasActiveVoices);
     }
 
     [Fact]

@@ -146,8 +146,8 @@ public sealed class PolySynth : IInstrument
         float best = float.MaxValue;
         foreach (var v in _voices)
         {
-            float score = v.Amp.Level * 1000f + (v.Amp.Active ? 0 : -1) - v.Age * 1e-6f;
-            if (score < best) { best = score; pick = v; }
+            float score = v.Amp.Level * 1000f + (v.Amp.Active ? 0 : -1);
+            if (score < best || (score == best && v.Age < pick.Age)) { best = score; pick = v; }
         }
         return pick;
     }
