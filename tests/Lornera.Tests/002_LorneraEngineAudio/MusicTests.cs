@@ -122,6 +122,17 @@ public class MusicTests
         Run(2.5);                                                  // around a 2 s loop
         Assert.Equal(0.5, engine.State.PositionSeconds, 3);
         Assert.True(engine.State.Playing);
+        engine.Play();                                             // restarts at the loop start
+        Assert.Equal(0, engine.State.PositionSeconds, 6);
+        engine.Seek(3);                                            // past the loop end
+        Run(1.5);
+        Assert.False(engine.State.Playing);
+        song.LoopEndBar = 2;
+        engine.SetSong(song);
+        engine.Play();
+        engine.Seek(5);                                            // past the loop end and the song end
+        Run(0.5);
+        Assert.False(engine.State.Playing);
     }
 
     [Fact]

@@ -108,7 +108,7 @@ public sealed class MusicEngine
         {
             if (_song is null) return;
             if (restart)
-                ResetPlaybackAt(Transport.LoopEnabled ? Transport.LoopStartTick : 0d, resetEffects: true);
+                SeekTicksCore(Transport.LoopEnabled ? Transport.LoopStartTick : 0d);
             Transport.PlayCore(false);
         }
     }
@@ -322,7 +322,7 @@ public sealed class MusicEngine
                     else
                         atLoop = segEnd >= Transport.LoopEndTick;
                 }
-                else if (!Transport.LoopEnabled && segEnd >= Transport.EndTick && tick < Transport.EndTick)
+                else if ((!Transport.LoopEnabled || tick >= Transport.LoopEndTick) && segEnd >= Transport.EndTick)
                     atEnd = true; // stop at song end
 
                 RenderSegment(stereo.Slice(outPos * 2, seg * 2), seg, tick, segEnd, anyTrackSolo, anyChanSolo);
