@@ -227,6 +227,7 @@ public class MusicTests
         Assert.Equal(440, MusicTheory.FrequencyOf(69), 9);
         Assert.Equal("C#4", MusicTheory.KeyToName(61));
         Assert.Equal(61, MusicTheory.NameToKey("Db4"));
+        Assert.Equal(63, MusicTheory.NameToKey("EB4"));
         Assert.Equal(60, MusicTheory.NameToKey("H2"));
         Span<int> chord = stackalloc int[4];
         Assert.True(MusicTheory.TryBuildRomanChord("minor", "V7", chord, out int count));

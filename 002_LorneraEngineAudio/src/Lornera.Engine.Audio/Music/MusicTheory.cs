@@ -37,7 +37,7 @@ public static class MusicTheory
         i++;
         while (i < s.Length && (s[i] == '#' || s[i] == 'b' || s[i] == 'B' || s[i] == '♯' || s[i] == '♭'))
         {
-            if (s[i] == '#' || s[i] == '♯') baseIndex++; else if (s[i] == 'b' || s[i] == '♭') baseIndex--;
+            if (s[i] == '#' || s[i] == '♯') baseIndex++; else if (s[i] == 'b' || s[i] == 'B' || s[i] == '♭') baseIndex--;
             i++;
         }
         if (!int.TryParse(s.Substring(i), NumberStyles.Integer, CultureInfo.InvariantCulture, out int octave))
