@@ -191,7 +191,7 @@ public sealed class AudioMixer
         double fraction = voice.StreamPhase;
         float gl = voice.GainL, gr = voice.GainR;
         int produced = 0;
-        Span<float> frame = stackalloc float[2];
+        Span<float> frame = stackalloc float[Math.Max(2, stream.Channels)];
 
         while (produced < frames)
         {
