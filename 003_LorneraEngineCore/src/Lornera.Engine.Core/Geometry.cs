@@ -53,6 +53,7 @@ public readonly struct Ray
             if (tMin > tMax) return false;
         }
 
+        if (tMax < 0f) return false;               // box lies entirely behind the origin
         t = tMin < 0f ? 0f : tMin;
         return true;
     }

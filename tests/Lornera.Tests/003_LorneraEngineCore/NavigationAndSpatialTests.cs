@@ -67,6 +67,7 @@ public class NavigationAndSpatialTests
         Assert.True(new Ray(new Vector3(0, 0, -5), Vector3.UnitZ).Intersects(box, out float t));
         Assert.Equal(4f, t, 4);
         Assert.False(new Ray(new Vector3(0, 5, -5), Vector3.UnitZ).Intersects(box, out _));
+        Assert.False(new Ray(new Vector3(0, 0, 5), Vector3.UnitZ).Intersects(box, out _));   // box behind the origin
 
         var trs = TransformUtil.Trs(new Vector3(1, 2, 3), Quaternion.Identity, new Vector3(2));
         Assert.Equal(new Vector3(3, 4, 5), TransformUtil.TransformPoint(trs, Vector3.One));
