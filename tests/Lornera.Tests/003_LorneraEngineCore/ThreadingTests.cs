@@ -50,6 +50,12 @@ public class ThreadingTests
         while (pipe.Completed < 50 && DateTime.UtcNow < deadline) Thread.Sleep(1);
         Assert.Equal(Enumerable.Range(0, 50).Where(n => n != 10), seen);
         Assert.Equal(1, errors);
+
+        var inline = new JobPipe { OnError = e => throw e };
+        inline.Submit(() => throw new Exception("boom"));
+        bool ran = false;
+        inline.Submit(() => ran = true);
+        Assert.True(ran);                                            // a throwing handler does not wedge the pipe
     }
 
     [Fact]

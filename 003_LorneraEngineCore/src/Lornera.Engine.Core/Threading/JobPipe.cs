@@ -59,7 +59,7 @@ public sealed class JobPipe
             while (_queue.TryDequeue(out var job))
             {
                 try { job(); }
-                catch (System.Exception e) { OnError?.Invoke(e); }
+                catch (System.Exception e) { try { OnError?.Invoke(e); } catch (System.Exception) { } }
                 Interlocked.Increment(ref _completed);
             }
 
