@@ -48,6 +48,14 @@ public class NavigationAndSpatialTests
         int x = 0, y = 0, steps = 0;
         while (field.TryGetDirection(x, y, out int dx, out int dy)) { x += dx; y += dy; steps++; }
         Assert.Equal((4, 0, 12), (x, y, steps));
+
+        var squeeze = new GridPathfinder(5, 5) { AllowDiagonal = true };
+        squeeze.SetBlocked(2, 1, true);
+        squeeze.SetBlocked(1, 2, true);
+        var diagonal = new FlowField(squeeze);
+        diagonal.Build(4, 4);
+        Assert.True(diagonal.TryGetDirection(1, 1, out int sx, out int sy));
+        Assert.NotEqual((1, 1), (sx, sy));                            // no step between the two blocked cells
     }
 
     [Fact]

@@ -89,6 +89,7 @@ namespace Lornera.Engine.Core
                 {
                     int nx = cx + DX[k], ny = cy + DY[k];
                     if (!_grid.InBounds(nx, ny)) continue;
+                    if (k >= 4 && _grid.IsBlocked(cx, ny) && _grid.IsBlocked(nx, cy)) continue;
                     int nd = _dist[ny * _w + nx];
                     if (nd < best) { best = nd; sbx = DX[k]; sby = DY[k]; }
                 }
