@@ -106,6 +106,18 @@ public class SceneSerializerTests : IDisposable
     }
 
     [Fact]
+    public void PrefabOverridesKeepAValueSetToNull()
+    {
+        var nulled = CratePrefab.Replace("\"Crate\"", "null").Replace("10", "null");   // a name and a component value
+        using var prefab = JsonDocument.Parse(CratePrefab);
+        using var instance = JsonDocument.Parse(nulled);
+
+        var stored = JsonNode.Parse(PrefabOverrides.Diff(prefab.RootElement, instance.RootElement).ToJsonString());
+
+        Assert.True(JsonNode.DeepEquals(JsonNode.Parse(nulled), PrefabOverrides.Merge(prefab.RootElement, stored)));
+    }
+
+    [Fact]
     public void PrefabOverridesDiffAndMergeAndTheRegistryResolvesVariants()
     {
         const string instanceJson = """

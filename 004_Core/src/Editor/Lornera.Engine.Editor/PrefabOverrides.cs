@@ -31,7 +31,7 @@ public static class PrefabOverrides {
                     if (key == "entity" && p.Name == "id") continue; // instance ids are not saved as overrides
                     if (b.TryGetProperty(p.Name, out JsonElement bv)) {
                         JsonNode? d = DiffValue(bv, p.Value, p.Name);
-                        if (d is not null) diff[p.Name] = d;
+                        if (d is not null || (p.Value.ValueKind == JsonValueKind.Null && bv.ValueKind != JsonValueKind.Null)) diff[p.Name] = d;
                     } else diff[p.Name] = Clone(p.Value);
                 }
                 return diff.Count > 0 ? diff : null;
@@ -79,7 +79,7 @@ public static class PrefabOverrides {
         if (b.ValueKind == JsonValueKind.Object && ov is JsonObject oo) {
             var result = (JsonObject)Clone(b);
             foreach (KeyValuePair<string, JsonNode?> kv in oo)
-                result[kv.Key] = b.TryGetProperty(kv.Key, out JsonElement bv) ? MergeValue(bv, kv.Value, kv.Key) : kv.Value?.DeepClone();
+                result[kv.Key] = kv.Value is not null && b.TryGetProperty(kv.Key, out JsonElement bv) ? MergeValue(bv, kv.Value, kv.Key) : kv.Value?.DeepClone();
             return result;
         }
         if (b.ValueKind == JsonValueKind.Array && ov is JsonArray oa) {
