@@ -158,12 +158,12 @@ public sealed class PrefabRegistry
         var seen = 0;
         foreach (var file in Directory.EnumerateFiles(AssetsDir, "*.*", options))
         {
-            if (++seen > MaxPrefabFiles) break;  // bounded; same cap as the registry scan
             var full = Path.GetFullPath(file);
             if (!IsInsideAssets(full)) continue;
             var ext = Path.GetExtension(file);
             if (!ext.Equals(SceneExtension, StringComparison.OrdinalIgnoreCase)
                 && !ext.Equals(Extension, StringComparison.OrdinalIgnoreCase)) continue;
+            if (++seen > MaxPrefabFiles) break;  // bounded; same cap as the registry scan
             try
             {
                 using var doc = SceneSerializer.ParseDocument(ReadBoundedText(file), "scene/prefab dependency");
@@ -191,10 +191,10 @@ public sealed class PrefabRegistry
     private static bool EntityReferencesKey(JsonElement entity, string key)
     {
         if (entity.ValueKind != JsonValueKind.Object) return false;
-        if (entity.TryGetProperty("prefab", out var prefab) && prefab.ValueKind == JsonValueKind.String)
-            return string.Equals(prefab.GetString(), key, StringComparison.OrdinalIgnoreCase);
-        if (entity.TryGetProperty(VariantKey, out var variantOf) && variantOf.ValueKind == JsonValueKind.String)
-            return string.Equals(variantOf.GetString(), key, StringComparison.OrdinalIgnoreCase);
+        if (entity.TryGetProperty("prefab", out var prefab) && prefab.ValueKind == JsonValueKind.String
+            && string.Equals(prefab.GetString(), key, StringComparison.OrdinalIgnoreCase)) return true;
+        if (entity.TryGetProperty(VariantKey, out var variantOf) && variantOf.ValueKind == JsonValueKind.String
+            && string.Equals(variantOf.GetString(), key, StringComparison.OrdinalIgnoreCase)) return true;
         if (entity.TryGetProperty("children", out var children) && children.ValueKind == JsonValueKind.Array)
             foreach (var child in children.EnumerateArray())
                 if (EntityReferencesKey(child, key)) return true;
