@@ -114,6 +114,18 @@ public class RenderTests
     }
 
     [Fact]
+    public void LoweringTheParticleCapBelowTheLiveCountKeepsTheCappedParticles()
+    {
+        var config = new ParticleEmitterConfig { EmissionRate = 100f, LifetimeMin = 10f, LifetimeMax = 10f };
+        var emitter = new ParticleEmitter(config);
+        var world = Matrix4x4.Identity;
+        for (int i = 0; i < 5; i++) emitter.Update(0.1f, ref world, playing: true);
+        config.MaxParticles = 10;
+        emitter.Update(0.1f, ref world, playing: true);
+        Assert.Equal(10, emitter.AliveCount);
+    }
+
+    [Fact]
     public void MeshAssetsLoadThroughTheAssetReaderAndFailuresDrawNothing()
     {
         byte[] bin = [.. TestAssets.Floats(0, 0, 0, 1, 0, 0, 0, 1, 0), 0, 0, 1, 0, 2, 0, 0, 0];

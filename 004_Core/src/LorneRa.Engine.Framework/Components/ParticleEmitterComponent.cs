@@ -126,6 +126,7 @@ public sealed class ParticleEmitter
         var config = Config;
         int capacity = Math.Max(0, config.MaxParticles);
         if (_particles.Length != capacity) Array.Resize(ref _particles, capacity);
+        AliveCount = Math.Min(AliveCount, capacity);
         count = Math.Min(count, capacity - AliveCount);
         for (int i = 0; i < count; i++) _particles[AliveCount++] = Spawn(config, in world);
     }
