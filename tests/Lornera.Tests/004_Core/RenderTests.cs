@@ -126,6 +126,17 @@ public class RenderTests
     }
 
     [Fact]
+    public void RemovingALayerBelowTheActiveOneKeepsItActive()
+    {
+        var map = new TileMapComponent();
+        map.AddLayer("Props");
+        map.ActiveLayer = map.AddLayer("Decals");
+        map.AddLayer("Roofs");
+        Assert.True(map.RemoveLayer(0));
+        Assert.Equal("Decals", map.GetLayer(map.ActiveLayer).Name);
+    }
+
+    [Fact]
     public void MeshAssetsLoadThroughTheAssetReaderAndFailuresDrawNothing()
     {
         byte[] bin = [.. TestAssets.Floats(0, 0, 0, 1, 0, 0, 0, 1, 0), 0, 0, 1, 0, 2, 0, 0, 0];

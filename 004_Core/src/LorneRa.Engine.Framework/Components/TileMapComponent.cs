@@ -176,7 +176,8 @@ public sealed class TileMapComponent : Component
     {
         if (_layers.Count <= 1 || (uint)index >= (uint)_layers.Count) return false;
         _layers.RemoveAt(index);
-        if (_active >= _layers.Count) _active = _layers.Count - 1;
+        if (index < _active) _active--;
+        else if (_active >= _layers.Count) _active = _layers.Count - 1;
         AdvanceRenderRevision();
         return true;
     }
