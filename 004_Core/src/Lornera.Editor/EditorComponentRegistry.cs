@@ -102,6 +102,18 @@ public sealed class EditorComponentRegistry
                 {
                     foreach (var f in refFields)
                     {
+                        if (f.Kind == FieldKind.List)
+                        {
+                            var la = f.List!;
+                            for (int i = 0, n = la.Count(c); i < n; i++)
+                            {
+                                var er = (EntityRef)la.GetAt(c, i);
+                                if (er.Id == System.Guid.Empty) continue;
+                                var m = map(er.Id);
+                                if (m != er.Id) la.SetAt(c, i, new EntityRef(m));
+                            }
+                            continue;
+                        }
                         var r = (EntityRef)f.Get(c);
                         if (r.Id == System.Guid.Empty) continue;
                         var mapped = map(r.Id);
@@ -120,6 +132,7 @@ public sealed class EditorComponentRegistry
         foreach (var f in fields)
         {
             if (f.Kind == FieldKind.EntityRef) into.Add(f);
+            else if (f.Kind == FieldKind.List && f.List is { ElementKind: FieldKind.EntityRef }) into.Add(f);
             else if (f.Kind == FieldKind.Struct && f.Struct is { } s) CollectEntityRefFields(s.Fields, into);
         }
     }
