@@ -137,7 +137,7 @@ public static class SceneSerializer
         registry ??= new ComponentSerializerRegistry();
         using var doc = ParseDocument(json, "scene");
         var root = doc.RootElement;
-        ValidateSceneDocument(root);
+        ValidateSceneDocument(root, instancesReadAsEntities: resolvePrefab == null);
         var sceneVersion = root.TryGetProperty("version", out var vProp) ? vProp.GetInt32() : 0;
         if (parentRoot == null && root.TryGetProperty("name", out var nameProp))
             world.Name = nameProp.GetString() ?? world.Name;
@@ -214,14 +214,19 @@ public static class SceneSerializer
         ArgumentNullException.ThrowIfNull(world);
         ArgumentNullException.ThrowIfNull(registry);
         using var doc = ParseDocument(json, "prefab");
-        ValidateEntityDocument(doc.RootElement);
+        ValidateEntityDocument(doc.RootElement, instancesReadAsEntities: resolvePrefab == null);
         var salt = instanceSalt != default ? instanceSalt : Guid.NewGuid();
         var ownsRemap = idRemap == null;
         idRemap ??= new Dictionary<Guid, Guid>();
         remapTargets ??= new List<Entity>();
         var entity = ReadEntity(doc.RootElement, world, parent, registry, CurrentVersion, adoptIds: false,
                                 resolvePrefab, onInstance, onMissing, salt, depth, idRemap, remapTargets);
-        if (!PrefabInstance.IsInstance(doc.RootElement)) entity.SetId(salt);
+        if (!PrefabInstance.IsInstance(doc.RootElement))
+        {
+            entity.SetId(salt);
+            if (doc.RootElement.TryGetProperty("id", out var rootIdProp) && Guid.TryParse(rootIdProp.GetString(), out var rootRecId))
+                idRemap[rootRecId] = salt;
+        }
         if (ownsRemap) RemapEntityRefs(remapTargets, registry, idRemap);
         return entity;
     }
@@ -287,14 +292,16 @@ public static class SceneSerializer
     private static InvalidDataException FileChanged(string kind) =>
         new($"{kind} asset changed while it was being read.");
 
-    internal static void ValidateEntityDocument(JsonElement root)
+    /// <param name="instancesReadAsEntities">True when the document is loaded without a prefab resolver, so
+    /// prefab-instance records are read as plain entities and their entity fields and children are validated too.</param>
+    internal static void ValidateEntityDocument(JsonElement root, bool instancesReadAsEntities = false)
     {
         ValidateUniqueProperties(root);
-        var state = new ValidationState(allowDuplicateInstanceIds: true);
+        var state = new ValidationState(allowDuplicateInstanceIds: true, instancesReadAsEntities);
         ValidateEntityShape(root, 0, state);
     }
 
-    private static void ValidateSceneDocument(JsonElement root)
+    private static void ValidateSceneDocument(JsonElement root, bool instancesReadAsEntities)
     {
         ValidateUniqueProperties(root);
         if (root.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Scene root must be an object.");
@@ -304,7 +311,7 @@ public static class SceneSerializer
         if (root.TryGetProperty("name", out var name)) ValidateBoundedString(name, "Scene name");
         if (!root.TryGetProperty("entities", out var entities)) return;
         if (entities.ValueKind != JsonValueKind.Array) throw new InvalidDataException("Scene entities must be an array.");
-        var state = new ValidationState(allowDuplicateInstanceIds: false);
+        var state = new ValidationState(allowDuplicateInstanceIds: false, instancesReadAsEntities);
         foreach (var entity in entities.EnumerateArray()) ValidateEntityShape(entity, 0, state);
     }
 
@@ -314,16 +321,18 @@ public static class SceneSerializer
         if (depth > MaxHierarchyDepth) throw new InvalidDataException($"Scene hierarchy exceeds the depth limit {MaxHierarchyDepth}.");
         if (++state.Entities > MaxEntities) throw new InvalidDataException($"Scene/prefab exceeds the {MaxEntities}-entity limit.");
 
-        if (entity.TryGetProperty("prefab", out var prefab))
+        var isInstanceRecord = entity.TryGetProperty("prefab", out var prefab);
+        if (isInstanceRecord)
         {
             ValidateBoundedString(prefab, "Prefab key");
             ValidatePersistedId(entity, state, isInstanceRecord: true);
             if (entity.TryGetProperty("overrides", out var overrides) && overrides.ValueKind != JsonValueKind.Object)
                 throw new InvalidDataException("Prefab overrides must be an object.");
-            return;
+            // With a resolver the record expands to its prefab and nothing else of it is read.
+            if (!state.InstancesReadAsEntities) return;
         }
         if (entity.TryGetProperty("name", out var name)) ValidateBoundedString(name, "Entity name");
-        ValidatePersistedId(entity, state, isInstanceRecord: false);
+        if (!isInstanceRecord) ValidatePersistedId(entity, state, isInstanceRecord: false);
         if (entity.TryGetProperty("enabled", out var enabled)
             && enabled.ValueKind is not JsonValueKind.True and not JsonValueKind.False)
             throw new InvalidDataException("Entity enabled must be a boolean.");
@@ -567,12 +576,13 @@ public static class SceneSerializer
     }
 
     /// <summary>Resource/cardinality state threaded through one untrusted document before semantic deserialization.</summary>
-    private sealed class ValidationState(bool allowDuplicateInstanceIds)
+    private sealed class ValidationState(bool allowDuplicateInstanceIds, bool instancesReadAsEntities)
     {
         public int Entities;
         public int Components;
 
         public bool AllowDuplicateInstanceIds { get; } = allowDuplicateInstanceIds;
+        public bool InstancesReadAsEntities { get; } = instancesReadAsEntities;
         public readonly HashSet<Guid> PersistedIds = [];
     }
 }

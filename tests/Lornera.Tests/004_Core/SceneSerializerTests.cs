@@ -105,6 +105,25 @@ public class SceneSerializerTests : IDisposable
             new World(), registry));
     }
 
+    sealed class LinksComponent : Component { public List<EntityRef> Targets = []; }
+
+    [Fact]
+    public void InstantiatingAPrefabRemapsListReferencesToItsRootAndChildren()
+    {
+        var editor = new EditorComponentRegistry();
+        editor.Register<LinksComponent>("Links").List<EntityRef>("Targets", c => c.Targets, FieldKind.EntityRef);
+        const string pair = """
+            { "name": "Pair", "id": "11111111-1111-1111-1111-111111111111", "children": [ { "name": "Child", "id": "22222222-2222-2222-2222-222222222222",
+              "components": [ { "type": "Links", "data": { "Targets": ["11111111-1111-1111-1111-111111111111", "22222222-2222-2222-2222-222222222222"] } } ] } ] }
+            """;
+        var world = new World();
+
+        var root = SceneSerializer.InstantiateEntity(pair, world, world.CreateEntity("Holder"), editor.ToSerializerRegistry());
+
+        var child = Assert.Single(root.Children);
+        Assert.Equal([root.Id, child.Id], child.Get<LinksComponent>()!.Targets.Select(t => t.Id));
+    }
+
     [Fact]
     public void PrefabOverridesKeepAValueSetToNull()
     {
