@@ -1478,6 +1478,7 @@ internal sealed class UiRuntime
         float nextY = scroll.Vertical ? Math.Clamp(oldY - screenDelta.Y / scale, 0f, maxY) : oldY;
         if (nextX == oldX && nextY == oldY)
         {
+            scroll.Velocity = Vector2.Zero;
             return false;
         }
         scroll.ScrollX = nextX;

@@ -44,6 +44,41 @@ public class UiTests
         }
     }
 
+    private sealed class ListApp : Application
+    {
+        public UiScrollViewComponent? List;
+
+        protected override void OnStart()
+        {
+            var canvas = World.CreateEntity("Canvas");
+            canvas.Add<UiCanvasComponent>();
+            var list = World.CreateEntity("List");
+            list.SetParent(canvas);
+            list.Add<UiRectTransformComponent>();
+            List = list.Add<UiScrollViewComponent>();
+            List.ContentHeight = 2000;
+        }
+    }
+
+    [Fact]
+    public void ADragHeldStillBeforeReleaseDoesNotFling()
+    {
+        var app = new ListApp { Device = new NullGraphicsDevice(800, 600) };
+        app.Frame(1 / 30.0);
+        app.Input.SetPointer(new Vector2(400, 300));
+        app.Input.SetButton(PointerButton.Left, true);
+        foreach (var y in new[] { 300, 250, 200, 200, 200 })
+        {
+            app.Input.SetPointer(new Vector2(400, y));
+            app.Frame(1 / 30.0);
+        }
+        app.Input.SetButton(PointerButton.Left, false);
+        app.Frame(1 / 30.0);
+        app.Frame(1 / 30.0);
+
+        Assert.Equal(100, app.List!.ScrollY);
+    }
+
     [Fact]
     public void ImageDrawsItsAssetsTextureOnTheHud()
     {
