@@ -95,6 +95,7 @@ public class FrameRecordingTests
         Assert.Equal(new[] { CommandOpcode.BeginComputePass, CommandOpcode.DispatchWorkgroups, CommandOpcode.EndComputePass,
             CommandOpcode.BeginRenderPass, CommandOpcode.Draw, CommandOpcode.EndRenderPass }, ops);
         Assert.True(reader.AtEnd);
+        Assert.Equal(merged, CommandStreamMerger.Merge(new[] { a, new FrameRecorder(), b }));   // a never-reset recorder adds nothing
     }
 
     [Fact]

@@ -32,6 +32,7 @@ namespace Lornera.Engine.Graphics
             {
                 var src = r.CommandBuffer;
                 int len = CommandLength(src);
+                if (len == 0) continue;
                 src.Slice(HeaderBytes, len).CopyTo(merged.AsSpan(o));
                 o += len;
             }
