@@ -903,16 +903,17 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
 
                     WGPURenderPassDepthStencilAttachment ds = default;
                     nint dsPtr = IntPtr.Zero;
-                    if (clearDepth != 0 && dsTarget != 0 && _textureViews.TryGetValue(dsTarget, out nint dv) && dv != IntPtr.Zero)
+                    if (dsTarget != 0 && _textureViews.TryGetValue(dsTarget, out nint dv) && dv != IntPtr.Zero)
                     {
                         bool hasStencil = _textureFormats.TryGetValue(dsTarget, out var fmt) && HasStencil(fmt);
+                        int depthLoad = clearDepth != 0 ? WGPULoadOp.Clear : WGPULoadOp.Load;
                         ds = new WGPURenderPassDepthStencilAttachment
                         {
                             view = dv,
-                            depthLoadOp = WGPULoadOp.Clear,
+                            depthLoadOp = depthLoad,
                             depthStoreOp = WGPUStoreOp.Store,
                             depthClearValue = clearDepthValue,
-                            stencilLoadOp = hasStencil ? WGPULoadOp.Clear : WGPULoadOp.Undefined,
+                            stencilLoadOp = hasStencil ? depthLoad : WGPULoadOp.Undefined,
                             stencilStoreOp = hasStencil ? WGPUStoreOp.Store : WGPUStoreOp.Undefined
                         };
                         dsPtr = (IntPtr)(&ds);
@@ -974,16 +975,17 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
                     float clearDepthValue = reader.ReadF32();
                     WGPURenderPassDepthStencilAttachment ds = default;
                     nint dsPtr = IntPtr.Zero;
-                    if (clearDepth != 0 && dsTarget != 0 && _textureViews.TryGetValue(dsTarget, out nint dv) && dv != IntPtr.Zero)
+                    if (dsTarget != 0 && _textureViews.TryGetValue(dsTarget, out nint dv) && dv != IntPtr.Zero)
                     {
                         bool hasStencil = _textureFormats.TryGetValue(dsTarget, out var fmt) && HasStencil(fmt);
+                        int depthLoad = clearDepth != 0 ? WGPULoadOp.Clear : WGPULoadOp.Load;
                         ds = new WGPURenderPassDepthStencilAttachment
                         {
                             view = dv,
-                            depthLoadOp = WGPULoadOp.Clear,
+                            depthLoadOp = depthLoad,
                             depthStoreOp = WGPUStoreOp.Store,
                             depthClearValue = clearDepthValue,
-                            stencilLoadOp = hasStencil ? WGPULoadOp.Clear : WGPULoadOp.Undefined,
+                            stencilLoadOp = hasStencil ? depthLoad : WGPULoadOp.Undefined,
                             stencilStoreOp = hasStencil ? WGPUStoreOp.Store : WGPUStoreOp.Undefined
                         };
                         dsPtr = (IntPtr)(&ds);
