@@ -200,6 +200,15 @@ public class PhysicsWorld2DTests
     }
 
     [Fact]
+    public void SweptCircleFarFromItsTargetFindsTheImpact()
+    {
+        Assert.True(Ccd2D.SweptCircleVsCircle(V(-400, 0), V(100, 0), F(0.5), V(0, 0), F(0.5), out Fixed32 toi));
+        Assert.InRange(toi.ToFloat(), 0.795f, 0.8f); // 399 of 500 units
+        Assert.True(Ccd2D.SweptCircleVsCircle(V(-300, 0), V(50, 0), F(0.5), V(0, 0), F(0.5), out toi));
+        Assert.InRange(toi.ToFloat(), 0.85f, 0.857f); // 299 of 350 units
+    }
+
+    [Fact]
     public void TwoIdenticalRunsHashEquallyAndRestoreReplaysExactly()
     {
         PhysicsWorld2D Build()

@@ -1,3 +1,4 @@
+using System;
 using Lornera.Engine.Core;
 
 namespace Lornera.Engine.Physics.Physics2D;
@@ -195,5 +196,8 @@ public static class Ccd2D
 		=> (ax * bx >> 16) + (ay * by >> 16);
 
 	private static long Mul(long a, long b)
-		=> a * b >> 16;
+	{
+		long high = Math.BigMul(a, b, out long low);
+		return (high << 48) | (long)((ulong)low >> 16);
+	}
 }

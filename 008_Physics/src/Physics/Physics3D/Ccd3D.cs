@@ -250,7 +250,8 @@ namespace Lornera.Engine.Physics.Physics3D
 
         private static long Mul(long a, long b)
         {
-            return a * b >> 16;
+            long high = Math.BigMul(a, b, out long low);
+            return (high << 48) | (long)((ulong)low >> 16);
         }
 
         private interface IDistanceSquared
