@@ -209,6 +209,25 @@ public class PhysicsWorld2DTests
     }
 
     [Fact]
+    public void CapsuleSunkDeepIntoAFloorIsPushedBackOnTop()
+    {
+        var world = new PhysicsWorld2D();
+        world.CreateBody(BodyDef2D.BoxShape(V(0, -1), V(5, 1), BodyType2D.Static));
+        var capsule = world.CreateBody(BodyDef2D.Capsule(V(0, -0.6), V(-0.5, 0), V(0.5, 0), F(0.25)));
+
+        Run(world, 120);
+
+        Assert.InRange(world.GetPosition(capsule).Y.ToFloat(), 0.2f, 0.26f);
+
+        // A long capsule lying across a diamond's tip goes out along its own normal, not a slanted face.
+        var tip = new PhysicsWorld2D { Gravity = FixVec2.Zero };
+        tip.CreateBody(BodyDef2D.ConvexPolygon(V(0, 0), new[] { V(0, 1), V(-1, 0), V(0, -1), V(1, 0) }, BodyType2D.Static));
+        tip.CreateBody(BodyDef2D.Capsule(V(0, 0.9), V(-5, 0), V(5, 0), F(0.1)));
+        tip.Step(Dt);
+        Assert.Equal(1f, Assert.Single(tip.DrainContacts()).Normal.Y.ToFloat(), 0.001f);
+    }
+
+    [Fact]
     public void TwoIdenticalRunsHashEquallyAndRestoreReplaysExactly()
     {
         PhysicsWorld2D Build()

@@ -296,12 +296,50 @@ internal static class Collide2D {
         int vc = poly.Verts.Length;
         long dist = long.MaxValue;
         FixVec2 ca = a1, cb = a1;
+        // Separating axes: the polygon's edge normals and the core segment's normal.
+        Fixed32 bestSep = Fixed32.MinValue;
+        FixVec2 bestN = new(Fixed32.Zero, Fixed32.One);
+        FixVec2 bestPoint = a1;
         for (int i = 0; i < vc; i++) {
             FixVec2 v1 = xf.Apply(poly.Verts[i]);
             FixVec2 v2 = xf.Apply(poly.Verts[(i + 1) % vc]);
             ClosestBetweenSegments(a1, a2, v1, v2, out FixVec2 c1, out FixVec2 c2);
             long d = FixMath.DistanceSquaredRaw(c1, c2);
             if (d < dist) { dist = d; ca = c1; cb = c2; }
+            FixVec2 en = xf.Rotate(poly.Normals[i]);
+            Fixed32 s1 = en.Dot(a1 - v1);
+            Fixed32 s2 = en.Dot(a2 - v1);
+            Fixed32 sMin = s1 < s2 ? s1 : s2;
+            if (sMin > bestSep) {
+                bestSep = sMin;
+                bestN = en;
+                bestPoint = (s1 < s2 ? a1 : a2) - en * sMin;
+            }
+        }
+        if (RayCast2D.TryNormalizeDirection(new FixVec2(a1.Y - a2.Y, a2.X - a1.X), out FixVec2 su)) {
+            Fixed32 k = su.Dot(a1);
+            Fixed32 pMin = Fixed32.MaxValue, pMax = Fixed32.MinValue;
+            FixVec2 vMin = a1, vMax = a1;
+            for (int i = 0; i < vc; i++) {
+                FixVec2 w = xf.Apply(poly.Verts[i]);
+                Fixed32 p = su.Dot(w);
+                if (p < pMin) { pMin = p; vMin = w; }
+                if (p > pMax) { pMax = p; vMax = w; }
+            }
+            // Polygon on the -su side of the segment's line: pushed apart along +su.
+            Fixed32 below = k - pMax;
+            if (below > bestSep) { bestSep = below; bestN = su; bestPoint = vMax; }
+            // Polygon on the +su side: pushed apart along -su.
+            Fixed32 above = pMin - k;
+            if (above > bestSep) { bestSep = above; bestN = -su; bestPoint = vMin; }
+        }
+        if (bestSep.Raw <= 0 || dist == 0) {
+            FixVec2 fn = CanonicalizeNormal(bestN);
+            m.Normal = flip ? fn : -fn;
+            m.Count = 1;
+            m.P0.Position = bestPoint;
+            m.P0.Separation = bestSep - ra;
+            return true;
         }
         if (dist > SquareRaw(ra.Raw)) return false;
         Fixed32 dist32 = Fixed32.FromRaw(unchecked((int)FixMath.SqrtRawQ16(dist)));
