@@ -350,5 +350,5 @@ public sealed class DynamicTree3D
     }
 
     public int Height => _root == Null ? 0 : _nodes[_root].Height;
-    public int ProxyCount => _nodeCount;
+    public int ProxyCount => _root == Null ? 0 : (_nodeCount + 1) / 2;
 }
