@@ -169,6 +169,33 @@ public class PhysicsWorld3DTests
     }
 
     [Fact]
+    public void SphereQueryAndBulletsSeeCapsuleCapsAndOffCentreHulls()
+    {
+        var world = new PhysicsWorld3D { Gravity = FixVec3.Zero };
+        BodyId3D capsule = world.CreateBody(BodyDef3D.Capsule(V(5, 0, 0), F(0.5), F(0.5), BodyType3D.Static));
+        var slab = new FixVec3[8];
+        for (int i = 0; i < 8; i++)
+            slab[i] = V((i & 1) != 0 ? 2.2 : 2, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1);
+        BodyId3D hull = world.CreateBody(BodyDef3D.Convex(slab, V(0, 0, 5), BodyType3D.Static));
+
+        var found = new List<BodyId3D>();
+        world.OverlapSphere(V(5, 1.3, 0), F(0.4), found); // touches the capsule's top cap
+        Assert.Equal(new[] { capsule }, found);
+        found.Clear();
+        world.OverlapSphere(V(5.7, 0.7, 0.7), F(0.4), found); // beside the cap, clear of the capsule
+        Assert.Empty(found);
+        world.OverlapSphere(V(2.5, 0, 5), F(0.4), found); // the hull spans x 2..2.2 beside its origin
+        Assert.Equal(new[] { hull }, found);
+
+        BodyDef3D shot = BodyDef3D.Sphere(V(0, 0.8, 0), F(0.1));
+        shot.LinearVelocity = V(600, 0, 0);
+        shot.Bullet = true;
+        BodyId3D bullet = world.CreateBody(shot);
+        world.Step(Dt);
+        Assert.InRange(world.GetPosition(bullet).X.ToFloat(), 4.4f, 4.7f);
+    }
+
+    [Fact]
     public void FiltersLetBodiesPassAndSensorsReportWithoutPushing()
     {
         var world = new PhysicsWorld3D();

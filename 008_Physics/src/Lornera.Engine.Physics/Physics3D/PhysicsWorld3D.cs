@@ -2588,8 +2588,12 @@ namespace Lornera.Engine.Physics.Physics3D
                 bool hit = _shape[i] == ShapeType3D.Sphere
                     ? CollideSphereSphere(center, radius, _pos[i], _radius[i],
                           out _, out _, out _)
-                    : CollideSphereBox(center, radius, _pos[i], _half[i], _orient[i],
-                          out _, out _, out _);
+                    : _shape[i] == ShapeType3D.Box
+                        ? CollideSphereBox(center, radius, _pos[i], _half[i], _orient[i],
+                              out _, out _, out _)
+                        : Gjk3D.Intersect(
+                              new BodySupport3D(new SphereSupport3D(center, radius)),
+                              SupportFor(i), 32);
                 if (hit) results.Add(Handle(i));
             }
         }
@@ -3326,14 +3330,30 @@ namespace Lornera.Engine.Physics.Physics3D
                 {
                     hit = Ccd3D.SweptSphereVsSphere(from, to, r, _pos[i], _radius[i], out toi);
                 }
+                else if (_shape[i] == ShapeType3D.Capsule)
+                {
+                    CapsuleSegment(i, out FixVec3 c0, out FixVec3 c1);
+                    hit = Ccd3D.SweptSphereVsCapsule(from, to, r, c0, c1, _radius[i], out toi);
+                }
                 else
                 {
-                    // Sweep into the box's local frame so the slab test runs against an
-                    // axis-aligned box there.
+                    // Sweep into the collider's local frame so the slab test runs against
+                    // an axis-aligned box enclosing its shape there.
                     FixQuat invq = new FixQuat(-_orient[i].X, -_orient[i].Y, -_orient[i].Z, _orient[i].W);
                     FixVec3 lf = invq.Rotate(from - _pos[i]);
                     FixVec3 lt = invq.Rotate(to - _pos[i]);
-                    hit = Ccd3D.SweptSphereVsAabb(lf, lt, r, -_half[i], _half[i], out toi);
+                    FixVec3 lmin = -_half[i], lmax = _half[i];
+                    if (_shape[i] == ShapeType3D.Convex)
+                    {
+                        FixVec3[] hv = _hulls[_radius[i].Raw].Vertices;
+                        lmin = hv[0]; lmax = hv[0];
+                        for (int k = 1; k < hv.Length; k++)
+                        {
+                            lmin = new FixVec3(Fixed32.Min(lmin.X, hv[k].X), Fixed32.Min(lmin.Y, hv[k].Y), Fixed32.Min(lmin.Z, hv[k].Z));
+                            lmax = new FixVec3(Fixed32.Max(lmax.X, hv[k].X), Fixed32.Max(lmax.Y, hv[k].Y), Fixed32.Max(lmax.Z, hv[k].Z));
+                        }
+                    }
+                    hit = Ccd3D.SweptSphereVsAabb(lf, lt, r, lmin, lmax, out toi);
                 }
                 if (hit && toi.Raw < earliest.Raw) { earliest = toi; hitAny = true; }
             }
