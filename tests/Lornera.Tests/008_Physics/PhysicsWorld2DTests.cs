@@ -193,6 +193,11 @@ public class PhysicsWorld2DTests
         for (int i = 0; i < 180; i++) character.Step(new CharacterInput2D { Move = Fixed32.One }, Dt);
         Assert.True(character.Grounded);
         Assert.InRange(character.Position.X.ToFloat(), 9.59f, 9.61f);
+        for (int i = 0; i < 2; i++)
+        {
+            character.Step(new CharacterInput2D { Move = Fixed32.One }, Dt);
+            Assert.InRange(character.Position.Y.ToFloat(), 0.79f, 0.81f); // the wall is too tall to step onto
+        }
 
         character.Step(new CharacterInput2D { Jump = true }, Dt);
         Assert.False(character.Grounded);

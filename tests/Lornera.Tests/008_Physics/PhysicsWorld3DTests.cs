@@ -240,6 +240,14 @@ public class PhysicsWorld3DTests
 
         character.Load(landed);
         Assert.Equal(landed.Position, character.Position);
+
+        world.CreateBody(BodyDef3D.BoxShape(V(3, 2, 0), V(0.5, 2, 2), BodyType3D.Static));
+        for (int i = 0; i < 30; i++) character.Step(walk, Dt);
+        for (int i = 0; i < 2; i++)
+        {
+            character.Step(walk, Dt);
+            Assert.InRange(character.Position.Y.ToFloat(), 0.95f, 1.05f); // the wall is too tall to step onto
+        }
     }
 
     [Fact]

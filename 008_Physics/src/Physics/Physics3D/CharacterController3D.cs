@@ -84,6 +84,7 @@ namespace Lornera.Engine.Physics.Physics3D
 
             // Depenetration: push out of contacts before velocity cancellation / contact flags.
             bool sawBlocker = false;
+            FixVec3 blockNormal = FixVec3.Zero;
             for (int iter = 0; iter < DepenetrationIterations; iter++)
             {
                 FixVec3 ep0 = new FixVec3(Position.X, Position.Y - _halfCore, Position.Z);
@@ -113,6 +114,7 @@ namespace Lornera.Engine.Physics.Physics3D
                     else if (Fixed32.Abs(normal.Y) < Fixed32.Half)
                     {
                         sawBlocker = true;
+                        blockNormal = normal;
                     }
                 }
                 if (!moved) break;
@@ -120,7 +122,7 @@ namespace Lornera.Engine.Physics.Physics3D
 
             if (sawBlocker && Grounded)
             {
-                TryStepUp();
+                TryStepUp(blockNormal);
             }
             // Downward ground snap: a body that has just left the ground this step
             // (previously grounded, now ungrounded, not jumping, moving down or at zero vertical speed)
@@ -164,11 +166,12 @@ namespace Lornera.Engine.Physics.Physics3D
             }
         }
 
-        private void TryStepUp()
+        private void TryStepUp(FixVec3 blockNormal)
         {
             // Raise the capsule by the step height and re-query contacts. If still overlapped, revert.
             FixVec3 saved = Position;
-            Position = new FixVec3(Position.X, Position.Y + StepHeight, Position.Z);
+            Position = new FixVec3(Position.X - blockNormal.X * StepHeight, Position.Y + StepHeight,
+                Position.Z - blockNormal.Z * StepHeight);
             FixVec3 ep0 = new FixVec3(Position.X, Position.Y - _halfCore, Position.Z);
             FixVec3 ep1 = new FixVec3(Position.X, Position.Y + _halfCore, Position.Z);
             _world.CollectCapsuleContacts(ep0, ep1, _radius, _contacts);
@@ -180,6 +183,14 @@ namespace Lornera.Engine.Physics.Physics3D
                     Position = saved; // revert
                     return;
                 }
+            }
+            Position = new FixVec3(Position.X, Position.Y - StepHeight, Position.Z);
+            ep0 = new FixVec3(Position.X, Position.Y - _halfCore, Position.Z);
+            ep1 = new FixVec3(Position.X, Position.Y + _halfCore, Position.Z);
+            _world.CollectCapsuleContacts(ep0, ep1, _radius, _contacts);
+            for (int i = 0; i < _contacts.Count; i++)
+            {
+                if (_contacts[i].depth.Raw > 0) Position = Position + _contacts[i].normal * _contacts[i].depth;
             }
         }
     }

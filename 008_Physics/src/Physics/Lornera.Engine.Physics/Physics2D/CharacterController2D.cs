@@ -135,7 +135,7 @@ public sealed class CharacterController2D
     private void TryStepUp(FixVec2 blockNormal)
     {
         var saved = Position;
-        Position = new FixVec2(Position.X, Position.Y + StepHeight);
+        Position = new FixVec2(Position.X - blockNormal.X * StepHeight, Position.Y + StepHeight);
         var t = new Transform2D(Position, Fixed32.Zero);
         _world.CollectShapeContacts(_shape, t, _contacts);
         var clear = true;
@@ -144,6 +144,13 @@ public sealed class CharacterController2D
             if (d.Raw > 0) { clear = false; break; }
         }
         if (!clear) { Position = saved; return; }
+        Position = new FixVec2(Position.X, Position.Y - StepHeight);
+        t = new Transform2D(Position, Fixed32.Zero);
+        _world.CollectShapeContacts(_shape, t, _contacts);
+        foreach (var (n, d) in _contacts)
+        {
+            if (d.Raw > 0) Position += -n * d;
+        }
     }
 
     /// <summary>Saved movement state.</summary>
