@@ -196,6 +196,20 @@ public class PhysicsWorld3DTests
     }
 
     [Fact]
+    public void GjkCountsTouchingAsOverlapButResolvesNoPenetrationForIt()
+    {
+        var box = BoxSupport3D.Aabb(FixVec3.Zero, V(1, 1, 1));
+        foreach (FixVec3 at in new[] { V(2, 0, 0), V(-2, 0, 0), V(0, 2, 0) })
+        {
+            var other = BoxSupport3D.Aabb(at, V(1, 1, 1));
+            Assert.True(Gjk3D.Intersect(box, other));
+            bool resolved = Gjk3D.TryPenetration(box, other, out FixVec3 normal, out _);
+            Assert.True(!resolved || normal.LengthSquared.ToFloat() > 0.98f);
+        }
+        Assert.False(Gjk3D.Intersect(box, BoxSupport3D.Aabb(V(2.1, 0, 0), V(1, 1, 1))));
+    }
+
+    [Fact]
     public void FiltersLetBodiesPassAndSensorsReportWithoutPushing()
     {
         var world = new PhysicsWorld3D();

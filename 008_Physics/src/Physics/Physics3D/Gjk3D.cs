@@ -48,7 +48,7 @@ namespace Lornera.Engine.Physics.Physics3D
         {
             Span<FixVec3> simplex = stackalloc FixVec3[4];
             simplex.Clear();
-            return RunGjk(ref a, ref b, maxIterations, simplex);
+            return RunGjk(ref a, ref b, maxIterations, simplex, out _);
         }
 
         private static bool TryPenetrationCore<TA, TB>(TA a, TB b, out FixVec3 normal, out Fixed32 depth, int maxIterations)
@@ -68,12 +68,12 @@ namespace Lornera.Engine.Physics.Physics3D
             Span<FixVec3> simplex = stackalloc FixVec3[4];
             simplex.Clear();
 
-            if (!RunGjk(ref a, ref b, 32, simplex))
+            if (!RunGjk(ref a, ref b, 32, simplex, out int count))
             {
                 return GjkPenetrationStatus3D.Separated;
             }
 
-            if (!Epa(ref a, ref b, simplex, maxIterations, out normal, out depth))
+            if (count < 4 || !Epa(ref a, ref b, simplex, maxIterations, out normal, out depth))
             {
                 return GjkPenetrationStatus3D.OverlapUnresolved;
             }
@@ -112,10 +112,11 @@ namespace Lornera.Engine.Physics.Physics3D
             return true;
         }
 
-        private static bool RunGjk<TA, TB>(ref TA a, ref TB b, int maxIterations, Span<FixVec3> simplex)
+        private static bool RunGjk<TA, TB>(ref TA a, ref TB b, int maxIterations, Span<FixVec3> simplex, out int count)
             where TA : ISupport3D
             where TB : ISupport3D
         {
+            count = 0;
             if (!TryMinkowskiSupport(ref a, ref b, new FixVec3(Fixed32.One, Fixed32.Zero, Fixed32.Zero), out simplex[0]))
             {
                 return false;
@@ -131,7 +132,7 @@ namespace Lornera.Engine.Physics.Physics3D
                 direction = new FixVec3(Fixed32.One, Fixed32.Zero, Fixed32.Zero);
             }
 
-            int count = 1;
+            count = 1;
             for (int iter = 0; iter < maxIterations; iter++)
             {
                 if (!TryMinkowskiSupport(ref a, ref b, direction, out var point))
