@@ -173,10 +173,10 @@ public sealed class InputState : IInputView, IKeyboardInput, IPointerInput
     /// </summary>
     public void AddTextInput(uint codepoint) => _textInput.Add(codepoint);
 
-    /// <summary>Update pointer position (sets the delta relative to the previous position).</summary>
+    /// <summary>Update pointer position (adds the movement relative to the previous position to the delta).</summary>
     public void SetPointer(Vector2 position)
     {
-        _pointerDelta = position - PointerPosition;
+        AddPointerDelta(position - PointerPosition);
         PointerPosition = position;
     }
 
