@@ -124,6 +124,13 @@ public class Scene2DTests
         Assert.True(anims[0].Loop);
         Assert.Equal(2, anims[0].Events.Count);
         Assert.False(anims[1].Loop);
+
+        // Aseprite writes a tag's repeat count as a string.
+        var exported = SpriteSheet.Parse("""
+        {"frames":[{"frame":{"x":0,"y":0,"w":16,"h":16},"duration":100}],
+         "meta":{"image":"hero.png","size":{"w":16,"h":16},"frameTags":[{"name":"hit","from":0,"to":0,"direction":"forward","repeat":"2"}]}}
+        """);
+        Assert.False(exported.ToAnimations()[0].Loop);
     }
 
     [Fact]

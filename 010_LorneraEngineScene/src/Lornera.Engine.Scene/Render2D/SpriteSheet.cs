@@ -82,7 +82,7 @@ public sealed class SpriteSheet
                     t.TryGetProperty("name", out var nm) ? nm.GetString() ?? "tag" : "tag",
                     GetInt(t, "from"), GetInt(t, "to"),
                     t.TryGetProperty("direction", out var dir) ? dir.GetString() ?? "forward" : "forward",
-                    t.TryGetProperty("repeat", out var rep) ? rep.GetInt32() : 0));
+                    t.TryGetProperty("repeat", out var rep) && rep.ValueKind == JsonValueKind.String && int.TryParse(rep.GetString(), out var repN) ? repN : GetInt(t, "repeat")));
             }
         }
         if (meta.TryGetProperty("events", out var ev) && ev.ValueKind == JsonValueKind.Array)
