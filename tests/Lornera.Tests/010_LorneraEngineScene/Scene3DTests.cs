@@ -179,6 +179,8 @@ public class Scene3DTests
         Assert.Equal((0, 1, -1), (lod.SelectLevel(5f), lod.SelectLevel(20f), lod.SelectLevel(150f)));
         Assert.Same(far, lod.Select(20f));
         Assert.Null(lod.Select(150f));
+        // by screen height, the same levels switch at the same distances
+        Assert.Equal((0, 1, 1), (lod.SelectLevelByScreenHeight(5f, 1f, 1f), lod.SelectLevelByScreenHeight(15f, 1f, 1f), lod.SelectLevelByScreenHeight(150f, 1f, 1f)));
     }
 
     [Fact]

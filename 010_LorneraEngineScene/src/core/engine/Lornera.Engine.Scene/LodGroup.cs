@@ -74,7 +74,7 @@ public sealed class LodGroup
         // threshold is the one we want.
         for (int i = 0; i < _levels.Count; i++)
         {
-            float threshold = boundsRadius / (_levels[i].MaxDistance * (float)Math.Tan(fovYRadians * 0.5));
+            float threshold = 2f * boundsRadius / (_levels[i].MaxDistance * (float)Math.Tan(fovYRadians * 0.5));
             if (screenHeight >= threshold) return i;
         }
         return -1;     // smaller on screen than the coarsest level's threshold → cull
