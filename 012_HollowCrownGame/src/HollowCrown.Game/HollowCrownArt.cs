@@ -97,8 +97,8 @@ internal sealed partial class HollowCrownArt : IDisposable
             for (int b = 0; b < minorSegments; b++)
             {
                 ushort s0 = (ushort)(a * row + b), s1 = (ushort)(s0 + row);
-                indices[ii++] = s0; indices[ii++] = s1; indices[ii++] = (ushort)(s0 + 1);
-                indices[ii++] = (ushort)(s0 + 1); indices[ii++] = s1; indices[ii++] = (ushort)(s1 + 1);
+                indices[ii++] = s0; indices[ii++] = (ushort)(s0 + 1); indices[ii++] = s1;
+                indices[ii++] = (ushort)(s0 + 1); indices[ii++] = (ushort)(s1 + 1); indices[ii++] = s1;
             }
         float outer = majorRadius + minorRadius;
         return Mesh.Create(device, MemoryMarshal.AsBytes(vertices.AsSpan()), vertices.Length, MeshPrimitives.VertexLayout,

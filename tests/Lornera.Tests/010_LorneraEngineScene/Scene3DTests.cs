@@ -28,6 +28,18 @@ public class Scene3DTests
         Assert.Throws<ArgumentException>(() => Mesh.Create(device, new byte[10], 3, MeshPrimitives.VertexLayout, new byte[6], 3, IndexFormat.Uint16));
         tri.Dispose(); tri.Dispose();
         Assert.Equal(2, device.DestroyedBuffers);
+
+        // every primitive winds counter-clockwise seen from outside, as the cube does, so back-face culling keeps it
+        foreach (var mesh in new[] { cube, MeshPrimitives.Plane(device), MeshPrimitives.Cylinder(device), MeshPrimitives.Cone(device), MeshPrimitives.Sphere(device), MeshPrimitives.Capsule(device) })
+        {
+            Assert.True(device.TryGetBufferDesc(mesh.VertexBuffer, out var vbDesc));
+            Assert.True(device.TryGetBufferDesc(mesh.IndexBuffer, out var ibDesc));
+            var v = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, MeshVertex>(vbDesc.InitialData.Span).ToArray();
+            var ix = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, ushort>(ibDesc.InitialData.Span).ToArray();
+            Vector3 P(int k) => new(v[ix[k]].Px, v[ix[k]].Py, v[ix[k]].Pz);
+            for (int t = 0; t < mesh.IndexCount; t += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(P(t + 1) - P(t), P(t + 2) - P(t)), new Vector3(v[ix[t]].Nx, v[ix[t]].Ny, v[ix[t]].Nz)) > -1e-5f, $"{mesh.Label} triangle {t / 3} faces inward");
+        }
     }
 
     [Fact]

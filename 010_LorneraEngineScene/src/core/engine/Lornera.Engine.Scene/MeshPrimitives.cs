@@ -146,8 +146,8 @@ public static class MeshPrimitives
             ushort bot0 = (ushort)(top0 + 1);
             ushort top1 = (ushort)(top0 + 2);
             ushort bot1 = (ushort)(top0 + 3);
-            indices.Add(top0); indices.Add(bot0); indices.Add(bot1);
-            indices.Add(top0); indices.Add(bot1); indices.Add(top1);
+            indices.Add(top0); indices.Add(bot1); indices.Add(bot0);
+            indices.Add(top0); indices.Add(top1); indices.Add(bot1);
         }
 
         AddCap(verts, indices, radius, +halfH, segments, top: true);
@@ -179,7 +179,7 @@ public static class MeshPrimitives
             verts.Add(new MeshVertex(apex.X,    apex.Y,    apex.Z,    n.X, n.Y, n.Z, 0.5f, 0f));
             verts.Add(new MeshVertex(p0.X, p0.Y, p0.Z, n.X, n.Y, n.Z, (float)i / segments, 1f));
             verts.Add(new MeshVertex(p1.X, p1.Y, p1.Z, n.X, n.Y, n.Z, (float)(i + 1) / segments, 1f));
-            indices.Add(start); indices.Add((ushort)(start + 1)); indices.Add((ushort)(start + 2));
+            indices.Add(start); indices.Add((ushort)(start + 2)); indices.Add((ushort)(start + 1));
         }
         AddCap(verts, indices, radius, -halfH, segments, top: false);
 
@@ -222,8 +222,8 @@ public static class MeshPrimitives
             {
                 ushort a = (ushort)(t * row + s);
                 ushort b = (ushort)(a + row);
-                indices.Add(a); indices.Add(b); indices.Add((ushort)(a + 1));
-                indices.Add((ushort)(a + 1)); indices.Add(b); indices.Add((ushort)(b + 1));
+                indices.Add(a); indices.Add((ushort)(a + 1)); indices.Add(b);
+                indices.Add((ushort)(a + 1)); indices.Add((ushort)(b + 1)); indices.Add(b);
             }
         }
 
@@ -278,8 +278,8 @@ public static class MeshPrimitives
             {
                 ushort a = (ushort)(t * row + s);
                 ushort b = (ushort)(a + row);
-                indices.Add(a); indices.Add(b); indices.Add((ushort)(a + 1));
-                indices.Add((ushort)(a + 1)); indices.Add(b); indices.Add((ushort)(b + 1));
+                indices.Add(a); indices.Add((ushort)(a + 1)); indices.Add(b);
+                indices.Add((ushort)(a + 1)); indices.Add((ushort)(b + 1)); indices.Add(b);
             }
         }
 
