@@ -92,6 +92,48 @@ public class PulseAudioOutputTests
         finally { unsetenv("PULSE_SERVER"); }
     }
 
+    [Fact]
+    public void WhenTheServerGoesAwayTheMixCarriesOnOnThePump()
+    {
+        string dir = Directory.CreateTempSubdirectory("lornera-pulse").FullName;
+        string socket = Path.Combine(dir, "native");
+        var start = new ProcessStartInfo("pulseaudio",
+            "-n --daemonize=no --exit-idle-time=-1 --use-pid-file=no --log-target=stderr "
+            + "-L \"module-null-sink sink_name=lornera rate=48000 channels=2\" "
+            + $"-L \"module-native-protocol-unix socket={socket} auth-anonymous=1\"")
+        { RedirectStandardError = true, WorkingDirectory = dir };
+        start.Environment["HOME"] = dir;
+        start.Environment["XDG_RUNTIME_DIR"] = dir;
+        using var server = Process.Start(start)!;
+        server.ErrorDataReceived += (_, _) => { };
+        server.BeginErrorReadLine();
+        setenv("PULSE_SERVER", "unix:" + socket, 1);
+        try
+        {
+            var watch = Stopwatch.StartNew();
+            while (!Accepts(socket) && watch.Elapsed < TimeSpan.FromSeconds(15)) Thread.Sleep(20);
+            var device = new MixerAudioDevice(48000);
+            using var output = SystemAudio.CreateOutput();
+            output.Start(device);
+            Assert.True(output is PulseSimpleAudioOutput { Active: true });
+
+            server.Kill();
+            server.WaitForExit();
+            device.Play(device.LoadClip(new AudioClipData(Sine(440, 0.5), 1, 48000)));
+            watch.Restart();
+            while (device.ActiveVoiceCount > 0 && watch.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(10);
+            Assert.False(output is PulseSimpleAudioOutput { Active: true });
+            Assert.Equal(0, device.ActiveVoiceCount);
+        }
+        finally
+        {
+            unsetenv("PULSE_SERVER");
+            if (!server.HasExited) server.Kill();
+            server.WaitForExit();
+            Directory.Delete(dir, true);
+        }
+    }
+
     /// <summary>Every 10 ms of both channels carries the 0.5 tone (RMS 0.354): no silent stretch longer than ~3 ms.</summary>
     private static bool HoldsToneThroughout(float[] stereo)
     {

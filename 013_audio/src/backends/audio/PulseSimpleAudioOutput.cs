@@ -90,6 +90,13 @@ public sealed class PulseSimpleAudioOutput : IAudioOutput
             src.Render(span, _blockFrames);
             if (PulseSimpleNative.pa_simple_write(pa, ptr, bytes, pe) < 0)
             {
+                if (_run)
+                {
+                    // Stream lost: keep the mix running on the plain pump.
+                    Active = false;
+                    _fallback = new ThreadedAudioPump(_blockFrames);
+                    _fallback.Start(src);
+                }
                 break;
             }
         }
@@ -97,8 +104,6 @@ public sealed class PulseSimpleAudioOutput : IAudioOutput
 
     public void Stop()
     {
-        _fallback?.Stop();
-        _fallback = null;
         _run = false;
         var t = _thread;
         _thread = null;
@@ -118,6 +123,8 @@ public sealed class PulseSimpleAudioOutput : IAudioOutput
             _err = 0;
             _bufPin = default;
         }
+        _fallback?.Stop();
+        _fallback = null;
         Active = false;
     }
 
