@@ -50,6 +50,27 @@ public class TransportTests
     }
 
     [Fact]
+    public void LoopbackEndsEachAnnouncedClientOnceAndDeliversNothingAfterItsEnd()
+    {
+        var loop = new LoopbackTransport();
+        var log = new List<string>();
+        loop.OnRemoteConnectionState += a => log.Add($"remote {a.State} {a.ConnectionId}");
+        loop.OnServerReceivedData += d => log.Add($"server {d.ConnectionId} {d.Data.Count}");
+
+        Assert.True(loop.StartConnection(true));
+        Assert.True(loop.StartConnection(false));
+        loop.IterateIncoming(true);
+        Assert.True(loop.StopConnection(false));
+        loop.SendToServer(Channel.Reliable, new ArraySegment<byte>(new byte[3])); // the client has left: dropped
+        loop.IterateIncoming(true);
+        Assert.True(loop.StartConnection(false));
+        loop.IterateIncoming(true);
+        Assert.True(loop.StopConnection(true)); // the server going down ends the client it announced
+
+        Assert.Equal(new[] { "remote Started 1", "remote Stopped 1", "remote Started 1", "remote Stopped 1" }, log);
+    }
+
+    [Fact]
     public void UdpCarriesReliableFragmentedAndUnreliableDataOverLoopbackAddress()
     {
         var server = new UdpTransport(0);

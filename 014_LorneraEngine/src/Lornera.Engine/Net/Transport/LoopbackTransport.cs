@@ -27,6 +27,8 @@ namespace Lornera.Engine.Net.Transport
 
         private LocalConnectionState _serverState = LocalConnectionState.Stopped;
         private LocalConnectionState _clientState = LocalConnectionState.Stopped;
+        // True while the server has dispatched a remote Started for the local client without its Stopped.
+        private bool _serverAnnouncedClient;
 
         /// <inheritdoc />
         public event Action<ClientReceivedData> OnClientReceivedData;
@@ -79,6 +81,11 @@ namespace Lornera.Engine.Net.Transport
                 // Stopping the server tears the client down too, as a real transport would reject it.
                 StopClientGeneration(notifyServer: false);
                 Drain(_serverRemoteEvents);
+                if (_serverAnnouncedClient)
+                {
+                    _serverAnnouncedClient = false;
+                    OnRemoteConnectionState?.Invoke(new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, LocalClientId));
+                }
                 OnLocalConnectionState?.Invoke(new LocalConnectionStateArgs(LocalConnectionState.Stopped, true));
                 return true;
             }
@@ -116,7 +123,11 @@ namespace Lornera.Engine.Net.Transport
         }
 
         /// <inheritdoc />
-        public void SendToServer(Channel channel, ArraySegment<byte> data) => _toServer.Enqueue((channel, Copy(data)));
+        public void SendToServer(Channel channel, ArraySegment<byte> data)
+        {
+            if (_clientState != LocalConnectionState.Started) return;
+            _toServer.Enqueue((channel, Copy(data)));
+        }
 
         /// <inheritdoc />
         public void SendToClient(Channel channel, ArraySegment<byte> data, int connectionId)
@@ -133,7 +144,11 @@ namespace Lornera.Engine.Net.Transport
                 // Announce pending arrivals before dispatching data, so a same-tick start + packet
                 // presents started-first.
                 while (_serverRemoteEvents.TryDequeue(out RemoteConnectionStateArgs remoteEvent))
+                {
+                    // Events for the single client strictly alternate Started/Stopped.
+                    _serverAnnouncedClient = !_serverAnnouncedClient;
                     OnRemoteConnectionState?.Invoke(remoteEvent);
+                }
                 while (_toServer.TryDequeue(out (Channel Channel, byte[] Payload) packet))
                     OnServerReceivedData?.Invoke(new ServerReceivedData(new ArraySegment<byte>(packet.Payload), packet.Channel, LocalClientId));
             }
