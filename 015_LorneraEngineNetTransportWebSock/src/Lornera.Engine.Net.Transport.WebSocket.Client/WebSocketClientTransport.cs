@@ -182,6 +182,20 @@ public sealed class WebSocketClientTransport : ITransport, IAsyncDisposable
         {
             session.StopImmediate(socket?.State == WebSocketState.Open);
             await session.SendCompletion.ConfigureAwait(false);
+            if (socket is { State: WebSocketState.CloseReceived })
+            {
+                try
+                {
+                    await socket.CloseOutputAsync(
+                        WebSocketCloseStatus.NormalClosure,
+                        null,
+                        CancellationToken.None).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    // The socket may already be terminal.
+                }
+            }
         }
 
         lock (_lifecycleLock)

@@ -88,4 +88,31 @@ public class WebSocketClientTransportTests
         Assert.Equal(LocalConnectionState.Stopped, transport.GetConnectionState(false));
         await server.WaitAsync(TimeSpan.FromSeconds(5));
     }
+
+    [Fact]
+    public async Task AnswersTheServersCloseSoTheServerClosesCleanly()
+    {
+        int port;
+        using (var probe = new TcpListener(IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        }
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var server = Task.Run(async () =>
+        {
+            var socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); // waits for the client's reply
+            return socket.State;
+        });
+
+        await using var transport = new WebSocketClientTransport($"ws://127.0.0.1:{port}/");
+        var states = new List<LocalConnectionState>();
+        transport.OnLocalConnectionState += a => states.Add(a.State);
+        Assert.True(transport.StartConnection(false));
+        PumpUntil(transport, () => states.Contains(LocalConnectionState.Stopped));
+        Assert.Equal(WebSocketState.Closed, await server.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
 }
