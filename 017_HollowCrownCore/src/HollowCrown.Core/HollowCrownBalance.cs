@@ -153,10 +153,18 @@ namespace HollowCrown.Core
         /// Gets the growth level for an integer mass threshold.
         /// </summary>
         /// <param name="mass">Maw mass, including the initial spawn mass of 10.</param>
-        /// <returns>The highest level whose mouth radius is reached at that mass.</returns>
+        /// <returns>The highest level whose inclusive mass threshold is reached at that mass.</returns>
         public static GrowthLevel GetLevelForMass(int mass)
         {
-            return GetLevelForRadius(GetMouthRadius(mass));
+            for (var index = GrowthLevels.Length - 1; index > 0; index--)
+            {
+                if (mass >= GrowthLevels[index].MinimumMass)
+                {
+                    return GrowthLevels[index];
+                }
+            }
+
+            return GrowthLevels[0];
         }
 
         /// <summary>

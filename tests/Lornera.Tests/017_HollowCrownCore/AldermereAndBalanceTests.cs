@@ -47,6 +47,8 @@ public class AldermereAndBalanceTests
 
         Assert.Equal(1, HollowCrownBalance.GetLevelForMass(HollowCrownBalance.InitialMass).Level);
         Assert.Equal(HollowCrownBalance.MaxLevel, HollowCrownBalance.GetLevelForMass(20000).Level);
+        foreach (var level in HollowCrownBalance.Levels) // each level starts exactly at its minimum mass
+            Assert.Equal((Math.Max(1, level.Level - 1), level.Level), (HollowCrownBalance.GetLevelForMass(level.MinimumMass - 1).Level, HollowCrownBalance.GetLevelForMass(level.MinimumMass).Level));
         Assert.True(HollowCrownBalance.GetMouthRadius(200) > HollowCrownBalance.GetMouthRadius(100));
 
         int baseSpeed = HollowCrownBalance.GetMoveSpeed(3, false).Raw;
