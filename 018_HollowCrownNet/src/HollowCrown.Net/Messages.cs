@@ -51,7 +51,7 @@ public partial record struct QuantizedMawInput(byte Angle, byte Magnitude)
     {
         FixVec2 clamped = FixVec2.ClampMagnitude(direction, Fixed32.One);
         Fixed32 length = clamped.Length;
-        int magnitude = (int)((length.Raw * MaximumMagnitude + Fixed32.One.Raw / 2) / Fixed32.One.Raw);
+        int magnitude = (length.Raw * MaximumMagnitude + Fixed32.One.Raw / 2) / Fixed32.One.Raw;
         if (magnitude <= 0) return default;
         if (magnitude > MaximumMagnitude) magnitude = MaximumMagnitude;
         long raw = Fixed32.Atan2(clamped.Y, clamped.X).Raw;

@@ -836,7 +836,7 @@ public sealed class SaveSystem
     private static void ValidateParallelHierarchy(Entity entity, World world)
     {
         var expectedGraphParent = entity.Parent is null
-            ? (GraphNode)world.Root
+            ? world.Root
             : entity.Parent.Node;
         if (!ReferenceEquals(entity.Node.Parent, expectedGraphParent))
         {

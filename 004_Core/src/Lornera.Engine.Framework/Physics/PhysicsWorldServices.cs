@@ -95,7 +95,7 @@ public sealed class PhysicsScene2D
     private uint RollbackBindingHash()
     {
         var hash = Fnv1a32.Create();
-        hash.Fold((int)0x32424E44);
+        hash.Fold(0x32424E44);
         if (_owner is null)
         {
             hash.Fold(false);
@@ -221,7 +221,7 @@ public sealed class PhysicsScene3D
     private uint RollbackBindingHash()
     {
         var hash = Fnv1a32.Create();
-        hash.Fold((int)0x33424E44);
+        hash.Fold(0x33424E44);
         if (_owner is null)
         {
             hash.Fold(false);
