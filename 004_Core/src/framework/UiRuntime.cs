@@ -512,8 +512,8 @@ internal sealed class UiRuntime
             }
         }
 
-        float width = Math.Clamp(surfaceWidth, 0, 16777216);
-        float height = Math.Clamp(surfaceHeight, 0, 16777216);
+        float width = Math.Clamp(surfaceWidth, 0, CoordinateLimit);
+        float height = Math.Clamp(surfaceHeight, 0, CoordinateLimit);
         UiRect surface = new(0f, 0f, width, height);
         if (width <= 0f || height <= 0f)
         {
@@ -904,14 +904,14 @@ internal sealed class UiRuntime
         // Subtraction and division are the cell-size boundary. Clamp only the
         // otherwise-finite floating result; never saturate the spacing sum.
         double length = (extent - (double)spacing * (count - 1)) / count;
-        return length <= 0d ? 0f : length < 16777216d ? (float)length : CoordinateLimit;
+        return length <= 0d ? 0f : length < CoordinateLimit ? (float)length : CoordinateLimit;
     }
 
     private static float ScaledLength(float authored, float scale)
     {
         authored = Math.Clamp(Finite(authored, 0f), 0f, 16384f);
         double length = (double)authored * scale;
-        return length >= 16777216d ? CoordinateLimit : (float)length;
+        return length >= CoordinateLimit ? CoordinateLimit : (float)length;
     }
 
     private Vector2 IntrinsicPreferred(Entity child, UiLayoutElementComponent? element)
@@ -987,7 +987,7 @@ internal sealed class UiRuntime
     }
 
     private static float ScaledElement(float value, float scale) =>
-        Math.Clamp((float)Math.Min((double)Math.Clamp(Finite(value, 0f), 0f, 16384f) * scale, 16777216d), 0f, CoordinateLimit);
+        Math.Clamp((float)Math.Min((double)Math.Clamp(Finite(value, 0f), 0f, 16384f) * scale, CoordinateLimit), 0f, CoordinateLimit);
 
     private static float TransformPreferred(Entity child, bool horizontal, float scale)
     {
@@ -1081,11 +1081,11 @@ internal sealed class UiRuntime
         {
             return 0f;
         }
-        if (value <= -16777216d)
+        if (value <= -CoordinateLimit)
         {
-            return -16777216f;
+            return -CoordinateLimit;
         }
-        return value >= 16777216d ? CoordinateLimit : (float)value;
+        return value >= CoordinateLimit ? CoordinateLimit : (float)value;
     }
 
     private static float Finite(float value, float fallback) => float.IsFinite(value) ? value : fallback;
