@@ -1093,19 +1093,19 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
                 }
                 case CommandOpcode.Draw:
                 {
-                    uint vc = reader.ReadU32(), ic = reader.ReadU32();
-                    uint fv = reader.ReadU32(), fi = reader.ReadU32();
+                    uint vertexCount = reader.ReadU32(), instanceCount = reader.ReadU32();
+                    uint firstVertex = reader.ReadU32(), firstInstance = reader.ReadU32();
                     if (pass != IntPtr.Zero)
-                        WgpuNativeMethods.wgpuRenderPassEncoderDraw(pass, vc, ic, fv, fi);
+                        WgpuNativeMethods.wgpuRenderPassEncoderDraw(pass, vertexCount, instanceCount, firstVertex, firstInstance);
                     break;
                 }
                 case CommandOpcode.DrawIndexed:
                 {
-                    uint ic = reader.ReadU32(), ins = reader.ReadU32(), fi = reader.ReadU32();
-                    int bv = reader.ReadI32();
-                    uint fins = reader.ReadU32();
+                    uint indexCount = reader.ReadU32(), instanceCount = reader.ReadU32(), firstIndex = reader.ReadU32();
+                    int baseVertex = reader.ReadI32();
+                    uint firstInstance = reader.ReadU32();
                     if (pass != IntPtr.Zero)
-                        WgpuNativeMethods.wgpuRenderPassEncoderDrawIndexed(pass, ic, ins, fi, bv, fins);
+                        WgpuNativeMethods.wgpuRenderPassEncoderDrawIndexed(pass, indexCount, instanceCount, firstIndex, baseVertex, firstInstance);
                     break;
                 }
                 case CommandOpcode.DrawIndirect:

@@ -378,8 +378,8 @@ public sealed class MusicEngine
             if (!active) continue;
             float trackVol = SampleAuto(AutoTarget.TrackVolume, ti, startTick, lt.Src.Volume);
             float trackPan = SampleAuto(AutoTarget.TrackPan, ti, startTick, lt.Src.Pan);
-            int mxch = lt.Src.MixChannel >= 0 && lt.Src.MixChannel < _channels.Length ? lt.Src.MixChannel : 0;
-            AddWithGainPan(_channels[mxch].Buf, lt.Scratch, n2, trackVol, trackPan);
+            int mixChannel = lt.Src.MixChannel >= 0 && lt.Src.MixChannel < _channels.Length ? lt.Src.MixChannel : 0;
+            AddWithGainPan(_channels[mixChannel].Buf, lt.Scratch, n2, trackVol, trackPan);
         }
 
         // Channels high→low, damit Sends (nur an niedrigere Kanäle) vor deren Verarbeitung ankommen.
