@@ -653,7 +653,7 @@ public sealed partial class WgpuNativeDevice : GraphicsDeviceBase
             var o = new WGPUBindGroupLayoutEntry
             {
                 binding = (uint)e.Binding,
-                visibility = (uint)(int)e.Visibility
+                visibility = (uint)e.Visibility
             };
             switch (e.Type)
             {
