@@ -18,11 +18,9 @@ namespace Lornera.Tests.Audio;
 [Collection("C environment")]
 public class PulseAudioOutputTests
 {
-    [Fact]
-    public void MixPlaysIntoANullSinkAndComesBackFromItsMonitor()
+    // A pulseaudio server with one null sink, listening on the unix socket it is given.
+    private static Process StartServer(string dir, string socket)
     {
-        string dir = Directory.CreateTempSubdirectory("lornera-pulse").FullName;
-        string socket = Path.Combine(dir, "native");
         var start = new ProcessStartInfo("pulseaudio",
             "-n --daemonize=no --exit-idle-time=-1 --use-pid-file=no --log-target=stderr "
             + "-L \"module-null-sink sink_name=lornera rate=48000 channels=2\" "
@@ -30,9 +28,18 @@ public class PulseAudioOutputTests
         { RedirectStandardError = true, WorkingDirectory = dir };
         start.Environment["HOME"] = dir;
         start.Environment["XDG_RUNTIME_DIR"] = dir;
-        using var server = Process.Start(start)!;
+        var server = Process.Start(start)!;
         server.ErrorDataReceived += (_, _) => { };
         server.BeginErrorReadLine();
+        return server;
+    }
+
+    [Fact]
+    public void MixPlaysIntoANullSinkAndComesBackFromItsMonitor()
+    {
+        string dir = Directory.CreateTempSubdirectory("lornera-pulse").FullName;
+        string socket = Path.Combine(dir, "native");
+        using var server = StartServer(dir, socket);
         setenv("PULSE_SERVER", "unix:" + socket, 1);
         try
         {
@@ -97,16 +104,7 @@ public class PulseAudioOutputTests
     {
         string dir = Directory.CreateTempSubdirectory("lornera-pulse").FullName;
         string socket = Path.Combine(dir, "native");
-        var start = new ProcessStartInfo("pulseaudio",
-            "-n --daemonize=no --exit-idle-time=-1 --use-pid-file=no --log-target=stderr "
-            + "-L \"module-null-sink sink_name=lornera rate=48000 channels=2\" "
-            + $"-L \"module-native-protocol-unix socket={socket} auth-anonymous=1\"")
-        { RedirectStandardError = true, WorkingDirectory = dir };
-        start.Environment["HOME"] = dir;
-        start.Environment["XDG_RUNTIME_DIR"] = dir;
-        using var server = Process.Start(start)!;
-        server.ErrorDataReceived += (_, _) => { };
-        server.BeginErrorReadLine();
+        using var server = StartServer(dir, socket);
         setenv("PULSE_SERVER", "unix:" + socket, 1);
         try
         {
