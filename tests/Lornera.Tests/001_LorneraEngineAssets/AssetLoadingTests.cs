@@ -123,6 +123,12 @@ public class AssetLoadingTests
         Assert.True(ImageTextureHandler.TryReadDimensions(jpeg, out w, out h) && (w, h) == (4, 3));
         Assert.Equal((4, 3), (photo.Width, photo.Height));
         Assert.True(photo.Rgba[0] > 150 && photo.Rgba[1] < 90 && photo.Rgba[3] == 255);
+        byte[] huge = (byte[])jpeg.Clone();                   // the frame header declares 12000x12000
+        int frame = Array.FindIndex(huge, 1, b => b == 0xC0) + 4;
+        huge[frame] = huge[frame + 2] = 12000 >> 8;
+        huge[frame + 1] = huge[frame + 3] = 12000 & 0xFF;
+        Assert.True(ImageTextureHandler.TryReadDimensions(huge, out w, out h) && (w, h) == (12000, 12000));
+        Assert.Throws<InvalidDataException>(() => ImageTextureHandler.DecodeRgba(huge));
 
         Assert.Equal(16, ImageTextureHandler.DecodeRgba(TestAssets.CookedTexture(2, 2, 1, srgb: true)).Rgba.Length);
         Assert.Throws<InvalidDataException>(() => ImageTextureHandler.DecodeRgba(png[..40]));

@@ -32,10 +32,16 @@ internal static class JpegDecoder
     public static bool IsJpeg(ReadOnlySpan<byte> data) =>
         data.Length >= 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF;
 
-    /// <summary>Decodes, then box-filters down to at most <paramref name="maxDimension"/> per side (0: full size).</summary>
-    public static DecodedImage Decode(byte[] data, int maxDimension)
+    /// <summary>
+    /// Decodes after checking the header: the full-size RGBA8 output must fit <paramref name="maxOutputBytes"/>.
+    /// Then box-filters down to at most <paramref name="maxDimension"/> per side (0: full size).
+    /// </summary>
+    public static DecodedImage Decode(byte[] data, int maxOutputBytes, int maxDimension)
     {
         if (!IsJpeg(data)) throw new InvalidDataException("Image is not a JPEG.");
+        ImageInfo info = StbImage.ReadInfo(data) ?? throw new InvalidDataException("JPEG header is unreadable.");
+        if ((long)info.Width * info.Height * 4 > maxOutputBytes)
+            throw new InvalidDataException($"JPEG {info.Width}x{info.Height} exceeds the decode working-set limit.");
         return GltfModel.Downsample(StbImage.DecodeRgba(data, "JPEG"), maxDimension);
     }
 }

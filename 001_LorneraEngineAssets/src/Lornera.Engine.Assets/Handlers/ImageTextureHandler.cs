@@ -43,7 +43,7 @@ public sealed class ImageTextureHandler : IAssetHandler<TextureAsset>
         if (PngDecoder.IsPng(encoded))
             return PngDecoder.Decode(encoded, CookedTextureHandler.MaxPayloadBytes, CookedTextureHandler.MaxPayloadBytes);
         if (JpegDecoder.IsJpeg(encoded))
-            return JpegDecoder.Decode(encoded, 0);
+            return JpegDecoder.Decode(encoded, CookedTextureHandler.MaxPayloadBytes, 0);
         return CookedTextureHandler.DecodeBaseRgba(encoded, address);
     }
 }

@@ -132,7 +132,7 @@ public sealed class GltfModel : IResidentAsset
             if (PngDecoder.IsPng(bytes))
                 return Downsample(PngDecoder.Decode(bytes, MaxTextureDecodeWorkingSetBytes, MaxTextureDecodeWorkingSetBytes), maxDim);
             if (JpegDecoder.IsJpeg(bytes))
-                return JpegDecoder.Decode(bytes, maxDim);
+                return JpegDecoder.Decode(bytes, MaxTextureDecodeWorkingSetBytes, maxDim);
         }
         catch (Exception exception) when (
             exception is InvalidDataException or NotSupportedException or ArgumentException or OverflowException)
