@@ -112,6 +112,9 @@ public class NetHelperTests
         lag.Record(12, FixVec2.FromInt(4, 2));
         Assert.Equal(FixVec2.FromInt(2, 1), lag.PositionAt(Fixed32.FromInt(11)));
         Assert.Equal(FixVec2.FromInt(0, 0), lag.PositionAt(Fixed32.FromInt(3)));
+        lag.Record(32767, FixVec2.FromInt(0, 0));                   // past the fixed-point tick range
+        lag.Record(32769, FixVec2.FromInt(4, 2));
+        Assert.Equal(FixVec2.FromInt(2, 1), lag.PositionAt(Fixed32.FromInt(32768)));
 
         var reach = MovementValidator.MaxReach(Fixed32.FromInt(10), Fixed32.Half, Fixed32.Zero);
         Assert.Equal(Fixed32.FromInt(5), reach);

@@ -7,7 +7,8 @@ namespace Lornera.Engine.Core {
     /// <para>Without it the server resolves every hit at the position a target is
     /// standing at <i>now</i>, which a client whose input arrives late never sees.
     /// Rewinding to the firing client's <i>claimed</i> tick and testing there makes
-    /// the client's screen believable. The tick axis is kept in the fixed-point domain.</para>
+    /// the client's screen believable. The tick axis is kept in the fixed-point domain,
+    /// where it wraps every 65536 ticks, so ticks are compared by their difference.</para>
     /// </summary>
     public sealed class LagCompensationBuffer {
         private struct Sample {
@@ -68,11 +69,11 @@ namespace Lornera.Engine.Core {
 
             Sample oldest = Get(0);
             Sample newest = Get(_count - 1);
-            if (tick.Raw <= Fixed32.FromInt((int)oldest.Tick).Raw) {
+            if ((tick - Fixed32.FromInt((int)oldest.Tick)).Raw <= 0) {
                 return oldest.Pos;
             }
 
-            if (tick.Raw >= Fixed32.FromInt((int)newest.Tick).Raw) {
+            if ((tick - Fixed32.FromInt((int)newest.Tick)).Raw >= 0) {
                 return newest.Pos;
             }
 
@@ -81,7 +82,7 @@ namespace Lornera.Engine.Core {
                 Sample b = Get(i + 1);
                 Fixed32 ta = Fixed32.FromInt((int)a.Tick);
                 Fixed32 tb = Fixed32.FromInt((int)b.Tick);
-                if (tick.Raw >= ta.Raw && tick.Raw <= tb.Raw) {
+                if ((tick - ta).Raw >= 0 && (tick - tb).Raw <= 0) {
                     Fixed32 span = tb - ta;
                     Fixed32 t = span.Raw != 0 ? (tick - ta) / span : Fixed32.Zero;
                     return FixVec2.Lerp(a.Pos, b.Pos, t);
