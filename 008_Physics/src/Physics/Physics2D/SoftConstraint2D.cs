@@ -29,11 +29,10 @@ public sealed class SoftConstraintBody
         int inner = subSteps < 1 ? 1 : subSteps;
         var h = dt / Fixed32.FromInt(inner);
         var coefs = SoftCoefficients.Create(hertz, dampingRatio, h);
+        var totalImpulse = Fixed32.Zero;
 
         for (int s = 0; s < inner; s++)
         {
-            var totalImpulse = Fixed32.Zero;
-
             // Semi-implicit: update velocity from bias + accumulated impulse, then position.
             var error = Position - target;
             var bias = coefs.BiasRate * error;
